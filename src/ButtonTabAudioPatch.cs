@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace CrossModCompat;
+
+internal sealed class TabAudioTicket
+{
+    private readonly ButtonSfx button;
+    private readonly GameObject prefab;
+    private readonly int frame;
+    private bool consumed;
+
+    internal TabAudioTicket(ButtonSfx button, GameObject prefab, int frame)
+    {
+        this.button = button;
+        this.prefab = prefab;
+        this.frame = frame;
+    }
+
+    internal bool Matches(ButtonSfx source, GameObject effect, int currentFrame) =>
+        !consumed && frame == currentFrame && ReferenceEquals(button, source) && ReferenceEquals(prefab, effect);
+
+    /// <summary>
+    /// This returns true at most once per ticket, and only for the same button and prefab
+    /// references in the frame it was issued.
+    /// </summary>
+    internal bool Consume(ButtonSfx source, GameObject effect, int currentFrame)
+    {
+        if (!Matches(source, effect, currentFrame)) return false;
+        consumed = true;
+        return true;
+    }
+}
+
+internal static class VisibleLocalizationPatch
+{
+    internal static readonly PatchGroup Group = new("UI.VisibleLocalization", "original behavior retained");
+
+    private static readonly MethodInfo gameObjectGetter = Guard.Getter(
+        typeof(Component), "gameObject", typeof(GameObject));
+    private static readonly MethodInfo activeInHierarchyGetter = Guard.Getter(
+        typeof(GameObject), "activeInHierarchy", typeof(bool));
+    private static readonly MethodInfo childSearch = AccessTools.Method(
+        typeof(GameObject), "GetComponentsInChildren",
+        new[] { typeof(bool) });
+    private static readonly MethodInfo textSearch = childSearch.MakeGenericMethod(typeof(Text));
+    private static readonly MethodInfo tmpSearch = childSearch.MakeGenericMethod(typeof(TMPro.TMP_Text));
+
+    internal static void Prepare()
+    {
+        // A second Prepare, or a run on a server, does nothing.
+        if (Group.Installed || Group.OnServer()) return;
+        Guard.Build(typeof(Player).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+        Guard.Build(typeof(Localization).Assembly, new[] { "4A7BD9F822CC505CF755D6D6315A692C91F221C459E0A9293A6C7298F13E7199" });
+        Group.Transpiler(Guard.Method(typeof(Localization), "ReLocalizeVisible", typeof(void), new[] { typeof(Transform) }), Rewrite);
+    }
+
+    internal static void Verify() => Group.Confirm("skipping inactive UI labels during localization.");
+
+    internal static IEnumerable<CodeInstruction> Rewrite(IEnumerable<CodeInstruction> instructions, MethodBase original)
+    {
+        // The rewrite is accepted only if there are exactly two activeInHierarchy checks and both
+        // the Text and TMP_Text searches match the audited shape.
+        return Group.Transpile(original, instructions,
+            "ReLocalizeVisible no longer has both audited visible text searches",
+            code => code.Count(i => i.Calls(activeInHierarchyGetter)) == 2
+                && ExcludeInactive(code, textSearch) && ExcludeInactive(code, tmpSearch));
+    }
+
+    // Search(true) includes inactive children; the flag is replaced with false.
+    private static bool ExcludeInactive(List<CodeInstruction> code, MethodInfo search)
+    {
+        int call = ILMatch.Unique(code, i => code[i].Calls(search));
+        // The search must be fed, in order, argument 1's gameObject and the constant true. Any
+        // other shape leaves the code untouched and reports failure.
+        if (!ILMatch.Sequence(code, call - 3, ILMatch.Is(OpCodes.Ldarg_1), ILMatch.Calls(gameObjectGetter),
+            ILMatch.Is(OpCodes.Ldc_I4_1), ILMatch.Calls(search))) return false;
+        // Only the true flag before the search is flipped. Changing the opcode in place keeps any
+        // labels or exception blocks attached to that instruction.
+        code[call - 1].opcode = OpCodes.Ldc_I4_0;
+        return true;
+    }
+}
+
+internal static class VpoAnimationPatch
+{
+    internal sealed class Members
+    {
+        internal required MethodInfo Target { get; init; }
+        internal required MethodInfo VpoPrefix { get; init; }
+        internal required MethodInfo ZenPrefix { get; init; }
+    }
+
+    internal static readonly PatchGroup<Members> Group = new("VPO.Animation", "VPO and Zen.ModLib hooks retained");
+    private static readonly MethodInfo order = AccessTools.DeclaredMethod(typeof(VpoAnimationPatch), nameof(Order));
+
+    internal static void Prepare(Assembly? vpo, Assembly? zen)
+    {
+        if (Group.Installed || Group.Absent(vpo, "ValheimPerformanceOptimizations") || Group.Absent(zen, "Zen.ModLib") || Group.OnServer()) return;
+        Guard.Build(vpo, new[] { "5C5ABE8A4434C22F48A536896F856299AFE8285466685F2C0D434118D0055721" });
+        Guard.Build(zen, new[] { "ACEB707B5D249498155E319464EA33683B83D7D94C647B720CCEEB208E86601A" });
+        Guard.Build(typeof(ZSyncAnimation).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+        Group.State = new Members
+        {
+            Target = Guard.Method(typeof(ZSyncAnimation), nameof(ZSyncAnimation.SetBool), typeof(void), new[] { (Type?)typeof(int), (Type?)typeof(bool) }),
+            VpoPrefix = Guard.Method(Guard.Type(vpo, "ValheimPerformanceOptimizations.Patches.AnimatorParameterCachePatch"), "SetBoolPrefix",
+                typeof(bool), new[] { (Type?)typeof(ZSyncAnimation), typeof(int), typeof(bool) }),
+            ZenPrefix = Guard.Method(Guard.Type(zen, "Zen.FixVanilla.FixExploitAttackAnim"), "ZSyncAnimation_SetBool", typeof(void),
+                new[] { (Type?)typeof(ZSyncAnimation), typeof(int), typeof(bool).MakeByRefType() }),
+        };
+        // Nothing is patched here. The ordering prefix is added in Verify, after both other
+        // prefixes are confirmed under their owners' ids.
+        Group.Await();
+    }
+
+    internal static void Verify() => Group.Confirm("animation changes reach the VPO cache in order.", () =>
+    {
+        var state = Group.State;
+        Guard.Sole(state.Target, state.VpoPrefix, "dev.ontrigger.vpo", HarmonyPatchType.Prefix);
+        Guard.Sole(state.Target, state.ZenPrefix, "ZenDragon.Zen.ModLib", HarmonyPatchType.Prefix);
+        // Order does nothing itself. It only carries the constraints after Zen and before VPO, so
+        // Harmony's sort must put Zen's prefix ahead of VPO's.
+        Group.Prefix(state.Target, new HarmonyMethod(order) { after = new[] { "ZenDragon.Zen.ModLib" }, before = new[] { "dev.ontrigger.vpo" } });
+        // The resulting order is checked, not assumed. Zen's prefix takes the bool by ref and may
+        // change it, so it must run first for the VPO cache to record the final value.
+        if (!Guard.RunsBefore(state.Target, state.ZenPrefix, state.VpoPrefix))
+            throw new NotSupportedException("Harmony did not place Zen's animation change before the VPO cache.");
+    });
+
+    private static void Order() { }
+}
+
+internal static class VpoMaterialsPatch
+{
+    internal sealed class Members
+    {
+        internal required HashSet<string> Names { get; init; }
+        internal required Dictionary<int, bool> Known { get; init; }
+        internal required Dictionary<Material, float> Originals { get; init; }
+        internal required List<Material> Fresh { get; init; }
+    }
+
+    internal static readonly PatchGroup<Members> Group = new("VPO.Materials", "original behavior retained", Clear);
+
+    private static readonly string[] ShaderNames = { "VPO/Piece", "VPO/StaticRock", "VPO/Vegetation", "VPO/Creature", "VPO/Standard" };
+    /// <summary>
+    /// This holds only the names this integration inserted, so Clear removes those and not names
+    /// ValheimVisuals already had.
+    /// </summary>
+    private static readonly List<string> added = new();
+
+    internal static void Prepare(Assembly? vpo, Assembly? visuals)
+    {
+        if (Group.Installed || Group.Absent(vpo, "ValheimPerformanceOptimizations") || Group.Absent(visuals, "ValheimVisuals")) return;
+        if (Group.OnServer()) return;
+        Guard.Build(vpo, new[] { "5C5ABE8A4434C22F48A536896F856299AFE8285466685F2C0D434118D0055721" });
+        Guard.Build(visuals, new[] { "EBED14A90F03C75C3C87AD5F7E2A581A2600D730FB8B6CE1F7A3FD6F09006F71" });
+        Guard.Build(typeof(ZNet).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+        var replacer = Guard.Type(vpo, "ValheimPerformanceOptimizations.Patches.IndirectRendering.PieceMaterialReplacer");
+        var materials = Guard.Type(visuals, "ValheimVisuals.Materials");
+        var shaders = Guard.Type(visuals, "ValheimVisuals.GameShaders");
+        var shaderSet = Guard.Type(visuals, "ValheimVisuals.ShaderSet");
+        MethodInfo create = Guard.Method(replacer, "TryCreate", typeof(bool),
+            new[] { (Type?)typeof(Material), typeof(Material).MakeByRefType() });
+        // Copies made before the postfix existed would have no baseline entry, so setup refuses to
+        // continue rather than leave some copies without one.
+        if (AccessTools.StaticFieldRefAccess<Dictionary<Material, Material>>(
+            Guard.Field(replacer, "ReplacementByMaterial", typeof(Dictionary<Material, Material>), true))().Count > 0)
+            throw new InvalidOperationException("VPO material copies already exist before the integration loaded.");
+        object normalMapped = AccessTools.StaticFieldRefAccess<object>(Guard.Field(shaders, "NormalMapped", shaderSet, true))();
+        Group.State = new Members
+        {
+            Names = AccessTools.FieldRefAccess<object, HashSet<string>>(Guard.Field(shaderSet, "_names", typeof(HashSet<string>), false))(normalMapped),
+            Known = AccessTools.FieldRefAccess<object, Dictionary<int, bool>>(Guard.Field(shaderSet, "_known", typeof(Dictionary<int, bool>), false))(normalMapped),
+            Originals = AccessTools.StaticFieldRefAccess<Dictionary<Material, float>>(Guard.Field(materials, "Original", typeof(Dictionary<Material, float>), true))(),
+            Fresh = AccessTools.StaticFieldRefAccess<List<Material>>(Guard.Field(materials, "Fresh", typeof(List<Material>), true))(),
+        };
+        // 400 is Harmony's normal priority.
+        Group.Postfix(create, CopyBaseline, 400);
+        // HashSet.Add returns false for a name already present, so such names are never recorded
+        // for removal.
+        foreach (string name in ShaderNames)
+            if (Group.State.Names.Add(name)) added.Add(name);
+        // The cached results in Known were computed from the old name set, so they are dropped and
+        // rebuilt.
+        Group.State.Known.Clear();
+    }
+
+    internal static void Verify()
+    {
+        // After a successful confirmation, emptying added turns Clear into a no-op, so the
+        // inserted names stay registered.
+        if (Group.Confirm("Valheim Visuals normal strength follows VPO material copies.")) added.Clear();
+    }
+
+    private static void CopyBaseline(Material source, Material replacement, bool __result)
+    {
+        var state = Group.State;
+        // Four conditions must hold: the copy succeeded, it is a distinct object, the source has a
+        // recorded strength, and the copy has none yet. The last check stops Dictionary.Add
+        // throwing on a duplicate key and keeps Fresh free of repeats. A source recorded at 0.7
+        // gives its copy 0.7.
+        if (__result && !ReferenceEquals(source, replacement)
+            && state.Originals.TryGetValue(source, out float value) && !state.Originals.ContainsKey(replacement))
+        {
+            state.Originals.Add(replacement, value);
+            state.Fresh.Add(replacement);
+        }
+    }
+
+    private static void Clear()
+    {
+        if (added.Count == 0) return;
+        var state = Group.State;
+        foreach (string name in added) state.Names.Remove(name);
+        state.Known.Clear();
+        added.Clear();
+    }
+}

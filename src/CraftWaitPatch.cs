@@ -1,0 +1,56 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
+
+namespace CrossModCompat;
+
+internal static class CraftWaitPatch
+{
+	internal sealed class Members
+	{
+		internal required MethodInfo Target { get; init; }
+		internal required MethodInfo ReforgedCraft { get; init; }
+		internal required Func<InventoryGui, Player, bool> Craft { get; init; }
+	}
+
+	internal static readonly PatchGroup<Members> Group = new("Crafting.ReforgedPotential", "original behavior retained");
+
+	internal static void Prepare(Assembly reforged)
+	{
+		if (Group.Installed) return;
+		if (Group.Absent(reforged, "ReforgedPotential")) return;
+		if (Group.OnServer()) return;
+
+		Guard.Build(reforged, new[] { "4807FA77BF3162643D3908A3CCF10C509E9BC7DEFDC4AEE8CE7CE7C94451DC04" });
+		Guard.Build(typeof(InventoryGui).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+
+		var inventoryGuiPatch = Guard.Type(reforged, "ReforgedPotential.ReforgedPotential+InventoryGuiPatch");
+		var doCrafting = Guard.Method(typeof(InventoryGui), "DoCrafting", typeof(void), typeof(Player));
+		var reforgedCraft = Guard.Method(inventoryGuiPatch, "DoCraftingPrefix", typeof(bool), typeof(InventoryGui), typeof(Player));
+
+		Group.State = new Members
+		{
+			Target = doCrafting,
+			ReforgedCraft = reforgedCraft,
+			Craft = AccessTools.MethodDelegate<Func<InventoryGui, Player, bool>>(reforgedCraft)
+		};
+		// Patching is deferred to Verify.
+		Group.Await();
+	}
+
+	internal static void Verify() => Group.Confirm("Forge of Potential upgrades wait for a deferred craft.", () =>
+	{
+		var members = Group.State;
+		// ReforgedPotential's own prefix is removed first, so its craft runs only through the
+		// prefix added below.
+		Group.Remove(members.Target, members.ReforgedCraft, "selvito.ReforgedPotential", HarmonyPatchType.Prefix);
+		Group.Prefix(members.Target, Craft, 0);
+	});
+
+	/// <summary>
+	/// Runs the same craft only when no earlier prefix has skipped DoCrafting. Its result then
+	/// decides whether DoCrafting runs.
+	/// </summary>
+	private static bool Craft(InventoryGui __instance, Player __0, bool __runOriginal)
+		=> __runOriginal && Group.State.Craft(__instance, __0);
+}
