@@ -24,7 +24,7 @@ internal static class BetterMapPortalPatch
     }
 
     internal static readonly PatchGroup<Members> Group = new("Map.Portals", "original behavior retained",
-        dependsOn: BetterMapPersistencePatch.Group);
+        requires: BetterMapPersistencePatch.Group);
     private static readonly MethodInfo automaticPins = AccessTools.DeclaredMethod(typeof(BetterMapPortalPatch), nameof(AutomaticPins));
 
     internal static void Prepare(Assembly assembly)
@@ -34,7 +34,7 @@ internal static class BetterMapPortalPatch
             return;
         }
 
-        BetterMapAccess? api = BetterMapAccess.Prepare(assembly, Group);
+        BetterMapAccess? api = BetterMapAccess.Prepare(assembly, Group, true);
         if (api is null)
         {
             return;
@@ -125,7 +125,7 @@ internal static class BetterMapPortalPatch
             if (pin.m_type == type && (pin.m_pos - position).sqrMagnitude <= 4f &&
                 BetterMapPersistencePatch.AutomaticPortal(pin))
             {
-                BetterMapPersistencePatch.Record(Minimap.PinType.Player, position);
+                BetterMapPersistencePatch.Record(10, position);
                 return;
             }
         }

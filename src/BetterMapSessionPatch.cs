@@ -39,7 +39,7 @@ internal static class BetterMapSessionPatch
         {
             return;
         }
-        BetterMapAccess? api = BetterMapAccess.Prepare(assembly, Group, requireReady: false);
+        BetterMapAccess? api = BetterMapAccess.Prepare(assembly, Group, clientOnly: false);
         if (api is null)
         {
             return;

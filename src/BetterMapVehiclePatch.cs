@@ -31,7 +31,7 @@ internal static class BetterMapVehiclePatch
         {
             return;
         }
-        BetterMapAccess? api = BetterMapAccess.Prepare(assembly, Group);
+        BetterMapAccess? api = BetterMapAccess.Prepare(assembly, Group, true);
         if (api is null)
         {
             return;

@@ -7,7 +7,6 @@ using HarmonyLib;
 using MonoMod.Cil;
 using Mono.Cecil.Cil;
 using UnityEngine;
-using ValheimMods.Shared;
 using EmitOpCodes = System.Reflection.Emit.OpCodes;
 using VariableDefinition = Mono.Cecil.Cil.VariableDefinition;
 

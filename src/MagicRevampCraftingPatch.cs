@@ -87,7 +87,7 @@ internal static class MagicRevampCraftingPatch
         Group.Confirm("moving crafted scrolls into the spellbook cleanly.", () =>
         {
             var m = Group.State!;
-            Guard.Sole(m.Add, m.MagicRevampAdd, "examplemodder.MagicRevamp", HarmonyPatchType.Postfix);
+            Guard.Sole(m.Add, m.MagicRevampAdd, "seltetor.MagicRevamp", HarmonyPatchType.Postfix);
             Group.Prefix(m.Add, Open, 800);
             Group.Transpiler(m.Add, Rewrite);
             Group.Finalizer(m.Add, Finish);

@@ -174,7 +174,7 @@ internal static class MagicRevampCyclePatch
 internal static class MagicRevampEitrPatch
 {
 	internal static readonly PatchGroup<Members> Group = new("MagicRevamp.Eitr", "original behavior retained",
-		after: MagicRevampInventoryPatch.Group);
+		requires: MagicRevampInventoryPatch.Group);
 	private static readonly FieldInfo shared = Guard.Field(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.m_shared), typeof(ItemDrop.ItemData.SharedData));
 	private static readonly FieldInfo attack = Guard.Field(typeof(ItemDrop.ItemData.SharedData), nameof(ItemDrop.ItemData.SharedData.m_attack), typeof(Attack));
 	private static readonly MethodInfo rewrite = AccessTools.DeclaredMethod(typeof(MagicRevampEitrPatch), nameof(Rewrite));

@@ -10,8 +10,8 @@ namespace CrossModCompat
     internal static class OdinShipConstructionPatch
     {
         internal static readonly PatchGroup<Members> Group = new PatchGroup<Members>(
-            id: "OdinShip.Construction",
-            title: "OdinShip prefab retained");
+            "OdinShip.Construction",
+            "OdinShip prefab retained");
 
         internal sealed class Members
         {
@@ -30,7 +30,7 @@ namespace CrossModCompat
             Type piece = Guard.Type(assembly, "PieceManager.BuildPiece");
             FieldInfo registry = Guard.Field(piece, "registeredPieces",
                 typeof(List<>).MakeGenericType(piece),
-                required: true);
+                isStatic: true);
             FieldInfo prefab = Guard.Field(piece, "Prefab", typeof(GameObject));
             Group.State = new Members
             {

@@ -394,7 +394,7 @@ internal class PatchGroup
 }
 
 /// <summary>A compatibility with resolved members shared by its methods.</summary>
-internal sealed class PatchGroup<T>(string name, string retained = OriginalRetained,
+internal sealed class PatchGroup<T>(string name, string retained = PatchGroup.OriginalRetained,
     Action? clearState = null, PatchGroup? requires = null)
     : PatchGroup(name, retained, clearState, requires) where T : class
 {
