@@ -37,9 +37,9 @@ namespace UnityEngine
         public GameObject(string name = "GameObject")
         {
             this.name = name;
-            AddComponent<Transform>();
+            transform = AddComponent<Transform>();
         }
-        public Transform transform => (Transform)components[0];
+        public Transform transform { get; }
         public GameObject gameObject => this;
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -71,9 +71,9 @@ namespace UnityEngine
             GetComponent<T>() is T found && found is not null ? found : transform.parent is { } p ? p.gameObject.GetComponentInParent<T>() : default;
         internal override void OnDestroyed()
         {
-            foreach (Component component in components.ToArray()) DestroyImmediate(component);
             foreach (Transform child in transform.children.ToArray()) DestroyImmediate(child.gameObject);
             transform.SetParent(null);
+            foreach (Component component in components.ToArray()) DestroyImmediate(component);
         }
     }
 

@@ -200,6 +200,7 @@ public partial class TextViewer : MonoBehaviour
 public partial class Fireplace : MonoBehaviour
 {
     private ZNetView m_nview;
+    private void Awake() => m_nview = GetComponent<ZNetView>();
 }
 public partial class ButtonSfx : MonoBehaviour { }
 public partial class Skills : MonoBehaviour
