@@ -14,7 +14,7 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class BepInPlugin : Attribute
+    public partial class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
@@ -28,7 +28,7 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
+    public partial class BepInDependency : Attribute
     {
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
@@ -41,14 +41,14 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    public class PluginInfo
+    public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
     }
 
-    public abstract class BaseUnityPlugin : MonoBehaviour
+    public abstract partial class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
@@ -65,7 +65,7 @@ namespace BepInEx
 
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    public static partial class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
 
@@ -93,7 +93,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Configuration
 {
-    public class ConfigDefinition
+    public partial class ConfigDefinition
     {
         public ConfigDefinition(string section, string key)
         {
@@ -104,13 +104,13 @@ namespace BepInEx.Configuration
         public string Key { get; }
     }
 
-    public class ConfigDescription
+    public partial class ConfigDescription
     {
         public ConfigDescription(string description) => Description = description;
         public string Description { get; }
     }
 
-    public abstract class ConfigEntryBase
+    public abstract partial class ConfigEntryBase
     {
         protected ConfigEntryBase(ConfigDefinition definition, ConfigDescription description)
         {
@@ -122,7 +122,7 @@ namespace BepInEx.Configuration
         public abstract object BoxedValue { get; set; }
     }
 
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
         public ConfigEntry(ConfigDefinition definition, T defaultValue, ConfigDescription description) : base(definition, description)
@@ -145,7 +145,7 @@ namespace BepInEx.Configuration
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
-    public class ConfigFile
+    public partial class ConfigFile
     {
         private readonly Dictionary<(string, string), ConfigEntryBase> entries = new();
         public ConfigFile(string configPath, bool saveOnInit) => ConfigFilePath = configPath;
@@ -166,13 +166,13 @@ namespace BepInEx.Logging
     public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     /// <summary>Every message goes to Logger.LogWritten, where the host prints or keeps it.</summary>
-    public static class Logger
+    public static partial class Logger
     {
         public static event Action<string, LogLevel, object> LogWritten;
         internal static void Write(string source, LogLevel level, object data) => LogWritten?.Invoke(source, level, data);
     }
 
-    public class ManualLogSource
+    public partial class ManualLogSource
     {
         public ManualLogSource(string sourceName) => SourceName = sourceName;
         public string SourceName { get; }

@@ -4,11 +4,11 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_Text : Graphic
+    public partial class TMP_Text : Graphic
     {
         public string text { get; set; } = "";
         public void SetText(string sourceText) => text = sourceText;
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
+    public partial class TextMeshProUGUI : TMP_Text { }
 }

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public class Object
+    public partial class Object
     {
         internal bool destroyed;
         public string name { get; set; } = "";
@@ -31,7 +31,7 @@ namespace UnityEngine
         public override string ToString() => name;
     }
 
-    public class GameObject : Object
+    public partial class GameObject : Object
     {
         private readonly List<Component> components = new();
         public GameObject(string name = "GameObject")
@@ -77,7 +77,7 @@ namespace UnityEngine
         }
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         internal GameObject owner;
         public GameObject gameObject => owner;
@@ -97,7 +97,7 @@ namespace UnityEngine
         internal override void OnDestroyed() => owner?.Detach(this);
     }
 
-    public class Transform : Component
+    public partial class Transform : Component
     {
         internal readonly List<Transform> children = new();
         private Transform parentTransform;
@@ -123,7 +123,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
@@ -133,7 +133,7 @@ namespace UnityEngine
     /// Engine messages (Awake, Start, Update) are found by name, as the engine does. The host calls
     /// RunStart once and RunFrame for each frame.
     /// </summary>
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         private static readonly List<MonoBehaviour> live = new();
         private bool started;
@@ -169,7 +169,7 @@ namespace UnityEngine
         }
     }
 
-    public class Material : Object
+    public partial class Material : Object
     {
         public Material(Material source)
         {
@@ -182,20 +182,20 @@ namespace UnityEngine
         public Texture mainTexture { get; set; }
     }
 
-    public class Shader : Object { }
-    public class Texture : Object { }
-    public class Texture2D : Texture { }
-    public class Mesh : Object
+    public partial class Shader : Object { }
+    public partial class Texture : Object { }
+    public partial class Texture2D : Texture { }
+    public partial class Mesh : Object
     {
         public Bounds bounds { get; set; }
     }
 
-    public class Sprite : Object
+    public partial class Sprite : Object
     {
         public Texture2D texture { get; set; }
     }
 
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         private Material[] shared = Array.Empty<Material>();
         public bool enabled { get; set; } = true;
@@ -217,17 +217,17 @@ namespace UnityEngine
         private bool owned;
     }
 
-    public class MeshRenderer : Renderer { }
-    public class SpriteRenderer : Renderer
+    public partial class MeshRenderer : Renderer { }
+    public partial class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
     }
-    public class MeshFilter : Component
+    public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
     }
 
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
@@ -236,19 +236,19 @@ namespace UnityEngine
         internal virtual Vector3 size => Vector3.zero;
     }
 
-    public class BoxCollider : Collider
+    public partial class BoxCollider : Collider
     {
         public new Vector3 center { get; set; }
         public new Vector3 size { get; set; }
     }
 
-    public class MeshCollider : Collider
+    public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
     }
 
-    public struct Bounds
+    public partial struct Bounds
     {
         public Bounds(Vector3 center, Vector3 size)
         {
@@ -262,7 +262,7 @@ namespace UnityEngine
         public Vector3 max => center + extents;
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public partial struct Vector3 : IEquatable<Vector3>
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -288,13 +288,13 @@ namespace UnityEngine
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
-    public struct Vector2
+    public partial struct Vector2
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
     }
 
-    public struct Quaternion
+    public partial struct Quaternion
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -305,7 +305,7 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     }
 
-    public static class Mathf
+    public static partial class Mathf
     {
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -323,7 +323,7 @@ namespace UnityEngine
     }
 
     /// <summary>The host loop advances frameCount and time.</summary>
-    public static class Time
+    public static partial class Time
     {
         public static int frameCount { get; set; }
         public static float time { get; set; }
@@ -331,7 +331,7 @@ namespace UnityEngine
     }
 
     /// <summary>Keys held down this frame are set by the host.</summary>
-    public static class Input
+    public static partial class Input
     {
         public static readonly HashSet<KeyCode> pressed = new();
         public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
@@ -347,7 +347,7 @@ namespace UnityEngine
         LeftShift = 304, LeftControl = 306, LeftAlt = 308, Mouse0 = 323, Mouse1, Mouse2
     }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
@@ -357,19 +357,19 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public class Graphic : MonoBehaviour
+    public partial class Graphic : MonoBehaviour
     {
         public Color color { get; set; }
     }
 
-    public class Text : Graphic
+    public partial class Text : Graphic
     {
         public string text { get; set; } = "";
     }
 
-    public class Button : MonoBehaviour { }
+    public partial class Button : MonoBehaviour { }
 
-    public class Image : Graphic
+    public partial class Image : Graphic
     {
         public Sprite sprite { get; set; }
     }
@@ -377,7 +377,7 @@ namespace UnityEngine.UI
 
 namespace UnityEngine
 {
-    public struct Color
+    public partial struct Color
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
