@@ -1,22 +1,52 @@
+using System;
+using System.Collections.Generic;
+
 namespace CrossModCompat;
 
-/// <summary>Skips the sync of a transform component at rest, and counts what it checked and skipped.</summary>
+/// <summary>Skips the sync of a transform at rest, and counts the syncs it checked and skipped.</summary>
 internal static class IdleSyncPatch
 {
-    internal static readonly PatchGroup Group = new("World.IdleSync");
+    internal static readonly PatchGroup Group = new("World.IdleSync", "every transform synced", Clear);
+    private static readonly HashSet<ZSyncTransform> settled = [];
 
     internal static bool Active => Group.Enabled;
-    internal static int Settled { get; private set; }
+    internal static int Settled => settled.Count;
     internal static long Skipped { get; private set; }
     internal static long Checked { get; private set; }
 
-    internal static bool IsSettled(ZSyncTransform sync) => false;
+    /// <summary>Whether the component's last sync found it at rest.</summary>
+    internal static bool IsSettled(ZSyncTransform sync) => settled.Contains(sync);
 
     internal static void Prepare()
     {
-        if (Group.Installed || Group.OnServer()) return;
-        Group.Inactive("not yet supported");
+        if (Group.Installed) return;
+        Guard.Build(typeof(ZSyncTransform).Assembly, ExpectedBuilds.ValheimAllRoles);
+        Group.Prefix(Guard.Method(typeof(ZSyncTransform), "SyncPosition", typeof(void)), (Func<ZSyncTransform, bool>)Sync, 400);
     }
 
     internal static void Verify() => Group.Confirm("transforms at rest are not synced again.");
+
+    /// <summary>A transform whose ZDO already holds its position and rotation is at rest.</summary>
+    private static bool Sync(ZSyncTransform __instance)
+    {
+        if (!Group.Enabled) return true;
+        Checked++;
+        ZDO zdo = __instance.m_nview.GetZDO();
+        bool rest = zdo.m_position == __instance.transform.position && zdo.m_rotation == __instance.transform.rotation;
+        if (!rest)
+        {
+            settled.Remove(__instance);
+            return true;
+        }
+        settled.Add(__instance);
+        Skipped++;
+        return false;
+    }
+
+    private static void Clear()
+    {
+        settled.Clear();
+        Skipped = 0;
+        Checked = 0;
+    }
 }

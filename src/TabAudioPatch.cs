@@ -1,15 +1,29 @@
+using System;
+using UnityEngine;
+
 namespace CrossModCompat;
 
-/// <summary>A tab button's sound plays once per frame.</summary>
+/// <summary>A tab button's sound plays once per frame, however many times the tab fires it.</summary>
 internal static class TabAudioPatch
 {
-    internal static readonly PatchGroup Group = new("UI.TabAudio");
+    internal static readonly PatchGroup Group = new("UI.TabAudio", "original behavior retained", () => ticket = null);
+    private static TabAudioTicket? ticket;
 
     internal static void Prepare()
     {
         if (Group.Installed || Group.OnServer()) return;
-        Group.Inactive("not yet supported");
+        Guard.Build(typeof(ButtonSfx).Assembly, ExpectedBuilds.ValheimClient);
+        Group.Prefix(Guard.Method(typeof(ButtonSfx), nameof(ButtonSfx.OnClick), typeof(void)), (Func<ButtonSfx, bool>)Once, 400);
     }
 
     internal static void Verify() => Group.Confirm("a tab's sound plays once per frame.");
+
+    /// <summary>The first play in a frame issues a ticket; the same button's second play consumes it and is skipped.</summary>
+    private static bool Once(ButtonSfx __instance)
+    {
+        if (!Group.Enabled) return true;
+        if (ticket != null && ticket.Consume(__instance, __instance.m_sfxPrefab, Time.frameCount)) return false;
+        ticket = new TabAudioTicket(__instance, __instance.m_sfxPrefab, Time.frameCount);
+        return true;
+    }
 }

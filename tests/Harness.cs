@@ -70,7 +70,7 @@ internal static class Harness
                     catch (TypeInitializationException) { }
         new lib::HarmonyLib.Harmony("CrossModCompat.Tests").UnpatchAll();
         foreach (BepInEx.PluginInfo info in Chainloader.PluginInfos.Values)
-            UnityEngine.Object.DestroyImmediate(info.Instance.gameObject);
+            if (info.Instance != null) UnityEngine.Object.DestroyImmediate(info.Instance.gameObject);
         Chainloader.PluginInfos.Clear();
         Hashes.Clear();
         Log.Clear();
