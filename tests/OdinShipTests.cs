@@ -68,3 +68,66 @@ public class OdinShipTests
         Assert.Empty(prefab.GetComponentsInChildren<BoxCollider>().Where(b => b.name.StartsWith("wood_pole")));
     }
 }
+
+public class PathsAndAnimalsTests
+{
+    [Fact]
+    public void APlayerSeatedOnAnOdinShipKeepsFishing()
+    {
+        Harness.Start(("OdinShip", ExpectedBuilds.OdinShip));
+        Assert.Contains("OdinShip.Fish", Harness.Outcomes.Split(", "));
+        Player player = new GameObject("fisher").AddComponent<Player>();
+        player.m_attached = true;
+        player.m_attachPoint = new GameObject("chair").transform;
+        FishingFloat ashore = new GameObject("float").AddComponent<FishingFloat>();
+        ashore.m_owner = player;
+        MonoBehaviour.RunFrame();
+        Assert.False(ashore);
+        GameObject ship = new("OdinShip_Drakkar");
+        ship.AddComponent<OdinShip.ShipSeat>();
+        player.m_attachPoint.SetParent(ship.transform);
+        FishingFloat aboard = new GameObject("float").AddComponent<FishingFloat>();
+        aboard.m_owner = player;
+        MonoBehaviour.RunFrame();
+        Assert.True(aboard);
+        Object.DestroyImmediate(ship);
+        Object.DestroyImmediate(aboard.gameObject);
+        Object.DestroyImmediate(player.gameObject);
+    }
+
+    [Fact]
+    public void ThePathEffectIsGivenOnceAndACartKeepsBothLightenings()
+    {
+        Harness.Start(("UsefulPaths", ExpectedBuilds.UsefulPaths), ("ImpactfulSkills", ExpectedBuilds.ImpactfulSkills));
+        Assert.Contains("UsefulPaths.Effects", Harness.Outcomes.Split(", "));
+        Assert.Contains("UsefulPaths.Cart", Harness.Outcomes.Split(", "));
+        Player player = new GameObject("walker").AddComponent<Player>();
+        player.m_groundMaterial = "Paved";
+        player.m_skillFactors[Skills.SkillType.Run] = 1f;
+        Vagon cart = new GameObject("cart").AddComponent<Vagon>();
+        cart.m_puller = player;
+        for (int i = 0; i < 3; i++) MonoBehaviour.RunFrame();
+        Assert.True(player.GetSEMan().m_statusEffects.Single().m_time > 0f);
+        Assert.Equal(5f, cart.m_mass);
+        Object.DestroyImmediate(cart.gameObject);
+        Object.DestroyImmediate(player.gameObject);
+    }
+
+    [Fact]
+    public void SeaAndAirCreaturesDropsLandTogether()
+    {
+        Harness.Start(("SeaAnimals", ExpectedBuilds.SeaAnimals), ("AirAnimals", ExpectedBuilds.AirAnimals));
+        Assert.Contains("DropRange.SeaAnimals", Harness.Outcomes.Split(", "));
+        Assert.Contains("DropRange.AirAnimals", Harness.Outcomes.Split(", "));
+        foreach (System.Type creature in new[] { typeof(SeaAnimals.SeaCreature), typeof(AirAnimals.AirCreature) })
+        {
+            GameObject body = new("creature");
+            body.AddComponent(creature);
+            CharacterDrop drop = body.AddComponent<CharacterDrop>();
+            drop.m_drops.AddRange([new GameObject("Trophy"), new GameObject("Meat")]);
+            typeof(CharacterDrop).GetMethod("OnDeath", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(drop, null);
+            Assert.All(CharacterDrop.s_lastDropped, item => Assert.Equal(0.5f, Vector3.Distance(item.transform.position, body.transform.position), 3));
+            Object.DestroyImmediate(body);
+        }
+    }
+}

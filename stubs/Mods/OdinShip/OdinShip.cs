@@ -100,3 +100,9 @@ namespace PieceManager
         }
     }
 }
+
+namespace OdinShip
+{
+    /// <summary>A seat on one of OdinShip's ships, where the player sits attached.</summary>
+    public class ShipSeat : MonoBehaviour { }
+}
