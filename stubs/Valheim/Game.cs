@@ -10,7 +10,7 @@ public partial class Character : MonoBehaviour
 {
     public ZNetView m_nview;
     public bool IsOwner() => m_nview == null || m_nview.IsOwner();
-    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    public virtual bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         transform.position = pos;
         transform.rotation = rot;

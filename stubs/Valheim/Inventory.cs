@@ -36,7 +36,7 @@ public partial class Inventory
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName,
         Vector2i position, bool pickedUp, bool cheated, bool addToFirstFreeSlot)
     {
-        ItemDrop.ItemData item = ObjectDB.instance?.GetItemPrefab(name)?.GetComponent<ItemDrop>()?.m_itemData.Clone();
+        ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(name)?.GetComponent<ItemDrop>()?.m_itemData.Clone();
         if (item == null) return null;
         item.m_stack = stack;
         item.m_quality = quality;
@@ -46,15 +46,21 @@ public partial class Inventory
         item.m_pickedUp = pickedUp;
         item.m_cheated = cheated;
         Vector2i slot = position.x >= 0 && !addToFirstFreeSlot ? position : FreeSlot();
-        return slot.x < 0 ? null : AddItem(item, stack, slot.x, slot.y) ? item : null;
+        return slot.x < 0 ? null : AddItem(item, stack, slot.x, slot.y) ? GetItemAt(slot.x, slot.y) : null;
     }
 
+    /// <summary>Places the item itself in the first free slot.</summary>
     public bool AddItem(ItemDrop.ItemData item)
     {
         Vector2i slot = FreeSlot();
-        return slot.x >= 0 && AddItem(item, item.m_stack, slot.x, slot.y);
+        if (slot.x < 0) return false;
+        item.m_gridPos = slot;
+        m_inventory.Add(item);
+        Changed(true, true);
+        return true;
     }
 
+    /// <summary>Adds the amount to the stack at the position, or a copy there, and takes it from the item.</summary>
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool allowSwitch = false)
     {
         if (x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
@@ -66,11 +72,12 @@ public partial class Inventory
         }
         else
         {
-            ItemDrop.ItemData placed = item.m_stack == amount && !m_inventory.Contains(item) ? item : item.Clone();
+            ItemDrop.ItemData placed = item.Clone();
             placed.m_stack = amount;
             placed.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(placed);
         }
+        item.m_stack -= amount;
         Changed(true, true);
         return true;
     }
