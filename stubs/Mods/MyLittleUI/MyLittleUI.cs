@@ -43,28 +43,38 @@ namespace MyLittleUI
                 Inventory inventory = player.GetInventory();
                 ItemDrop.ItemData ammo = GetCurrentAmmo(player);
                 int count;
-                if (ammo != null) count = inventory.CountItems(ammo.m_shared.m_name, -1, true);
-                else count = 0;
-                bool fishing = m_item != null && m_item.m_shared.m_skillType == Skills.SkillType.Fishing;
-                Color color = count > templates.m_lowAmount ? templates.m_normal : templates.m_low;
-                ItemDrop.ItemData bait = fishing ? inventory.GetAmmoItem(m_item.m_shared.m_ammoType) : null;
-                bool showAmmo = ammo != null;
+                bool fishing;
+                Color color;
+                ItemDrop.ItemData bait;
+                bool shown;
                 int baitCount;
+                int previous;
+                float time;
+                float since;
+                float fade;
+                Color baitColor;
+                if (ammo != null)
+                {
+                    count = inventory.CountItems(ammo.m_shared.m_name, -1, true);
+                    // A changed count shows bright, then fades to half over the fade time.
+                    previous = m_lastCount;
+                    m_lastCount = count;
+                    time = Time.time;
+                    if (count != previous) m_changedTime = time;
+                    since = time - m_changedTime;
+                    fade = since < templates.m_fadeTime ? since / templates.m_fadeTime : 1f;
+                    color = count > templates.m_lowAmount ? templates.m_normal : templates.m_low;
+                    color.a = 1f - 0.5f * fade;
+                    m_ammo.SetText(count.ToString());
+                    m_ammo.color = color;
+                }
+                shown = ammo != null;
+                m_ammo.gameObject.SetActive(shown);
+                fishing = m_item != null && m_item.m_shared.m_skillType == Skills.SkillType.Fishing;
+                bait = fishing ? inventory.GetAmmoItem(m_item.m_shared.m_ammoType) : null;
                 if (bait != null) baitCount = inventory.CountItems(bait.m_shared.m_name, -1, true);
                 else baitCount = 0;
-                // A changed count shows bright, then fades to half over the fade time.
-                int previous = m_lastCount;
-                m_lastCount = count + baitCount;
-                float time = Time.time;
-                if (count + baitCount != previous) m_changedTime = time;
-                float since = time - m_changedTime;
-                float fade = since < templates.m_fadeTime ? since / templates.m_fadeTime : 1f;
-                Color baitColor = baitCount > templates.m_lowAmount ? templates.m_normal : templates.m_low;
-                color.a = 1f - 0.5f * fade;
-                baitColor.a = color.a;
-                m_ammo.gameObject.SetActive(showAmmo);
-                m_ammo.SetText(count.ToString());
-                m_ammo.color = color;
+                baitColor = baitCount > templates.m_lowAmount ? templates.m_normal : templates.m_low;
                 baitAmountText = baitCount.ToString();
                 m_bait.SetText(baitAmountText);
                 m_bait.color = baitColor;
