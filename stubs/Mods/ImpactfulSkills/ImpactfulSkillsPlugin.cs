@@ -1,17 +1,13 @@
-// Stand-in for ImpactfulSkills (MidnightsFX.ImpactfulSkills): the plug-in class, which applies its
-// skill effects to the game under its own Harmony id.
+// Stand-in for Impactful Skills (MidnightsFX.ImpactfulSkills): its plug-in class, which applies every
+// patch class of this assembly under its Harmony id.
 using BepInEx;
 using HarmonyLib;
 
 namespace ImpactfulSkills
 {
-    [BepInPlugin("MidnightsFX.ImpactfulSkills", "ImpactfulSkills", "1.0.0")]
-    public class ImpactfulSkillsPlugin : BaseUnityPlugin
+    [BepInPlugin("MidnightsFX.ImpactfulSkills", "ImpactfulSkills", "0.5.8")]
+    public partial class ImpactfulSkillsPlugin : BaseUnityPlugin
     {
-        private void Awake()
-        {
-            Harmony harmony = new("MidnightsFX.ImpactfulSkills");
-            harmony.Patch(AccessTools.Method(typeof(Vagon), "UpdateMass"), postfix: new HarmonyMethod(typeof(Patches.Cart), nameof(Patches.Cart.Vagon_UpdateMass_Postfix)));
-        }
+        private void Awake() => new Harmony("MidnightsFX.ImpactfulSkills").PatchAll(typeof(ImpactfulSkillsPlugin).Assembly);
     }
 }
