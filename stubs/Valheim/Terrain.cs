@@ -56,28 +56,6 @@ public partial class TerrainComp : MonoBehaviour
     }
 
     public bool IsOwner() => m_nview == null || m_nview.IsOwner();
-
-    /// <summary>
-    /// Writes this component's edits into the heightmap: a modified vertex takes the base height
-    /// plus its level and smooth deltas, held within 8 of the base.
-    /// </summary>
-    private void ApplyToHeightmap(Texture2D clearedMask, List<float> heights, float[] levels, float[] smooth, Heightmap hm)
-    {
-        int num = m_width + 1;
-        for (int i = 0; i < num; i++)
-            for (int j = 0; j < num; j++)
-            {
-                int num2 = i * num + j;
-                float num3 = m_levelDelta[num2];
-                float num4 = m_smoothDelta[num2];
-                if (num3 == 0f && num4 == 0f) continue;
-                float num5 = heights[num2];
-                float num6 = num5;
-                num5 = num5 + num3 + num4;
-                num5 = Mathf.Clamp(num5, num6 - 8f, num6 + 8f);
-                heights[num2] = num5;
-            }
-    }
 }
 
 public partial class TerrainOp : MonoBehaviour
