@@ -1,4 +1,7 @@
+extern alias lib;
+
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
@@ -57,14 +60,23 @@ public class TerrainLimitsTests
     private static string Buildings(string identity) => new FarBuildings("cache", identity, 7, 9L).Store.Identity;
 
     [Fact]
-    public void FarLandsTerrainAndCachesKeepToTheGameWindow()
+    public void FarLandsTerrainAndCachesKeepToTheGameWindowUntilTheDecoderChanges()
     {
         Harness.Start(("FarLands", ExpectedBuilds.FarLands));
         Assert.Contains("Terrain.FarLands: APPLIED; FarLands distant terrain uses extended height limits.", Harness.Lines(LogLevel.Info));
         Assert.Equal(new[] { 8f, -8f, 3f }, Parse(3, 7, -12, 1, 2, 1));
         Assert.Equal("abc|dnc-terrain2|-8|8", Buildings("abc"));
         Assert.Equal("7|64|500|dnc-terrain2|-8|8", WorldIdentity.Of(new WorldSampler(), null, 7, 500f));
+
+        // Another mod's rewrite rebuilds the decoder in a shape the manipulator no longer accepts.
+        new lib::HarmonyLib.Harmony("CrossModCompat.Tests").Patch(typeof(TerrainCompData).GetMethod("Parse"),
+            transpiler: new lib::HarmonyLib.HarmonyMethod(typeof(TerrainLimitsTests).GetMethod(nameof(PadDelta), BindingFlags.NonPublic | BindingFlags.Static)));
+        Assert.Contains("Terrain.FarLands: NO LONGER APPLIED; FarLands terrain decoder IL changed; original behavior retained.", Harness.Lines(LogLevel.Error));
+        Assert.Equal(new[] { 10f }, Parse(3, 7));
     }
+
+    private static IEnumerable<lib::HarmonyLib.CodeInstruction> PadDelta(IEnumerable<lib::HarmonyLib.CodeInstruction> code) =>
+        code.SelectMany(i => i.operand is MethodInfo { Name: "Delta" } ? new[] { new lib::HarmonyLib.CodeInstruction(System.Reflection.Emit.OpCodes.Nop), i } : new[] { i });
 
     [Fact]
     public void FarLandsFollowsHeightmapUnlimitedAndRefusesAnUnknownBuildOfIt()

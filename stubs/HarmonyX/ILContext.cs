@@ -29,9 +29,9 @@ namespace MonoMod.Cil
     {
         private static readonly ModuleDefinition module = ModuleDefinition.CreateModule("ILContext", ModuleKind.Dll);
         private static readonly Dictionary<short, CecilOpCode> toCecil =
-            typeof(Mono.Cecil.Cil.OpCodes).GetFields().Select(f => (CecilOpCode)f.GetValue(null)).ToDictionary(o => o.Value);
+            typeof(Mono.Cecil.Cil.OpCodes).GetFields().Select(f => (CecilOpCode)f.GetValue(null)!).ToDictionary(o => o.Value);
         private static readonly Dictionary<short, EmitOpCode> toEmit =
-            typeof(System.Reflection.Emit.OpCodes).GetFields().Select(f => (EmitOpCode)f.GetValue(null)).ToDictionary(o => o.Value);
+            typeof(System.Reflection.Emit.OpCodes).GetFields().Select(f => (EmitOpCode)f.GetValue(null)!).ToDictionary(o => o.Value);
 
         private readonly Dictionary<object, object> members = new();
         private readonly Dictionary<Instruction, CodeInstruction> origins = new();
