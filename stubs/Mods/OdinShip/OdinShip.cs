@@ -69,6 +69,7 @@ namespace OdinShip
 
         public static void Player_Update_Postfix(Player __instance)
         {
+            if (__instance != Player.m_localPlayer) return;
             foreach (KeyCode key in new[] { KeyCode.G, KeyCode.H, KeyCode.J, KeyCode.K, KeyCode.L })
                 if (Input.GetKeyDown(key)) Changes++;
         }
@@ -81,7 +82,7 @@ namespace OdinShip
 
         public static void Player_Update_Postfix(Player __instance)
         {
-            if (Input.GetKeyDown(KeyCode.T)) Automatic = !Automatic;
+            if (__instance == Player.m_localPlayer && Input.GetKeyDown(KeyCode.T)) Automatic = !Automatic;
         }
     }
 }
