@@ -234,4 +234,193 @@ public class CoreRulesTests
         Assert.NotNull(Guard.Setter(type, "Size", typeof(int)));
         Assert.Throws<MissingMethodException>(() => Guard.Setter(type, "Size", typeof(long)));
     }
+
+    private static void Pair(out int a, out string b) { a = 1; b = ""; }
+    private static void TwoLocals() { Pair(out int a, out string b); }
+    private static float Bound() => 1f;
+    private static float Scaled(float x) => x;
+    private static double Wide() => 1;
+    private float Half() => 0.5f;
+
+    [Fact]
+    public void ILMatchFindsOnlyPlainUniqueSitesExactSequencesBranchesLocalsLoadsStoresAndLimits()
+    {
+        ILGenerator il = new DynamicMethod("Core", null, null).GetILGenerator();
+        Label to = il.DefineLabel();
+        LocalBuilder zero = il.DeclareLocal(typeof(int)), one = il.DeclareLocal(typeof(int));
+        List<CodeInstruction> code = [new(OpCodes.Br, to), new(OpCodes.Ldc_I4_1), new(OpCodes.Ldc_I4_2) { labels = [to] }, new(OpCodes.Ldc_I4_2), new(OpCodes.Ret)];
+
+        Assert.Equal(1, ILMatch.Site(code, i => code[i].opcode == OpCodes.Ldc_I4_1));
+        Assert.Equal(-1, ILMatch.Site(code, i => code[i].opcode == OpCodes.Ldc_I4_2));
+        Assert.Equal(-1, ILMatch.Site(code, i => code[i].labels.Count > 0));
+
+        Assert.True(ILMatch.Sequence(code, 0, ILMatch.Is(OpCodes.Br)));
+        Assert.True(ILMatch.Sequence(code, 3, ILMatch.Is(OpCodes.Ldc_I4_2), ILMatch.Is(OpCodes.Ret)));
+        Assert.False(ILMatch.Sequence(code, 4, ILMatch.Is(OpCodes.Ret), ILMatch.Is(OpCodes.Ret)));
+        Assert.False(ILMatch.Sequence(code, -1, ILMatch.Is(OpCodes.Br)));
+
+        Assert.True(ILMatch.BranchesTo(code, 0, 2));
+        Assert.False(ILMatch.BranchesTo(code, 0, 3));
+        Assert.False(ILMatch.BranchesTo(code, 1, 2));
+        Assert.False(ILMatch.BranchesTo(code, 0, 5));
+
+        MethodInfo locals = M(nameof(TwoLocals));
+        Assert.True(ILMatch.Locals(locals, 2, (0, typeof(int)), (1, typeof(string))));
+        Assert.False(ILMatch.Locals(locals, 3, (0, typeof(int))));
+        Assert.False(ILMatch.Locals(locals, 2, (1, typeof(object))));
+        Assert.False(ILMatch.Locals(typeof(IDisposable).GetMethod("Dispose"), 0));
+
+        foreach (var (match, shortOne, shortForm, longForm, other) in new (Func<int, Func<CodeInstruction, bool>>, OpCode, OpCode, OpCode, OpCode)[]
+        {
+            (ILMatch.IsLoad, OpCodes.Ldloc_1, OpCodes.Ldloc_S, OpCodes.Ldloc, OpCodes.Stloc_1),
+            (ILMatch.IsStore, OpCodes.Stloc_1, OpCodes.Stloc_S, OpCodes.Stloc, OpCodes.Ldloc_1),
+        })
+        {
+            Assert.True(match(1)(new(shortOne)));
+            Assert.True(match(1)(new(shortForm, one)));
+            Assert.True(match(1)(new(longForm, 1)));
+            Assert.True(match(5)(new(shortForm, (byte)5)));
+            Assert.False(match(0)(new(shortOne)));
+            Assert.False(match(0)(new(shortForm, one)));
+            Assert.False(match(1)(new(other)));
+            Assert.False(match(1)(new(shortForm, zero)));
+        }
+
+        Assert.True(ILMatch.Limit(new(OpCodes.Ldc_R4, 2f)));
+        Assert.True(ILMatch.Limit(new(OpCodes.Call, M(nameof(Bound)))));
+        Assert.False(ILMatch.Limit(new(OpCodes.Call, M(nameof(Scaled)))));
+        Assert.False(ILMatch.Limit(new(OpCodes.Call, M(nameof(Wide)))));
+        Assert.False(ILMatch.Limit(new(OpCodes.Call, typeof(CoreRulesTests).GetMethod(nameof(Half), BindingFlags.NonPublic | BindingFlags.Instance))));
+        Assert.False(ILMatch.Limit(new(OpCodes.Ldc_R8, 2.0)));
+    }
+
+    private class Counter
+    {
+        internal int N;
+        internal int Add(int x) => N += x;
+    }
+
+    private struct Cell(int v)
+    {
+        internal int V = v;
+        internal static int S;
+        internal readonly int Get() => V;
+    }
+
+    private delegate bool OutObject(out object value);
+    private delegate void RefObject(ref object value);
+    private static int Square(int x) => x * x;
+    private static bool Make(out string value) { value = "made"; return true; }
+    private static void Fill(ref string value) => value = "filled";
+
+    [Fact]
+    public void ModAccessCastsUnboxesBoxesAndUpcastsOutsAndNamesEachMismatch()
+    {
+        Counter counter = new();
+        var add = ModAccess.Call<Func<object, int, int>>(typeof(Counter).GetMethod("Add", BindingFlags.NonPublic | BindingFlags.Instance));
+        Assert.Equal(3, add(counter, 3));
+        Assert.Equal(3, counter.N);
+        Assert.Throws<InvalidCastException>(() => add("not a counter", 1));
+        Assert.Equal(9, ModAccess.Call<Func<object, object>>(M(nameof(Square)))(3));
+        Assert.True(ModAccess.Call<OutObject>(M(nameof(Make)))(out object made));
+        Assert.Equal("made", made);
+
+        void Refused<T>(MethodInfo method, string problem) where T : Delegate =>
+            Assert.Contains(problem, Assert.Throws<ArgumentException>(() => ModAccess.Call<T>(method)).Message);
+        Refused<Func<int>>(M(nameof(Square)), "Square takes 1 arguments, but Func`1 passes 0.");
+        Refused<Func<string, int, int>>(typeof(Counter).GetMethod("Add", BindingFlags.NonPublic | BindingFlags.Instance), "Add takes Counter where the delegate passes String.");
+        Refused<Func<long, int>>(M(nameof(Square)), "Square takes Int32 where the delegate passes Int64.");
+        Refused<Func<int, string>>(M(nameof(Square)), "Square returns Int32 where the delegate returns String.");
+        Refused<RefObject>(M(nameof(Fill)), "Fill takes String& where the delegate passes Object&.");
+        Refused<Func<object, int>>(typeof(Cell).GetMethod("Get", BindingFlags.NonPublic | BindingFlags.Instance), "Get is an instance method of a struct.");
+
+        ConstructorInfo cell = typeof(Cell).GetConstructor([typeof(int)]);
+        Assert.Equal(4, ((Cell)ModAccess.New<Func<object, object>>(cell)(4)).V);
+        Assert.Contains("can't create an instance", Assert.Throws<ArgumentException>(() =>
+            ModAccess.New<Func<Stream>>(typeof(Stream).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes))).Message);
+
+        object box = new Cell(1);
+        FieldInfo v = typeof(Cell).GetField("V", BindingFlags.NonPublic | BindingFlags.Instance);
+        ModAccess.BoxedSetter<int>(v)(box, 5);
+        Assert.Equal(5, ((Cell)box).V);
+        Assert.Equal(5, ModAccess.BoxedGetter<int>(v)(box));
+        Assert.Throws<ArgumentException>(() => ModAccess.BoxedGetter<long>(v));
+        Assert.Throws<ArgumentException>(() => ModAccess.BoxedSetter<int>(typeof(Cell).GetField("S", BindingFlags.NonPublic | BindingFlags.Static)));
+        Assert.Throws<ArgumentException>(() => ModAccess.BoxedGetter<int>(typeof(Counter).GetField("N", BindingFlags.NonPublic | BindingFlags.Instance)));
+    }
+
+    private static IDisposable Observe(Action<string, Container, string, int, string> onEvent, Func<string, Action> onScope = null) =>
+        CompatEvents.Register(onEvent, onScope, (_, _, _, _) => null, (_, _, _) => null);
+
+    [Fact]
+    public void OneObserverAtATimeAndAStaleHandleCannotRemoveANewerOne()
+    {
+        List<string> seen = [];
+        IDisposable first = Observe((kind, _, _, _, _) => seen.Add("first " + kind)), second = null;
+        try
+        {
+            Assert.Null(Observe((kind, _, _, _, _) => seen.Add("refused " + kind)));
+            CompatEvents.Emit("a", null);
+            first.Dispose();
+            second = Observe((kind, _, _, _, _) => seen.Add("second " + kind));
+            first.Dispose();
+            CompatEvents.Emit("b", null);
+            Assert.Equal(["first a", "second b"], seen);
+        }
+        finally { first.Dispose(); second?.Dispose(); }
+    }
+
+    [Fact]
+    public void AThrowingObserverIsLoggedOncePerSiteAndOpenersThatReturnNothingGiveNull()
+    {
+        ((HashSet<string>)typeof(CompatEvents).GetField("reportedFaults", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        using IDisposable handle = Observe((_, _, _, _, _) => throw new InvalidOperationException("event"),
+            operation => operation == "none" ? null : () => throw new InvalidOperationException("scope"));
+        CompatEvents.Emit("a", null);
+        CompatEvents.Emit("b", null);
+        Action close = CompatEvents.EnterScope("some");
+        close();
+        close();
+        Assert.Equal(2, errors.Count);
+        Assert.StartsWith("CompatEvents observer fault in CompatEvents.OnEvent; gameplay continues. System.InvalidOperationException: event", errors[0]);
+        Assert.StartsWith("CompatEvents observer fault in CompatEvents.EndScope; gameplay continues. System.InvalidOperationException: scope", errors[1]);
+        Assert.Null(CompatEvents.EnterScope("none"));
+        Assert.Null(CompatEvents.BeginCraft(null, "craft", [], false));
+        Assert.Null(CompatEvents.BeginOperation("operation", null, 1f));
+    }
+
+    [Fact]
+    public void InstallerKeepsOutcomeOrderContainsBrokenInitializersAndThrowingPreparesAndStartsEmpty()
+    {
+        void Add(Func<PatchGroup> owner, Action prepare, Action verify) =>
+            typeof(CompatibilityInstaller).GetMethod("Add", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [owner, prepare, verify]);
+        void Install(string throwing) => CompatibilityInstaller.Install(name => name == throwing ? throw new InvalidOperationException("resolve") :
+            name == "DeepNorthCompat" && throwing == null ? typeof(object).Assembly : null, infos.Add, infos.Add, errors.Add);
+        try
+        {
+            Install("akuichi.ReforgedPotential");
+            Assert.Contains(errors, l => l.StartsWith("Crafting.ReforgedPotential: NOT APPLIED; original behavior retained. System.InvalidOperationException: resolve"));
+            Assert.Contains("Map.Session: BetterMap absent; inactive.", infos);
+            Assert.Contains("FAILED Crafting.ReforgedPotential", CompatEvents.PatchOutcomes());
+
+            int prepared = 0, verified = 0;
+            Install(null);
+            Assert.Equal("", CompatEvents.PatchOutcomes());
+            PatchGroup later = new("Core.Later");
+            Add(() => BrokenGroup.Group, () => { }, () => { });
+            Add(() => later, () => prepared++, () => verified++);
+            Assert.Contains(errors, l => l.StartsWith("BrokenGroup: NOT APPLIED; its game members did not resolve; nothing was patched. System.TypeInitializationException"));
+            Assert.Equal(1, prepared);
+            CompatibilityInstaller.Outcome("Core.Later", false);
+            CompatibilityInstaller.Outcome("BrokenGroup", true);
+            Assert.Equal("BrokenGroup, FAILED Core.Later", CompatEvents.PatchOutcomes());
+            CompatibilityInstaller.Verify();
+            Assert.Equal(1, verified);
+
+            Install(null);
+            CompatibilityInstaller.Verify();
+            Assert.Equal(1, verified);
+        }
+        finally { Harness.Start(); }
+    }
 }
