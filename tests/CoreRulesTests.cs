@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
-using BepInEx.Logging;
 using HarmonyLib;
 using Xunit;
 using CodeInstruction = lib::HarmonyLib.CodeInstruction;
@@ -87,6 +86,7 @@ public class CoreRulesTests
             ($"the rewrite of {name} threw", g => { edit = _ => throw new InvalidOperationException("edit"); g.Transpiler(target, Rewrite); g.Postfix(target, Twice); }),
             ($"HarmonyX did not build {name} with this group's hooks", g =>
             {
+                // Another owner takes HarmonyX's manipulator host off, so the next rebuild skips the build hook.
                 new LibHarmony("Core.Other").Unpatch(target, lib::HarmonyLib.HarmonyPatchType.Transpiler, Harmony.HostId);
                 g.Postfix(target, Twice);
             }),
@@ -248,21 +248,21 @@ public class CoreRulesTests
         ILGenerator il = new DynamicMethod("Core", null, null).GetILGenerator();
         Label to = il.DefineLabel();
         LocalBuilder zero = il.DeclareLocal(typeof(int)), one = il.DeclareLocal(typeof(int));
-        List<CodeInstruction> code = [new(OpCodes.Br, to), new(OpCodes.Ldc_I4_1), new(OpCodes.Ldc_I4_2) { labels = [to] }, new(OpCodes.Ldc_I4_2), new(OpCodes.Ret)];
+        List<CodeInstruction> code = [new(OpCodes.Br, to), new(OpCodes.Ldc_I4_1), new(OpCodes.Ldc_I4_2) { labels = [to] }, new(OpCodes.Ldc_I4_3), new(OpCodes.Ldc_I4_3), new(OpCodes.Ret)];
 
         Assert.Equal(1, ILMatch.Site(code, i => code[i].opcode == OpCodes.Ldc_I4_1));
         Assert.Equal(-1, ILMatch.Site(code, i => code[i].opcode == OpCodes.Ldc_I4_2));
-        Assert.Equal(-1, ILMatch.Site(code, i => code[i].labels.Count > 0));
+        Assert.Equal(-1, ILMatch.Site(code, i => code[i].opcode == OpCodes.Ldc_I4_3));
 
         Assert.True(ILMatch.Sequence(code, 0, ILMatch.Is(OpCodes.Br)));
-        Assert.True(ILMatch.Sequence(code, 3, ILMatch.Is(OpCodes.Ldc_I4_2), ILMatch.Is(OpCodes.Ret)));
-        Assert.False(ILMatch.Sequence(code, 4, ILMatch.Is(OpCodes.Ret), ILMatch.Is(OpCodes.Ret)));
+        Assert.True(ILMatch.Sequence(code, 4, ILMatch.Is(OpCodes.Ldc_I4_3), ILMatch.Is(OpCodes.Ret)));
+        Assert.False(ILMatch.Sequence(code, 5, ILMatch.Is(OpCodes.Ret), ILMatch.Is(OpCodes.Ret)));
         Assert.False(ILMatch.Sequence(code, -1, ILMatch.Is(OpCodes.Br)));
 
         Assert.True(ILMatch.BranchesTo(code, 0, 2));
         Assert.False(ILMatch.BranchesTo(code, 0, 3));
         Assert.False(ILMatch.BranchesTo(code, 1, 2));
-        Assert.False(ILMatch.BranchesTo(code, 0, 5));
+        Assert.False(ILMatch.BranchesTo(code, 0, 6));
 
         MethodInfo locals = M(nameof(TwoLocals));
         Assert.True(ILMatch.Locals(locals, 2, (0, typeof(int)), (1, typeof(string))));
