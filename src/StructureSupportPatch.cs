@@ -4,9 +4,7 @@ using HarmonyLib;
 namespace CrossModCompat;
 
 /// <summary>
-/// SteadyFrame's per-frame budget and VPO's per-piece throttle both prefix
-/// `WearNTear.UpdateSupport`. VPO's throttle sits out while SteadyFrame spreads the updates, so
-/// a piece's support is not held back twice.
+/// VPO's support throttle sits out while SteadyFrame spreads `WearNTear.UpdateSupport` over frames.
 /// </summary>
 internal static class StructureSupportPatch
 {

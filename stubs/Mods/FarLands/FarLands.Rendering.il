@@ -1,6 +1,6 @@
 // Stand-in for FarLands (ru.ivest.farlands), rendering: rock and tree kinds, told by their renderers'
-// materials and size. Their checks are the lambdas the C# compiler makes, with the names FarLands'
-// build has (<IsBigRock>b__28_1, ...), so they are written here in IL and assembled into FarLands.dll.
+// materials and size. Their checks are lambdas, named as the C# compiler names them (<IsBigRock>b__28_1,
+// ...) where the plug-in resolves them, so they are written here in IL and assembled into FarLands.dll.
 .typedef class [UnityEngine]UnityEngine.Material as Mat
 .typedef class [System.Runtime]System.Predicate`1<class [UnityEngine]UnityEngine.Material> as Match
 .typedef [System.Runtime]System.Runtime.CompilerServices.CompilerGeneratedAttribute as Made
