@@ -39,7 +39,7 @@ public partial class Minimap : MonoBehaviour
     private bool[] m_exploredOthers;
     private readonly List<PinData> m_pins = new();
     private bool m_pinUpdateRequired;
-    private readonly bool[] m_visibleIconTypes = Enumerable.Repeat(true, 17).ToArray();
+    private bool[] m_visibleIconTypes = Enumerable.Repeat(true, 17).ToArray();
 
     public static bool IsOpen() => m_open;
 
