@@ -54,6 +54,7 @@ namespace HarmonyLib
             HarmonyMethod transpiler = null, HarmonyMethod finalizer = null, HarmonyMethod ilmanipulator = null)
         {
             MethodInfo replacement = null;
+            PrefixRuns.Ensure();
             if (ilmanipulator != null)
             {
                 if (!manipulators.TryGetValue(original, out List<Patch> list)) manipulators[original] = list = new();
