@@ -40,9 +40,9 @@ public partial class TerrainComp : MonoBehaviour
     private Heightmap m_hmap;
     private ZNetView m_nview;
     private int m_width;
-    private float[] m_levelDelta;
-    private float[] m_smoothDelta;
-    private bool[] m_modifiedHeight;
+    public float[] m_levelDelta;
+    public float[] m_smoothDelta;
+    public bool[] m_modifiedHeight;
 
     private void Awake()
     {
