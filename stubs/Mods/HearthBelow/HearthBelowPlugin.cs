@@ -16,18 +16,14 @@ namespace HearthBelow
     {
         public static ConfigEntry<int> MaxOpsPerZone;
         internal static ManualLogSource Log;
-        private Harmony harmony;
 
         private void Awake()
         {
             Log = Logger;
             MaxOpsPerZone = Config.Bind("Voxels", "Max carve ops per zone", 512, "Carve ops a zone keeps in its saved data.");
-            harmony = new Harmony("Azumatt.HearthBelow");
-            harmony.Patch(AccessTools.Method(typeof(TerrainOp), "Awake"),
+            new Harmony("Azumatt.HearthBelow").Patch(AccessTools.Method(typeof(TerrainOp), "Awake"),
                 prefix: new HarmonyMethod(AccessTools.Method(typeof(Patches.TerrainOp_Awake_Patch), nameof(Patches.TerrainOp_Awake_Patch.Prefix))));
         }
-
-        private void OnDestroy() => harmony?.UnpatchAll(harmony.Id);
     }
 }
 
