@@ -25,8 +25,7 @@ public class TerrainLimitsTests
         try
         {
             TerrainTools.Core.TerrainOperations.PreciseRaiseTerrain(terrain, Vector3.zero, 20f);
-            float[] levels = (float[])typeof(TerrainComp).GetField("m_levelDelta", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(terrain);
-            return levels[16 * 33 + 16];
+            return terrain.m_levelDelta[16 * 33 + 16];
         }
         finally { UnityEngine.Object.DestroyImmediate(zone); }
     }

@@ -3,6 +3,6 @@ using BepInEx;
 
 namespace ValheimMod
 {
-    [BepInPlugin("hyleanlegend.RuneMagic", "RuneMagic", "1.0.0")]
-    public class RuneMagicPlugin : BaseUnityPlugin {}
+    [BepInPlugin("hyleanlegend.RuneMagic", "RuneMagic", "2.1.0")]
+    public partial class RuneMagicPlugin : BaseUnityPlugin { }
 }

@@ -3,6 +3,6 @@ using BepInEx;
 
 namespace TerrainTools
 {
-    [BepInPlugin("Searica.Valheim.TerrainTools", "TerrainTools", "1.0.0")]
-    public class TerrainToolsPlugin : BaseUnityPlugin {}
+    [BepInPlugin("Searica.Valheim.TerrainTools", "TerrainTools", "1.2.1")]
+    public partial class TerrainToolsPlugin : BaseUnityPlugin { }
 }
