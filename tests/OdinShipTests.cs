@@ -54,6 +54,17 @@ public class OdinShipTests
     }
 
     [Fact]
+    public void AnOdinShipBuildThatChangedIsRefusedByEveryOdinShipGroup()
+    {
+        BuildPiece.registeredPieces.Clear();
+        OdinShip.OdinShipPlugin.RegisterInStart = false;
+        Harness.Start(("OdinShip", null));
+        foreach (string group in new[] { "Core", "Input", "Fish", "Construction" })
+            Assert.Contains(Harness.Lines(LogLevel.Error), l => l.StartsWith($"OdinShip.{group}: NOT APPLIED") && l.Contains("OdinShip build changed"));
+        Assert.Equal(4, ShipConstruction().GetComponentsInChildren<TerrainModifier>(true).Length);
+    }
+
+    [Fact]
     public void AShipConstructionThatDiffersIsLeftUnchanged()
     {
         BuildPiece.registeredPieces.Clear();
