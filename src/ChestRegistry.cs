@@ -1,17 +1,40 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace CrossModCompat;
 
-/// <summary>Keeps the chests Crafty Boxes can pull from known.</summary>
+/// <summary>Resolves Crafty Boxes' access and tells the observer each chest that comes into or leaves its pull range.</summary>
 internal static class ChestRegistry
 {
-    internal static readonly PatchGroup Group = new("Chests.Registry");
+    /// <summary>The chests the last query found.</summary>
+    private static readonly HashSet<Container> known = [];
+
+    internal static readonly PatchGroup<CraftyAccess> Group = new("Chests.Registry", clearState: known.Clear);
 
     internal static void Install(Assembly? crafty)
     {
-        if (Group.Installed || Group.Absent(crafty, "AzuCraftyBoxes")) return;
-        Group.Inactive("not yet supported");
+        if (Group.Installed || Group.Absent(crafty, "AzuCraftyBoxes") || Group.OnServer()) return;
+        Guard.Build(crafty, ExpectedBuilds.CraftyBoxes);
+        Guard.Build(typeof(Container).Assembly, ExpectedBuilds.ValheimClient);
+        Group.State = CraftyAccess.Resolve(crafty);
+        Group.Postfix(Group.State.QueryGet, Found);
     }
 
     internal static void Verify() => Group.Confirm("chests in Crafty Boxes' range are known.");
+
+    /// <summary>Compares the game's chests behind the query's adapters with the ones known.</summary>
+    private static void Found(IEnumerable __result)
+    {
+        if (!Group.Active(out var access) || __result == null) return;
+        HashSet<Container> found = [.. __result.Cast<object>().Select(adapter => new CraftyContainer(access, adapter).Vanilla).Where(chest => chest != null)];
+        foreach (Container chest in found)
+            if (known.Add(chest)) CompatEvents.Emit("ChestInRange", chest, chest.name);
+        foreach (Container chest in known.Except(found).ToList())
+        {
+            known.Remove(chest);
+            CompatEvents.Emit("ChestOutOfRange", chest, chest ? chest.name : "");
+        }
+    }
 }

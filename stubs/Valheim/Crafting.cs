@@ -34,10 +34,11 @@ public partial class InventoryGui : MonoBehaviour
         DoCrafting(player);
     }
 
-    /// <summary>Makes the recipe's item in the player's inventory, or raises the upgraded item's quality by one.</summary>
+    /// <summary>Uses up the recipe's resources, then makes its item in the player's inventory or raises the upgraded item's quality by one.</summary>
     private void DoCrafting(Player player)
     {
-        if (m_craftRecipe == null) return;
+        if (m_craftRecipe == null || !player.HaveRequirements(m_craftRecipe)) return;
+        player.ConsumeResources(m_craftRecipe.m_resources);
         if (m_craftUpgradeItem != null)
         {
             m_craftUpgradeItem.m_quality++;
