@@ -60,7 +60,6 @@ internal static class ChestCraftPatch
                 chest.Save();
                 CompatEvents.Emit("IngredientPulled", chest.Vanilla, taken + " " + name);
             }
-            if (lacking > 0) CompatEvents.Emit("IngredientLacking", null, lacking + " " + name, CompatEvents.Warning);
         }
     }
 

@@ -15,6 +15,9 @@ internal static class ChestRegistry
 
     internal static void Install(Assembly? crafty)
     {
+        // The settings summary reads Crafty Boxes' settings whether or not this group applies; with
+        // Crafty Boxes absent they fall back to their defaults.
+        CraftyAccess.ResolveSettings(crafty);
         if (Group.Installed || Group.Absent(crafty, "AzuCraftyBoxes") || Group.OnServer()) return;
         Guard.Build(crafty, ExpectedBuilds.CraftyBoxes);
         Guard.Build(typeof(Container).Assembly, ExpectedBuilds.ValheimClient);

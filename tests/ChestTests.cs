@@ -140,7 +140,7 @@ public class ChestTests
         Harness.Start(("MultiUserChest", ExpectedBuilds.MultiUserChest), ("QuickStackStore", ExpectedBuilds.QuickStack));
         Assert.Contains("Chests.Sync: APPLIED; quick stack and restock act on chests in range.", Harness.Lines(LogLevel.Info));
         QSSConfig.RestockFromNearbyRange.Value = 4f;
-        Assert.EndsWith("; Quick Stack range 10 m, restock range 4 m", CompatEvents.ChestSettingsSummary());
+        Assert.Equal("Crafty range 60 m, leave one False; crafting handoff inactive; Quick Stack range 10 m, restock range 4 m", CompatEvents.ChestSettingsSummary());
         Vector3 at = new(7000f, 0f, 0f);
         // Quick stack leaves equipped items alone, so only restock moves the arrows.
         ItemDrop.ItemData arrows = Item("$item_arrow", 3);
@@ -179,7 +179,7 @@ public class ChestTests
             Assert.Contains(errors, line => line.StartsWith(group + ": NOT APPLIED; original behavior retained.") && line.Contains("build changed"));
             Assert.Contains("FAILED " + group, Harness.Outcomes);
         }
-        Assert.Contains("crafting handoff inactive; Quick Stack range 0 m, restock range 0 m", CompatEvents.ChestSettingsSummary());
+        Assert.Equal("Crafty range 20 m, leave one False; crafting handoff inactive; Quick Stack range 0 m, restock range 0 m", CompatEvents.ChestSettingsSummary());
         Vector3 at = new(8000f, 0f, 0f);
         Player player = NewPlayer(at, Item("$item_wood", 5));
         Container held = Chest("held", at + new Vector3(6f, 0f, 0f), Item("$item_wood", 1));
