@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,12 +33,18 @@ internal static class ChestRegistry
     {
         if (!Group.Active(out var access) || __result == null) return;
         HashSet<Container> found = [.. __result.Cast<object>().Select(adapter => new CraftyContainer(access, adapter).Vanilla).Where(chest => chest != null)];
-        foreach (Container chest in found)
-            if (known.Add(chest)) CompatEvents.Emit("ChestInRange", chest, chest.name);
-        foreach (Container chest in known.Except(found).ToList())
+        // The changes one query finds are reported inside one operation scope.
+        Action? close = CompatEvents.EnterScope("CraftyBoxes.Query");
+        try
         {
-            known.Remove(chest);
-            CompatEvents.Emit("ChestOutOfRange", chest, chest ? chest.name : "");
+            foreach (Container chest in found)
+                if (known.Add(chest)) CompatEvents.Emit("ChestInRange", chest, chest.name);
+            foreach (Container chest in known.Except(found).ToList())
+            {
+                known.Remove(chest);
+                CompatEvents.Emit("ChestOutOfRange", chest, chest ? chest.name : "");
+            }
         }
+        finally { close?.Invoke(); }
     }
 }

@@ -48,7 +48,7 @@ public class ChestTests
     /// <summary>An observer that writes what it receives into seen.</summary>
     private static IDisposable Observe(List<string> seen) => CompatEvents.Register(
         (kind, chest, details, _, _) => seen.Add(kind + " " + details),
-        _ => null,
+        scope => { seen.Add(scope); return () => seen.Add("/" + scope); },
         (_, description, inventories, unmeasured) =>
         {
             seen.Add($"craft {description} {inventories.Count} {unmeasured}");
@@ -91,7 +91,8 @@ public class ChestTests
             Boxes.QueryFrame.Get(player, 20f);
             chest.transform.position = at + new Vector3(30f, 0f, 0f);
             Boxes.QueryFrame.Get(player, 20f);
-            Assert.Equal(["ChestInRange piece_chest_wood", "ChestOutOfRange piece_chest_wood"], seen);
+            Assert.Equal(["CraftyBoxes.Query", "ChestInRange piece_chest_wood", "/CraftyBoxes.Query", "CraftyBoxes.Query", "/CraftyBoxes.Query",
+                "CraftyBoxes.Query", "ChestOutOfRange piece_chest_wood", "/CraftyBoxes.Query"], seen);
         }
         finally
         {
@@ -124,7 +125,7 @@ public class ChestTests
             Assert.True(CraftClub(player));
             Assert.Equal([0, 2, 10], new Component[] { player, near, far }.Select(holder => Count(holder, "$item_wood")));
             Assert.NotNull(near.m_nview.GetZDO().GetByteArray("items"));
-            Assert.Equal(["ChestInRange piece_chest_wood", "craft Recipe_Club 2 False", "IngredientPulled 4 $item_wood", "end ok"], seen);
+            Assert.Equal(["ChestInRange piece_chest_wood", "craft Recipe_Club 2 False", "IngredientPulled 4 $item_wood", "end ok"], seen.Where(s => !s.Contains("Query")));
         }
         finally
         {
