@@ -369,6 +369,9 @@ internal static class MagicRevampInventoryPatch
 			Group.Prefix(m.MagicRevampContains, ScopeContains, 400);
 			Group.Prefix(m.MagicRevampAmmo, ScopeAmmo, 400);
 			Group.Prefix(m.MagicRevampRemove, RemoveFromBook, 400);
+			// The Inventory methods already built call MagicRevamp's postfixes directly, so they are
+			// rebuilt to call the scoped ones.
+			foreach (MethodInfo target in new[] { m.Contains, m.Ammo, m.Remove }) Group.Rebuild(target, "MagicRevamp");
 		});
 	}
 

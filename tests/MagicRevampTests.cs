@@ -61,6 +61,10 @@ public class MagicRevampTests
         CycleSpells.CycleSpell();
         CycleSpells.CycleSpell();
         Assert.Same(b, player.GetAmmoItem());
+        // With empty hands the game gives the unarmed weapon, so MagicRevamp's own cycle runs.
+        player.m_rightItem = null;
+        CycleSpells.CycleSpell();
+        Assert.Same(c, player.GetAmmoItem());
     }
 
     [Fact]

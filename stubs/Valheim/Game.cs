@@ -23,7 +23,9 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_ammoItem;
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
+    /// <summary>The item in the right hand, or with empty hands the unarmed weapon's item.</summary>
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_unarmedItem;
+    private readonly ItemDrop.ItemData m_unarmedItem = new();
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 }
 public partial class Player : Humanoid
