@@ -21,6 +21,7 @@ internal static class PathEffectsAndCartPatch
     internal static readonly PatchGroup<CartMembers> Cart = new("UsefulPaths.Cart", "the last cart mass retained");
     private static readonly MethodInfo update = Guard.Method(typeof(Player), "Update", typeof(void));
     private static string effect = "";
+    private static Func<Character, bool> onPath = _ => false;
 
     internal static void PrepareEffects(Assembly? usefulPaths)
     {
@@ -29,6 +30,7 @@ internal static class PathEffectsAndCartPatch
         Guard.Build(typeof(Player).Assembly, ExpectedBuilds.ValheimAllRoles);
         Type paths = Guard.Type(usefulPaths, "UsefulPaths.PathEffects");
         effect = (string)Guard.Field(paths, "Effect", typeof(string), true).GetValue(null)!;
+        onPath = AccessTools.MethodDelegate<Func<Character, bool>>(Guard.Method(paths, "OnPath", typeof(bool), typeof(Character)));
         Effects.State = Guard.Method(paths, "Player_Update_Postfix", typeof(void), typeof(Player));
         Effects.Prefix(Effects.State, (Func<Player, bool>)Once, 400);
     }
@@ -57,7 +59,8 @@ internal static class PathEffectsAndCartPatch
 
     internal static void VerifyCart() => Cart.Confirm("a cart on a path keeps both the path's and the skill's lightening.");
 
-    private static bool Once(Player __0) => !Effects.Enabled || !__0.GetSEMan().HaveStatusEffect(effect);
+    /// <summary>Skips UsefulPaths' postfix only while the player is on a path and already has the effect, so leaving the path still removes it.</summary>
+    private static bool Once(Player __0) => !Effects.Enabled || !onPath(__0) || !__0.GetSEMan().HaveStatusEffect(effect);
 
     private static void Combine(Vagon __instance)
     {

@@ -120,6 +120,9 @@ public class PathsAndAnimalsTests
         for (int i = 0; i < 3; i++) MonoBehaviour.RunFrame();
         Assert.True(player.GetSEMan().m_statusEffects.Single().m_time > 0f);
         Assert.Equal(5f, cart.m_mass);
+        player.m_groundMaterial = "Grass";
+        MonoBehaviour.RunFrame();
+        Assert.Empty(player.GetSEMan().m_statusEffects);
         Object.DestroyImmediate(cart.gameObject);
         Object.DestroyImmediate(player.gameObject);
     }
