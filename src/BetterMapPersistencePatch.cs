@@ -464,26 +464,26 @@ internal static class BetterMapPersistencePatch
         loading = __state.Depth;
     }
 
-    private static void BeforeAdd(Minimap __instance, Minimap.PinType type, out bool __state)
+    private static void BeforeAdd(Minimap __instance, Minimap.PinType type, out int __state)
     {
         bool[] values = BetterMapAccess.Visible(__instance);
         // Types outside the visibility array fall back to the Icon3 slot.
         int index = (int)type >= 0 && (int)type < values.Length ? (int)type : (int)Minimap.PinType.Icon3;
-        // True when the pin's slot was hidden before a load adds to it, so AfterAdd can hide it
-        // again.
-        __state = Group.Enabled && loading > 0 && !values[index];
+        // The pin's slot when it was hidden before a load adds to it, so AfterAdd can hide it
+        // again; otherwise -1.
+        __state = Group.Enabled && loading > 0 && !values[index] ? index : -1;
     }
 
-    private static void AfterAdd(Minimap __instance, Minimap.PinData __result, bool __state)
+    private static void AfterAdd(Minimap __instance, Minimap.PinData __result, int __state)
     {
         if (!Group.Active(out Members m) || __result == null)
         {
             return;
         }
 
-        if (__state)
+        if (__state >= 0)
         {
-            BetterMapAccess.Visible(__instance)[(int)__result.m_type] = false;
+            BetterMapAccess.Visible(__instance)[__state] = false;
             BetterMapAccess.Redraw(__instance);
         }
 

@@ -117,6 +117,25 @@ public class BetterMapTests
             if (data == saved) Assert.Equal((Minimap.PinType)18, MapPins.Of(next).Single(p => p.m_name == "my tin").m_type);
         }
         Assert.Single(Harness.Lines(LogLevel.Warning), l => l.StartsWith("Map.Persistence: pin metadata or native data rejected"));
+
+        // A shared pin past the 19-slot visibility array falls back to the hidden Icon3 slot, and the rest of the table loads.
+        Minimap shared = NewMap();
+        PinLegend.Allocate(shared, PinCategory.Copper);
+        MapPins.Visible(shared)[(int)Minimap.PinType.Icon3] = false;
+        ZPackage table = new();
+        foreach (int value in new[] { 3, 0, 2 }) table.Write(value);
+        foreach ((string name, int type) in new[] { ("Copper", 20), ("hut", 0) })
+        {
+            table.Write(7L);
+            table.Write(name);
+            table.Write(new Vector3(type, 0f, 0f));
+            table.Write(type);
+            table.Write(false);
+            table.Write("");
+        }
+        Assert.True(shared.AddSharedMapData(table.GetArray()));
+        Assert.Equal(["Copper", "hut"], MapPins.Of(shared).Select(p => p.m_name));
+        Assert.False(MapPins.Visible(shared)[(int)Minimap.PinType.Icon3]);
     }
 
     [Fact]
