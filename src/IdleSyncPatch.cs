@@ -10,12 +10,19 @@ internal static class IdleSyncPatch
     private static readonly HashSet<ZSyncTransform> settled = [];
 
     internal static bool Active => Group.Enabled;
-    internal static int Settled => settled.Count;
+    internal static int Settled => Live().Count;
     internal static long Skipped { get; private set; }
     internal static long Checked { get; private set; }
 
     /// <summary>Whether the component's last sync found it at rest.</summary>
-    internal static bool IsSettled(ZSyncTransform sync) => settled.Contains(sync);
+    internal static bool IsSettled(ZSyncTransform sync) => Live().Contains(sync);
+
+    /// <summary>The settled transforms, less those destroyed since their last sync.</summary>
+    private static HashSet<ZSyncTransform> Live()
+    {
+        settled.RemoveWhere(sync => !sync);
+        return settled;
+    }
 
     internal static void Prepare()
     {

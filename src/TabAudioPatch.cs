@@ -18,12 +18,12 @@ internal static class TabAudioPatch
 
     internal static void Verify() => Group.Confirm("a tab's sound plays once per frame.");
 
-    /// <summary>The first play in a frame issues a ticket; the same button's second play consumes it and is skipped.</summary>
+    /// <summary>Each play issues a ticket; a play that consumes the previous one, the same button and sound in the same frame, is skipped.</summary>
     private static bool Once(ButtonSfx __instance)
     {
         if (!Group.Enabled) return true;
-        if (ticket != null && ticket.Consume(__instance, __instance.m_sfxPrefab, Time.frameCount)) return false;
+        bool repeat = ticket != null && ticket.Consume(__instance, __instance.m_sfxPrefab, Time.frameCount);
         ticket = new TabAudioTicket(__instance, __instance.m_sfxPrefab, Time.frameCount);
-        return true;
+        return !repeat;
     }
 }

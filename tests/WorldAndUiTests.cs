@@ -47,7 +47,9 @@ public class WorldAndUiTests
         body.transform.position = new Vector3(2f, 0f, 0f);
         MonoBehaviour.RunFrame();
         Assert.Equal((2u, false), (zdo.m_dataRevision, CompatEvents.IsIdleSettled(sync)));
+        MonoBehaviour.RunFrame();
         Object.DestroyImmediate(body);
+        Assert.Equal((false, 0), (CompatEvents.IsIdleSettled(sync), CompatEvents.IdleSyncStats().Settled));
     }
 
     [Fact]
@@ -57,6 +59,7 @@ public class WorldAndUiTests
         Assert.Contains("UI.TabAudio: APPLIED; a tab's sound plays once per frame.", Harness.Lines(LogLevel.Info));
         ButtonSfx tab = new GameObject("tab").AddComponent<ButtonSfx>();
         tab.m_sfxPrefab = new GameObject("sfx_tab");
+        tab.OnClick();
         tab.OnClick();
         tab.OnClick();
         Assert.Equal(1, tab.m_played);
