@@ -33,18 +33,20 @@ internal static class ChestCraftPatch
         if (!__runOriginal || recipe == null || !Group.Enabled || !ChestRegistry.Group.Active(out var access) || access.ShouldPrevent()) return;
         Inventory own = __0.GetInventory();
         List<CraftyContainer> chests = [.. access.Containers(__0)];
+        // A craft that the inventory and the chests in range can't cover together takes nothing from the chests.
+        if (recipe.m_resources.Any(requirement => own.CountItems(Name(requirement)) + chests.Sum(chest => Lends(access, chest, requirement)) < requirement.m_amount)) return;
         // A chest without an inventory to hand can only be counted, so the observer cannot measure it.
         __state = CompatEvents.BeginCraft(__0, recipe.name, [own, .. chests.Select(chest => chest.Contents).Where(contents => contents != null)],
             chests.Any(chest => chest.Contents == null));
         foreach (Piece.Requirement requirement in recipe.m_resources)
         {
-            string name = requirement.m_resItem.m_itemData.m_shared.m_name;
+            string name = Name(requirement);
             int lacking = requirement.m_amount - own.CountItems(name);
             foreach (CraftyContainer chest in chests)
             {
                 if (lacking <= 0) break;
+                if (Lends(access, chest, requirement) == 0) continue;
                 Inventory contents = chest.Contents;
-                if (contents == null || chest.Count(name) == 0 || !access.CanPull(chest.Prefab, requirement.m_resItem.name, name)) continue;
                 int taken = 0;
                 foreach (ItemDrop.ItemData stack in contents.GetAllItems().Where(item => item.m_shared.m_name == name).ToList())
                 {
@@ -61,6 +63,16 @@ internal static class ChestCraftPatch
                 CompatEvents.Emit("IngredientPulled", chest.Vanilla, taken + " " + name);
             }
         }
+    }
+
+    private static string Name(Piece.Requirement requirement) => requirement.m_resItem.m_itemData.m_shared.m_name;
+
+    /// <summary>How much of the requirement's item the chest lends: none without an inventory to hand, or where Crafty Boxes does not let it be pulled.</summary>
+    private static int Lends(CraftyAccess access, CraftyContainer chest, Piece.Requirement requirement)
+    {
+        string name = Name(requirement);
+        return chest.Contents is not { } contents || chest.Count(name) == 0 || !access.CanPull(chest.Prefab, requirement.m_resItem.name, name) ? 0
+            : contents.GetAllItems().Where(item => item.m_shared.m_name == name).Sum(stack => CraftyAccess.Pullable(stack.m_stack));
     }
 
     /// <summary>Closes the craft context with the craft's exception, or null.</summary>

@@ -28,10 +28,13 @@ internal static class ChestRegistry
 
     internal static void Verify() => Group.Confirm("chests in Crafty Boxes' range are known.");
 
-    /// <summary>Compares the game's chests behind the query's adapters with the ones known.</summary>
-    private static void Found(IEnumerable __result)
+    /// <summary>
+    /// Compares the game's chests behind the query's adapters with the ones known. The runtime shares
+    /// the query's code across its instantiations, so queries around anything but a player are left out.
+    /// </summary>
+    private static void Found(object __0, IEnumerable __result)
     {
-        if (!Group.Active(out var access) || __result == null) return;
+        if (__0 is not Player || !Group.Active(out var access) || __result == null) return;
         HashSet<Container> found = [.. __result.Cast<object>().Select(adapter => new CraftyContainer(access, adapter).Vanilla).Where(chest => chest != null)];
         // The changes one query finds are reported inside one operation scope.
         Action? close = CompatEvents.EnterScope("CraftyBoxes.Query");

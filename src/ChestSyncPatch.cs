@@ -13,8 +13,6 @@ internal static class ChestSyncPatch
 {
     internal sealed class Members
     {
-        internal required ConfigEntry<float> StackRange { get; init; }
-        internal required ConfigEntry<float> RestockRange { get; init; }
         internal required List<Container> Chests { get; init; }
         internal required Action<Container> Refresh { get; init; }
     }
@@ -31,23 +29,26 @@ internal static class ChestSyncPatch
 
     internal static readonly PatchGroup<Members> Group = new("Chests.Sync", clearState: () => current = null);
 
-    internal static float StackRange => Group.Active(out var members) ? members.StackRange.Value : 0f;
-    internal static float RestockRange => Group.Active(out var members) ? members.RestockRange.Value : 0f;
+    /// <summary>Quick Stack Store's ranges, which the settings summary reads whether or not this group applies; 0 with it absent.</summary>
+    private static ConfigEntry<float>? stackRange, restockRange;
+    internal static float StackRange => stackRange?.Value ?? 0f;
+    internal static float RestockRange => restockRange?.Value ?? 0f;
 
     internal static void Install(Assembly? multiUserChest, Assembly? quickStack)
     {
+        stackRange = Entry(quickStack, "QuickStackToNearbyRange");
+        restockRange = Entry(quickStack, "RestockFromNearbyRange");
         if (Group.Installed || Group.Absent(multiUserChest, "MultiUserChest") || Group.Absent(quickStack, "QuickStackStore")) return;
         if (Group.OnServer()) return;
         Guard.Build(multiUserChest, ExpectedBuilds.MultiUserChest);
         Guard.Build(quickStack, ExpectedBuilds.QuickStack);
         Guard.Build(typeof(Container).Assembly, ExpectedBuilds.ValheimClient);
+        if (stackRange == null || restockRange == null)
+            throw new MissingFieldException("QuickStackStore.QSSConfig", stackRange == null ? "QuickStackToNearbyRange" : "RestockFromNearbyRange");
 
-        Type config = Guard.Type(quickStack, "QuickStackStore.QSSConfig");
         Type finder = Guard.Type(quickStack, "QuickStackStore.ContainerFinder");
         Group.State = new Members
         {
-            StackRange = Entry(config, "QuickStackToNearbyRange"),
-            RestockRange = Entry(config, "RestockFromNearbyRange"),
             Chests = (List<Container>)Guard.Field(finder, "AllContainers", typeof(List<Container>), true).GetValue(null)!,
             Refresh = AccessTools.MethodDelegate<Action<Container>>(Guard.Method(
                 Guard.Type(multiUserChest, "MultiUserChest.InventoryHandler"), "RefreshContainer", typeof(void), typeof(Container))),
@@ -63,9 +64,8 @@ internal static class ChestSyncPatch
 
     internal static void Verify() => Group.Confirm("quick stack and restock act on chests in range.");
 
-    private static ConfigEntry<float> Entry(Type config, string name) =>
-        Guard.Field(config, name, typeof(ConfigEntry<float>), true).GetValue(null) as ConfigEntry<float>
-        ?? throw new MissingFieldException(config.FullName, name);
+    private static ConfigEntry<float>? Entry(Assembly? quickStack, string name) =>
+        quickStack?.GetType("QuickStackStore.QSSConfig", false)?.GetField(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as ConfigEntry<float>;
 
     private static void BeginStack(Player __0) => Begin("QuickStack", __0, StackRange);
 
@@ -76,13 +76,14 @@ internal static class ChestSyncPatch
         if (Group.Enabled) current = new Operation(CompatEvents.BeginOperation(operation, player, range));
     }
 
-    /// <summary>Adds the chests in range that other users hold, and notes the chests outside it.</summary>
+    /// <summary>Adds the chests in range that other users hold, keeping the list nearest first, and notes the chests outside it.</summary>
     private static void Include(Player __0, float __1, List<Container> __result)
     {
         if (current is not { } operation || !Group.Active(out var members)) return;
+        float Distance(Container chest) => Vector3.Distance(chest.transform.position, __0.transform.position);
         foreach (Container chest in members.Chests.Where(chest => chest))
         {
-            float distance = Vector3.Distance(chest.transform.position, __0.transform.position);
+            float distance = Distance(chest);
             if (distance > __1) operation.Outside.Add((chest, distance));
             else if (chest.IsInUse() && !__result.Contains(chest))
             {
@@ -90,6 +91,7 @@ internal static class ChestSyncPatch
                 operation.Held.Add(chest);
             }
         }
+        __result.Sort((a, b) => Distance(a).CompareTo(Distance(b)));
     }
 
     /// <summary>Refreshes the held chests for their users, then tells the observer and closes the operation.</summary>

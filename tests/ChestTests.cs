@@ -89,6 +89,8 @@ public class ChestTests
         {
             Boxes.QueryFrame.Get(player, 20f);
             Boxes.QueryFrame.Get(player, 20f);
+            // A query around another origin leaves the known chests alone.
+            Boxes.QueryFrame.Get(Chest("origin", at + new Vector3(25f, 0f, 0f)), 10f);
             chest.transform.position = at + new Vector3(30f, 0f, 0f);
             Boxes.QueryFrame.Get(player, 20f);
             Assert.Equal(["CraftyBoxes.Query", "ChestInRange piece_chest_wood", "/CraftyBoxes.Query", "CraftyBoxes.Query", "/CraftyBoxes.Query",
@@ -109,7 +111,7 @@ public class ChestTests
         AzuCraftyBoxesPlugin.leaveOne.Value = AzuCraftyBoxesPlugin.Toggle.On;
         Assert.Equal("Crafty range 20 m, leave one True; crafting handoff active; Quick Stack range 0 m, restock range 0 m", CompatEvents.ChestSettingsSummary());
         Vector3 at = new(6000f, 0f, 0f);
-        Player player = NewPlayer(at, Item("$item_wood", 1));
+        Player player = NewPlayer(at);
         Container near = Chest("piece_chest_wood", at + new Vector3(5f, 0f, 0f), Item("$item_wood", 3), Item("$item_wood", 3));
         Container far = Chest("piece_chest", at + new Vector3(30f, 0f, 0f), Item("$item_wood", 10));
         List<string> seen = [];
@@ -121,7 +123,11 @@ public class ChestTests
             Assert.False(CraftClub(player));
             Input.pressed.Remove(KeyCode.LeftAlt);
             Assert.Empty(seen);
+            // The chests lend 4 of the 5 wood, so the craft can't be covered and takes nothing.
+            Assert.False(CraftClub(player));
+            Assert.Equal([0, 6, 10], new Component[] { player, near, far }.Select(holder => Count(holder, "$item_wood")));
 
+            player.GetInventory().AddItem(Item("$item_wood", 1));
             Assert.True(CraftClub(player));
             Assert.Equal([0, 2, 10], new Component[] { player, near, far }.Select(holder => Count(holder, "$item_wood")));
             Assert.NotNull(near.m_nview.GetZDO().GetByteArray("items"));
@@ -149,6 +155,7 @@ public class ChestTests
         Player player = NewPlayer(at, Item("$item_wood", 5), arrows);
         Container near = Chest("near", at + new Vector3(2f, 0f, 0f), Item("$item_arrow", 10));
         Container held = Chest("held", at + new Vector3(6f, 0f, 0f), Item("$item_wood", 1), Item("$item_arrow", 20));
+        Container free = Chest("free", at + new Vector3(9f, 0f, 0f), Item("$item_wood", 1));
         Container far = Chest("far", at + new Vector3(15f, 0f, 0f), Item("$item_wood", 1));
         held.SetInUse(true);
         List<string> seen = [];
@@ -158,9 +165,10 @@ public class ChestTests
             RestockModule.DoRestock(player);
             QuickStackModule.DoQuickStack(player);
             Assert.Equal([13, 0, 20], new Component[] { player, near, held }.Select(holder => Count(holder, "$item_arrow")));
-            Assert.Equal([0, 6, 1], new Component[] { player, held, far }.Select(holder => Count(holder, "$item_wood")));
+            // The held chest at 6 m is nearer than the free one at 9 m, so it takes the wood.
+            Assert.Equal([0, 6, 1, 1], new Component[] { player, held, free, far }.Select(holder => Count(holder, "$item_wood")));
             Assert.NotNull(held.m_nview.GetZDO().GetByteArray("items"));
-            Assert.Equal(["Restock 4", "refreshed ; outside held 6,far 15", "end ok",
+            Assert.Equal(["Restock 4", "refreshed ; outside held 6,free 9,far 15", "end ok",
                 "QuickStack 10", "refreshed held; outside far 15", "end ok"], seen);
         }
         finally
@@ -180,7 +188,7 @@ public class ChestTests
             Assert.Contains(errors, line => line.StartsWith(group + ": NOT APPLIED; original behavior retained.") && line.Contains("build changed"));
             Assert.Contains("FAILED " + group, Harness.Outcomes);
         }
-        Assert.Equal("Crafty range 20 m, leave one False; crafting handoff inactive; Quick Stack range 0 m, restock range 0 m", CompatEvents.ChestSettingsSummary());
+        Assert.Equal("Crafty range 20 m, leave one False; crafting handoff inactive; Quick Stack range 10 m, restock range 10 m", CompatEvents.ChestSettingsSummary());
         Vector3 at = new(8000f, 0f, 0f);
         Player player = NewPlayer(at, Item("$item_wood", 5));
         Container held = Chest("held", at + new Vector3(6f, 0f, 0f), Item("$item_wood", 1));
