@@ -396,6 +396,7 @@ public class CoreRulesTests
             typeof(CompatibilityInstaller).GetMethod("Add", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [owner, prepare, verify]);
         void Install(string throwing) => CompatibilityInstaller.Install(name => name == throwing ? throw new InvalidOperationException("resolve") :
             name == "DeepNorthCompat" && throwing == null ? typeof(object).Assembly : null, infos.Add, infos.Add, errors.Add);
+        Harness.Reset();
         try
         {
             Install("akuichi.ReforgedPotential");

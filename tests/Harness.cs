@@ -61,7 +61,7 @@ internal static class Harness
         (Dictionary<string, (long, DateTime, string)>)typeof(Guard).GetField("hashes", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 
     /// <summary>Rolls back every group, removes every patch and plug-in, and forgets recorded builds.</summary>
-    private static void Reset()
+    internal static void Reset()
     {
         foreach (Type type in typeof(PatchGroup).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
             foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public))
