@@ -125,7 +125,7 @@ internal static class BetterMapPortalPatch
             if (pin.m_type == type && (pin.m_pos - position).sqrMagnitude <= 4f &&
                 BetterMapPersistencePatch.AutomaticPortal(pin))
             {
-                BetterMapPersistencePatch.Record(10, position);
+                BetterMapPersistencePatch.Record(BetterMapAccess.PortalCategory, position);
                 return;
             }
         }

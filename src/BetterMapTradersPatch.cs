@@ -84,7 +84,7 @@ internal static class BetterMapTradersPatch
             {
                 // The indexer overwrites an existing icon at the same position instead of throwing
                 // as Add would.
-                icons[instance.m_position] = location.m_prefab.name;
+                icons[instance.m_position] = location.m_prefabName;
             }
         }
     }

@@ -94,7 +94,10 @@ internal static class MagicRevampCyclePatch
 		Player? player = Player.m_localPlayer;
 		if (player.GetCurrentWeapon().m_shared.m_ammoType != "$ammo_spells") return original.EquipNextSpell();
 		Selection selection = Select(player, original);
-		return selection.Next(selection.Current(player.GetAmmoItem()));
+		// Equips the scroll, as MagicRevamp's EquipNextSpell does, and returns it to CycleSpell.
+		ItemDrop.ItemData? next = selection.Next(selection.Current(player.GetAmmoItem()));
+		player.EquipItem(next);
+		return next;
 	}
 
 	private static bool Names(Player __0, ref (int, string, int, string, int, string) __result)

@@ -41,7 +41,7 @@ public class BetterMapTests
     {
         ZoneSystem zones = new GameObject("zones").AddComponent<ZoneSystem>();
         foreach ((string name, bool placed, int x) in new[] { ("Vendor_BlackForest", true, 1), ("Hildir_camp", false, 2) })
-            zones.m_locationInstances[new Vector2i(x, 0)] = new() { m_placed = placed, m_position = new Vector3(x, 0f, 0f), m_location = new() { m_prefabName = name, m_prefab = new GameObject(name) } };
+            zones.m_locationInstances[new Vector2i(x, 0)] = new() { m_placed = placed, m_position = new Vector3(x, 0f, 0f), m_location = new() { m_prefabName = name, m_prefab = placed ? new GameObject(name) : null } };
         return zones;
     }
 
@@ -175,6 +175,7 @@ public class BetterMapTests
         Assert.Equal(["Portal away", "my gate"], MapPins.Of(map).Select(p => p.m_name));
         PortalPins.Destroyed(portal);
         Assert.Equal([manual], MapPins.Of(map));
+        Assert.True(PinRecord.Has(PinCategory.Portal, portal.m_position, 0.1f));
     }
 
     [Fact]

@@ -27,6 +27,12 @@ public partial class Humanoid : Character
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_unarmedItem;
     private readonly ItemDrop.ItemData m_unarmedItem = new();
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
+    /// <summary>Equips the item as the ammo, the only kind the callers here equip.</summary>
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        m_ammoItem = item;
+        return true;
+    }
 }
 public partial class Player : Humanoid
 {

@@ -39,19 +39,19 @@ namespace MagicRevamp.Functions
         /// <summary>Switches the local player's staff to the next scroll when there is one to switch to.</summary>
         public static void CycleSpell()
         {
-            Player player = Player.m_localPlayer;
             if (CountSpellStacks() < 2) return;
-            ItemDrop.ItemData next = EquipNextSpell();
-            if (next != null) player.m_ammoItem = next;
+            EquipNextSpell();
         }
 
         public static int CountSpellStacks() => Spells(Player.m_localPlayer).Count;
 
-        /// <summary>The scroll to equip next: the one after the equipped one, wrapping round.</summary>
+        /// <summary>Equips and returns the scroll after the equipped one, wrapping round.</summary>
         public static ItemDrop.ItemData EquipNextSpell()
         {
             List<ItemDrop.ItemData> spells = Spells(Player.m_localPlayer);
-            return spells.Count == 0 ? null : spells[(spells.IndexOf(Player.m_localPlayer.GetAmmoItem()) + 1) % spells.Count];
+            ItemDrop.ItemData next = spells.Count == 0 ? null : spells[(spells.IndexOf(Player.m_localPlayer.GetAmmoItem()) + 1) % spells.Count];
+            if (next != null) Player.m_localPlayer.EquipItem(next);
+            return next;
         }
 
         /// <summary>Stack and name of the equipped, next and previous scrolls.</summary>
