@@ -28,7 +28,7 @@ public partial class Humanoid : Character
     private readonly ItemDrop.ItemData m_unarmedItem = new();
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     /// <summary>Equips the item as the ammo, the only kind the callers here equip.</summary>
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public bool EquipItem(ItemDrop.ItemData item)
     {
         m_ammoItem = item;
         return true;
