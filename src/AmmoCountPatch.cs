@@ -27,9 +27,9 @@ namespace CrossModCompat
         {
             if (Group.Installed || Group.Absent(assembly, "MyLittleUI")) return;
             if (Group.OnServer()) return;
-            Guard.Build(assembly, "D3DC94CEEB7A45EA9A1671E666BC20F4557A3326DBB15A6A4B4745894346BD90");
-            Guard.Build(typeof(Player).Assembly, "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C");
-            Guard.Build(typeof(TMP_Text).Assembly, "3C0B42BB494AB0808A0C917EE053DC809952142BABDE64C3EC38E8EC4D22F88C");
+            Guard.Build(assembly, ExpectedBuilds.MyLittleUi);
+            Guard.Build(typeof(Player).Assembly, ExpectedBuilds.ValheimClient);
+            Guard.Build(typeof(TMP_Text).Assembly, ExpectedBuilds.UnityTextMeshPro);
             var data = Guard.Type(assembly, "MyLittleUI.AmmoCountIcon+ElementExtraData");
             var target = Guard.Method(data, "UpdateState", typeof(void), Guard.Type(assembly, "MyLittleUI.AmmoCountTemplates"), typeof(Player));
             Group.State = new Members

@@ -48,7 +48,7 @@ static class BetterMapCartographyPatch
       return;
     }
     // This is only reached once BetterMap is prepared, so this check never runs on a server.
-    Guard.Build(cartography, ["2379F6884BEC32843DAFA1306F693CAD8FC2FB1208E9D2BEE3D3745EFB2DC529"]);
+    Guard.Build(cartography, ExpectedBuilds.Cartography);
     Type type = Guard.Type(cartography, "Advize_CartographySkill.CartographySkill");
     Type config = Guard.Type(cartography, "Advize_CartographySkill.ModConfig");
 

@@ -58,7 +58,7 @@ sealed class BetterMapAccess
     }
     // Build checks run only after the absence check has passed, so they only see a loaded
     // assembly.
-    Guard.Build(assembly, ["BB0A0A2E4E9EA2B388CD55F486A61057BF57F982D5647AA649375D4B1E7BAE04"]);
+    Guard.Build(assembly, ExpectedBuilds.BetterMap);
     Guard.Build(typeof(Minimap).Assembly, ExpectedBuilds.ValheimAllRoles);
     return new BetterMapAccess(assembly);
   }

@@ -32,7 +32,7 @@ internal static class BetterMapTradersPatch
         }
         // Patches only the one BetterMap build whose hash is listed, together with known game
         // builds.
-        Guard.Build(assembly, new[] { "BB0A0A2E4E9EA2B388CD55F486A61057BF57F982D5647AA649375D4B1E7BAE04" });
+        Guard.Build(assembly, ExpectedBuilds.BetterMap);
         Guard.Build(typeof(ZoneSystem).Assembly, ExpectedBuilds.ValheimAllRoles);
         Type plugin = Guard.Type(assembly, "BetterMap.Plugin");
         Type namedPins = Guard.Type(assembly, "BetterMap.Scripts.Pins.NamedPins");

@@ -56,8 +56,8 @@ internal static class VisibleLocalizationPatch
     {
         // A second Prepare, or a run on a server, does nothing.
         if (Group.Installed || Group.OnServer()) return;
-        Guard.Build(typeof(Player).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
-        Guard.Build(typeof(Localization).Assembly, new[] { "4A7BD9F822CC505CF755D6D6315A692C91F221C459E0A9293A6C7298F13E7199" });
+        Guard.Build(typeof(Player).Assembly, ExpectedBuilds.ValheimClient);
+        Guard.Build(typeof(Localization).Assembly, ExpectedBuilds.GuiUtilsClient);
         Group.Transpiler(Guard.Method(typeof(Localization), "ReLocalizeVisible", typeof(void), new[] { typeof(Transform) }), Rewrite);
     }
 
@@ -103,9 +103,9 @@ internal static class VpoAnimationPatch
     internal static void Prepare(Assembly? vpo, Assembly? zen)
     {
         if (Group.Installed || Group.Absent(vpo, "ValheimPerformanceOptimizations") || Group.Absent(zen, "Zen.ModLib") || Group.OnServer()) return;
-        Guard.Build(vpo, new[] { "5C5ABE8A4434C22F48A536896F856299AFE8285466685F2C0D434118D0055721" });
-        Guard.Build(zen, new[] { "ACEB707B5D249498155E319464EA33683B83D7D94C647B720CCEEB208E86601A" });
-        Guard.Build(typeof(ZSyncAnimation).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+        Guard.Build(vpo, ExpectedBuilds.Vpo);
+        Guard.Build(zen, ExpectedBuilds.ZenModLib);
+        Guard.Build(typeof(ZSyncAnimation).Assembly, ExpectedBuilds.ValheimClient);
         Group.State = new Members
         {
             Target = Guard.Method(typeof(ZSyncAnimation), nameof(ZSyncAnimation.SetBool), typeof(void), new[] { (Type?)typeof(int), (Type?)typeof(bool) }),
@@ -159,9 +159,9 @@ internal static class VpoMaterialsPatch
     {
         if (Group.Installed || Group.Absent(vpo, "ValheimPerformanceOptimizations") || Group.Absent(visuals, "ValheimVisuals")) return;
         if (Group.OnServer()) return;
-        Guard.Build(vpo, new[] { "5C5ABE8A4434C22F48A536896F856299AFE8285466685F2C0D434118D0055721" });
-        Guard.Build(visuals, new[] { "EBED14A90F03C75C3C87AD5F7E2A581A2600D730FB8B6CE1F7A3FD6F09006F71" });
-        Guard.Build(typeof(ZNet).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+        Guard.Build(vpo, ExpectedBuilds.Vpo);
+        Guard.Build(visuals, ExpectedBuilds.Visuals);
+        Guard.Build(typeof(ZNet).Assembly, ExpectedBuilds.ValheimClient);
         var replacer = Guard.Type(vpo, "ValheimPerformanceOptimizations.Patches.IndirectRendering.PieceMaterialReplacer");
         var materials = Guard.Type(visuals, "ValheimVisuals.Materials");
         var shaders = Guard.Type(visuals, "ValheimVisuals.GameShaders");

@@ -21,7 +21,7 @@ internal static class RuneIcePatch
 		if (Group.Installed) return;
 		if (Group.Absent(rune, "RuneMagic")) return;
 
-		Guard.Build(rune, new[] { "618B66574C52F5E9C953BF75066A21C0542C4AF1814616AF0527C3C548123856" });
+		Guard.Build(rune, ExpectedBuilds.RuneMagic);
 		Guard.Build(typeof(ZNet).Assembly, ExpectedBuilds.ValheimAllRoles);
 
 		var ice = Guard.Type(rune, "ValheimMod.Monobehaviours.IceTimedDestruction");
@@ -75,8 +75,8 @@ internal static class RuneRequirementPatch
 		if (Group.Absent(rune, "RuneMagic")) return;
 		if (Group.OnServer()) return;
 
-		Guard.Build(rune, new[] { "618B66574C52F5E9C953BF75066A21C0542C4AF1814616AF0527C3C548123856" });
-		Guard.Build(typeof(Player).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+		Guard.Build(rune, ExpectedBuilds.RuneMagic);
+		Guard.Build(typeof(Player).Assembly, ExpectedBuilds.ValheimClient);
 
 		var unlockManager = Guard.Type(rune, "ValheimMod.UnlockManager");
 		var mod = Guard.Type(rune, "ValheimMod.ValheimMod");
@@ -171,7 +171,7 @@ internal static class RuneSpritePatch
 		if (Group.Installed) return;
 		if (Group.Absent(rune, "RuneMagic")) return;
 
-		Guard.Build(rune, new[] { "618B66574C52F5E9C953BF75066A21C0542C4AF1814616AF0527C3C548123856" });
+		Guard.Build(rune, ExpectedBuilds.RuneMagic);
 		Guard.Build(typeof(ZNet).Assembly, ExpectedBuilds.ValheimAllRoles);
 
 		var fade = Guard.Type(rune, "ValheimMod.Monobehaviours.SpriteFadeInOut");

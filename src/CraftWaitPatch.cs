@@ -21,8 +21,8 @@ internal static class CraftWaitPatch
 		if (Group.Absent(reforged, "ReforgedPotential")) return;
 		if (Group.OnServer()) return;
 
-		Guard.Build(reforged, new[] { "4807FA77BF3162643D3908A3CCF10C509E9BC7DEFDC4AEE8CE7CE7C94451DC04" });
-		Guard.Build(typeof(InventoryGui).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+		Guard.Build(reforged, ExpectedBuilds.ReforgedPotential);
+		Guard.Build(typeof(InventoryGui).Assembly, ExpectedBuilds.ValheimClient);
 
 		var inventoryGuiPatch = Guard.Type(reforged, "ReforgedPotential.ReforgedPotential+InventoryGuiPatch");
 		var doCrafting = Guard.Method(typeof(InventoryGui), "DoCrafting", typeof(void), typeof(Player));

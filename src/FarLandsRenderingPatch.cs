@@ -28,15 +28,15 @@ internal static class FarLandsRenderingPatch
     {
         if (Group.Installed) return;
         if (Group.Absent(farlands, "FarLands") || Group.Absent(vpo, "ValheimPerformanceOptimizations") || Group.OnServer()) return;
-        Guard.Build(farlands, new[] { "D1B71083EA8BF8FEF7E187D7B42F94442A7B34DF43224F63ED31D794ECB84213" });
-        Guard.Build(vpo, new[] { "5C5ABE8A4434C22F48A536896F856299AFE8285466685F2C0D434118D0055721" });
-        Guard.Build(typeof(ZNet).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+        Guard.Build(farlands, ExpectedBuilds.FarLands);
+        Guard.Build(vpo, ExpectedBuilds.Vpo);
+        Guard.Build(typeof(ZNet).Assembly, ExpectedBuilds.ValheimClient);
         var batchType = Guard.Type(vpo, "ValheimPerformanceOptimizations.Patches.IndirectRendering.VPOBatchedPrefab");
         var instancesField = AccessTools.DeclaredField(batchType, "instances");
         if ((object)instancesField == null || instancesField.IsStatic || !instancesField.FieldType.IsArray) throw new MissingFieldException(batchType.FullName, "instances");
         var indirect = instancesField.FieldType.GetElementType()?.Assembly;
         if ((object)indirect == null) throw new NotSupportedException("VPO batched instances are not an array of a resolved type.");
-        Guard.Build(indirect, new[] { "3B01AF5787DEF910FC254A7029C28B1828999E5143FDD40F2A8FC12652E51EAB" });
+        Guard.Build(indirect, ExpectedBuilds.VpoIndirect);
         var indirectType = Guard.Type(indirect, "IndirectRendering.IndirectInstance");
         Guard.Field(batchType, "instances", indirectType.MakeArrayType(), false);
         // Instances are read as Behaviour[] and toggled through enabled, so the element type must

@@ -50,11 +50,8 @@ internal static class FarLandsTerrainPatch
         if (Group.Installed) return;
         if (Group.Absent(farlands, "FarLands")) return;
         if (Group.OnServer()) return;
-        const string farLandsBuild = "D1B71083EA8BF8FEF7E187D7B42F94442A7B34DF43224F63ED31D794ECB84213";
-        const string valheimBuild = "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C";
-        const string unlimitedBuild = "F7C2C869CA3CAE30309D657984197B700C9E541C6C18D264AE8E422A9969D4A9";
-        Guard.Build(farlands!, farLandsBuild);
-        Guard.Build(typeof(TerrainComp).Assembly, valheimBuild);
+        Guard.Build(farlands!, ExpectedBuilds.FarLands);
+        Guard.Build(typeof(TerrainComp).Assembly, ExpectedBuilds.ValheimClient);
         MethodInfo? minimum = null;
         MethodInfo? maximum = null;
         // Without the limits mod both bounds stay at 8, which is the literal GameLimitsWindow
@@ -63,7 +60,7 @@ internal static class FarLandsTerrainPatch
         Func<float> maxOffset = () => 8f;
         if (unlimited is not null)
         {
-            Guard.Build(unlimited, unlimitedBuild);
+            Guard.Build(unlimited, ExpectedBuilds.HeightmapUnlimited);
             Type mod = Guard.Type(unlimited, "Digitalroot.HeightmapUnlimitedJvL.Main");
             minimum = Guard.Method(mod, "MinAbs", typeof(float));
             maximum = Guard.Method(mod, "Max", typeof(float));

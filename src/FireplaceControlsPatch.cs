@@ -18,8 +18,8 @@ namespace CrossModCompat
         {
             if (Group.Installed || Group.Absent(assembly, "NoSmokeStayLit")) return;
             if (Group.OnServer()) return;
-            Guard.Build(assembly, "59F3F524CCF88D36FC35A634DDDCB2E895301DFFD37E0FFBFA7AA2D560895AD2");
-            Guard.Build(typeof(Fireplace).Assembly, "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C");
+            Guard.Build(assembly, ExpectedBuilds.NoSmokeStayLit);
+            Guard.Build(typeof(Fireplace).Assembly, ExpectedBuilds.ValheimClient);
             var utils = Guard.Type(assembly, "NoSmokeStayLit.TastyUtils");
             // Runs as a prefix, so the claim lands before the toggle's write.
             Group.Prefix(Guard.Method(utils, "ToggleFireplaceMode", typeof(void), typeof(Fireplace)), (Action<Fireplace>)Claim, 400);

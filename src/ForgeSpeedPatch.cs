@@ -39,8 +39,8 @@ internal static class ForgeSpeedPatch
             return;
         // Both the other mod and the game assembly must match these builds before any member is
         // looked up.
-        Guard.Build(assembly, ["D511490759B3EE7A1041CBEF9BAF27BAEF9530C6F225323D824628638B62E6AF"]);
-        Guard.Build(typeof(InventoryGui).Assembly, ["9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C"]);
+        Guard.Build(assembly, ExpectedBuilds.AaaCrafting);
+        Guard.Build(typeof(InventoryGui).Assembly, ExpectedBuilds.ValheimClient);
 
         var plugin = Guard.Type(assembly, "AzuAntiArthriticCrafting.AzuAntiArthriticCraftingPlugin");
         // Nested types are named with '+' in reflection.

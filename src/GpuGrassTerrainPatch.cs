@@ -23,12 +23,11 @@ internal static class GpuGrassTerrainPatch
             return;
         }
         if (Group.OnServer()) return;
-        const string hearthBuild = "85E2F266C36EC916E714832C48B771F6FA61F80C7360DF095E813E21B372C5E1";
-        Guard.Build(typeof(ClutterSystem).Assembly, "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C");
-        Guard.Build(hearth!, hearthBuild);
+        Guard.Build(typeof(ClutterSystem).Assembly, ExpectedBuilds.ValheimClient);
+        Guard.Build(hearth!, ExpectedBuilds.HearthBelow);
         Guard.Method(Guard.Type(hearth!, "HearthBelow.VoxelMagic.VoxelZone"), "Swap", typeof(void));
-        Add(steadyFrame, "01255BF687217D57962A01470A3AC6F13C5CF4176E57000BDB7DAFDDF257384D");
-        Add(farLands, "D1B71083EA8BF8FEF7E187D7B42F94442A7B34DF43224F63ED31D794ECB84213");
+        Add(steadyFrame, ExpectedBuilds.SteadyFrame);
+        Add(farLands, ExpectedBuilds.FarLands);
     }
 
     /// <summary>

@@ -22,8 +22,8 @@ internal static class GridCostPatch
 		if (Group.Absent(assembly, "PlantEasily")) return;
 		if (Group.OnServer()) return;
 
-		Guard.Build(assembly, new[] { "9D56DAE0117798E504B0BAE000E4C848AEAF8642648E19CE99E36D59FA173ECB" });
-		Guard.Build(typeof(Player).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+		Guard.Build(assembly, ExpectedBuilds.PlantEasily);
+		Guard.Build(typeof(Player).Assembly, ExpectedBuilds.ValheimClient);
 
 		var ghostGrid = Guard.Type(assembly, "Advize_PlantEasily.GhostGrid");
 		var update = Guard.Method(ghostGrid, "Update", typeof(void), new[] { typeof(Player) });

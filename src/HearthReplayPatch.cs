@@ -120,7 +120,7 @@ internal static class HearthReplayPatch
     // Prepare runs at most once per install.
     if (Group.Installed) return;
     if (Group.Absent(hearth, "HearthBelow")) return;
-    Guard.Build(hearth, new[] { "85E2F266C36EC916E714832C48B771F6FA61F80C7360DF095E813E21B372C5E1" });
+    Guard.Build(hearth, ExpectedBuilds.HearthBelow);
     Guard.Build(typeof(TerrainComp).Assembly, ExpectedBuilds.ValheimAllRoles);
     Type world = Guard.Type(hearth, "HearthBelow.VoxelMagic.VoxelWorld");
     Type zone = Guard.Type(hearth, "HearthBelow.VoxelMagic.VoxelZone");

@@ -53,7 +53,7 @@ namespace CrossModCompat
         internal static void Prepare(Assembly? hearth, Assembly? rune)
         {
             if (Group.Installed || Group.Absent(hearth, "HearthBelow")) return;
-            Guard.Build(hearth, ["85E2F266C36EC916E714832C48B771F6FA61F80C7360DF095E813E21B372C5E1"]);
+            Guard.Build(hearth, ExpectedBuilds.HearthBelow);
             MethodInfo level = Guard.Method(typeof(TerrainComp), "LevelTerrain", typeof(void), [typeof(Vector3), typeof(float), typeof(bool)]);
             MethodInfo raise = Guard.Method(typeof(TerrainComp), "RaiseTerrain", typeof(void), [typeof(Vector3), typeof(float), typeof(float), typeof(bool), typeof(float)]);
             MethodInfo smooth = Guard.Method(typeof(TerrainComp), "SmoothTerrain", typeof(void), [typeof(Vector3), typeof(float), typeof(bool), typeof(float)]);
@@ -61,7 +61,7 @@ namespace CrossModCompat
             RuneMembers? runeMembers = null;
             if (rune is not null)
             {
-                Guard.Build(rune, ["618B66574C52F5E9C953BF75066A21C0542C4AF1814616AF0527C3C548123856"]);
+                Guard.Build(rune, ExpectedBuilds.RuneMagic);
                 Type pieceType = Guard.Type(rune, "ValheimMod.Monobehaviours.FoundationRune");
                 Type holderType = Guard.Type(rune, "ValheimMod.TerrainHolder");
                 FieldInfo holder = Guard.Field(pieceType, "terrainHolder", holderType);

@@ -40,12 +40,10 @@ internal static class MagicRevampAmmoDisplayPatch
 
         // Only the exact observed versions shipped by these optional mods
         // reach this transpiler. An unexpected version is rejected up front.
-        Guard.Build(magic!, ["B8BD009ED03EEF3BB388ED603474C45F70339DB275564D28EAB6A2A4ABF0E385"]);
-        Guard.Build(backpacks!, ["8B87E770095001271EED051065A83E589F8AECCDA46FB7BB0298B92323BA43F4"]);
-        Guard.Build(myLittleUi!, ["D3DC94CEEB7A45EA9A1671E666BC20F4557A3326DBB15A6A4B4745894346BD90"]);
-        Guard.Build(typeof(Player).Assembly, [
-            "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C"
-        ]);
+        Guard.Build(magic!, ExpectedBuilds.MagicRevamp);
+        Guard.Build(backpacks!, ExpectedBuilds.Backpacks);
+        Guard.Build(myLittleUi!, ExpectedBuilds.MyLittleUi);
+        Guard.Build(typeof(Player).Assembly, ExpectedBuilds.ValheimClient);
         var extra = Guard.Type(myLittleUi!, "MyLittleUI.AmmoCountIcon+ElementExtraData");
         var target = Guard.Method(extra, "UpdateState", typeof(void), Guard.Type(myLittleUi!, "MyLittleUI.AmmoCountTemplates"), typeof(Player));
         var currentAmmo = Guard.Method(extra, "GetCurrentAmmo", typeof(ItemDrop.ItemData), typeof(Player));

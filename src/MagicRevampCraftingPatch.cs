@@ -55,11 +55,9 @@ internal static class MagicRevampCraftingPatch
 
         // The valid-shape slice edit is only proven on these exact builds.
         // Unknown versions fail here, before any patch is applied or pended.
-        Guard.Build(magic!, ["B8BD009ED03EEF3BB388ED603474C45F70339DB275564D28EAB6A2A4ABF0E385"]);
-        Guard.Build(backpacks!, ["8B87E770095001271EED051065A83E589F8AECCDA46FB7BB0298B92323BA43F4"]);
-        Guard.Build(typeof(Inventory).Assembly, [
-            "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C"
-        ]);
+        Guard.Build(magic!, ExpectedBuilds.MagicRevamp);
+        Guard.Build(backpacks!, ExpectedBuilds.Backpacks);
+        Guard.Build(typeof(Inventory).Assembly, ExpectedBuilds.ValheimClient);
         var item = typeof(ItemDrop.ItemData);
         var addMethod = Guard.Method(typeof(Inventory), "AddItem", item, typeof(string), typeof(int), typeof(int),
             typeof(int), typeof(long), typeof(string), typeof(Vector2i), typeof(bool), typeof(bool), typeof(bool));

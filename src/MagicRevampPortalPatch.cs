@@ -31,8 +31,8 @@ namespace CrossModCompat
             if (Group.Installed || Group.Absent(assembly, "MagicRevamp")) return;
             // Only the player that touched the portal performs the refused teleport.
             if (Group.OnServer()) return;
-            Guard.Build(assembly, "B8BD009ED03EEF3BB388ED603474C45F70339DB275564D28EAB6A2A4ABF0E385");
-            Guard.Build(typeof(Player).Assembly, "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C");
+            Guard.Build(assembly, ExpectedBuilds.MagicRevamp);
+            Guard.Build(typeof(Player).Assembly, ExpectedBuilds.ValheimClient);
             var portal = Guard.Type(assembly, "MagicRevamp.Functions.TeleportMagic");
             var method = Guard.Method(portal, "OnTriggerEnter", typeof(void), typeof(Collider));
             // The matched IL reads the flag through ldarg.0 as this, so a static trigger could not

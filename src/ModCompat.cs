@@ -32,9 +32,9 @@ internal static class MagicRevampCyclePatch
 		if (Group.Installed) return;
 		if (Group.Absent(magic, "MagicRevamp")) return;
 		if (Group.OnServer() || Group.Absent(backpacks, "Backpacks")) return;
-		Guard.Build(magic, "B8BD009ED03EEF3BB388ED603474C45F70339DB275564D28EAB6A2A4ABF0E385");
-		Guard.Build(backpacks, "8B87E770095001271EED051065A83E589F8AECCDA46FB7BB0298B92323BA43F4");
-		Guard.Build(typeof(Player).Assembly, "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C");
+		Guard.Build(magic, ExpectedBuilds.MagicRevamp);
+		Guard.Build(backpacks, ExpectedBuilds.Backpacks);
+		Guard.Build(typeof(Player).Assembly, ExpectedBuilds.ValheimClient);
 		Type type = Guard.Type(magic, "MagicRevamp.Functions.CycleSpells");
 		MethodInfo cycle = Guard.Method(type, "CycleSpell", typeof(void));
 		MethodInfo names = Guard.Method(type, "GetSpellHudNames", typeof((int, string, int, string, int, string)), typeof(Player));
@@ -198,8 +198,8 @@ internal static class MagicRevampEitrPatch
 		if (Group.Installed) return;
 		if (Group.Absent(magic, "MagicRevamp")) return;
 		if (Group.OnServer()) return;
-		Guard.Build(magic, "B8BD009ED03EEF3BB388ED603474C45F70339DB275564D28EAB6A2A4ABF0E385");
-		Guard.Build(typeof(Attack).Assembly, "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C");
+		Guard.Build(magic, ExpectedBuilds.MagicRevamp);
+		Guard.Build(typeof(Attack).Assembly, ExpectedBuilds.ValheimClient);
 		Type type = Guard.Type(magic, "MagicRevamp.Patches.AttackPatch");
 		MethodInfo target = Guard.Method(typeof(Attack), "GetAttackEitr", typeof(float), typeof(Character), typeof(ItemDrop.ItemData));
 		MethodInfo transpiler = Guard.Method(type, "EitrTranspiler", typeof(IEnumerable<CodeInstruction>), typeof(IEnumerable<CodeInstruction>));
@@ -285,8 +285,8 @@ internal static class MagicRevampHudPatch
 		if (Group.Installed) return;
 		if (Group.Absent(magic, "MagicRevamp")) return;
 		if (Group.OnServer()) return;
-		Guard.Build(magic, "B8BD009ED03EEF3BB388ED603474C45F70339DB275564D28EAB6A2A4ABF0E385");
-		Guard.Build(typeof(Hud).Assembly, "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C");
+		Guard.Build(magic, ExpectedBuilds.MagicRevamp);
+		Guard.Build(typeof(Hud).Assembly, ExpectedBuilds.ValheimClient);
 		Group.State = magic;
 		Group.Await();
 	}
@@ -337,9 +337,9 @@ internal static class MagicRevampInventoryPatch
 		if (Group.Installed) return;
 		if (Group.Absent(magic, "MagicRevamp") || Group.Absent(backpacks, "Backpacks")) return;
 		if (Group.OnServer()) return;
-		Guard.Build(magic, "B8BD009ED03EEF3BB388ED603474C45F70339DB275564D28EAB6A2A4ABF0E385");
-		Guard.Build(backpacks, "8B87E770095001271EED051065A83E589F8AECCDA46FB7BB0298B92323BA43F4");
-		Guard.Build(typeof(Inventory).Assembly, "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C");
+		Guard.Build(magic, ExpectedBuilds.MagicRevamp);
+		Guard.Build(backpacks, ExpectedBuilds.Backpacks);
+		Guard.Build(typeof(Inventory).Assembly, ExpectedBuilds.ValheimClient);
 		Type type = Guard.Type(magic, "MagicRevamp.Patches.InventoryPatch");
 		Type cycle = Guard.Type(magic, "MagicRevamp.Functions.CycleSpells");
 		Type item = typeof(ItemDrop.ItemData);

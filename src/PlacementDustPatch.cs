@@ -32,10 +32,10 @@ internal static class PlacementDustPatch
 		if (Group.OnServer()) return;
 
 		// Every assembly involved must match its expected build before any member is looked up.
-		Guard.Build(assembly, new[] { "AE6F90220AC138E9CC90DEEFA530E934007DE4BF899B4AC51712525E268F6147" });
-		if (cultivatorDust is not null) Guard.Build(cultivatorDust, new[] { "D3761A25915D573207BF529C7DEF9372E2CABFEBEBFDC932D799837126F4EEB3" });
-		if (buildDust is not null) Guard.Build(buildDust, new[] { "80329CE6E96341F59D2CE9C77E4F1826E19B8D171473332A007B68AEA0963604" });
-		Guard.Build(typeof(Piece).Assembly, new[] { "9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C" });
+		Guard.Build(assembly, ExpectedBuilds.PlantEverything);
+		if (cultivatorDust is not null) Guard.Build(cultivatorDust, ExpectedBuilds.NoCultivatorDust);
+		if (buildDust is not null) Guard.Build(buildDust, ExpectedBuilds.NoBuildDust);
+		Guard.Build(typeof(Piece).Assembly, ExpectedBuilds.ValheimClient);
 
 		var pieceDb = Guard.Type(assembly, "Advize_PlantEverything.PieceDB");
 		var piece = ModAccess.Call<Func<object, Piece>>(Guard.Getter(pieceDb, "Piece", typeof(Piece)));

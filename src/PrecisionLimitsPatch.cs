@@ -14,7 +14,7 @@ internal static class PrecisionLimitsPatch
 
     internal static CoreMembers Terrain(Assembly assembly)
     {
-        Guard.Build(assembly, new[] { "7054FE6C688A5C2885135B64F1079478C0547E0DCA4FE9E92FD11971EDF59879" });
+        Guard.Build(assembly, ExpectedBuilds.TerrainTools);
         CheckGame();
         var operations = Guard.Type(assembly, "TerrainTools.Core.TerrainOperations");
         var map = Guard.Type(assembly, "AdvancedHeightMap.API.AdvancedHeightMapAPI");
@@ -45,7 +45,7 @@ internal static class PrecisionLimitsPatch
         // The terrain build and game build are checked before any member is resolved. The
         // unlimited build is checked only after them.
         var core = Terrain(terrain);
-        Guard.Build(unlimited, new[] { "F7C2C869CA3CAE30309D657984197B700C9E541C6C18D264AE8E422A9969D4A9" });
+        Guard.Build(unlimited, ExpectedBuilds.HeightmapUnlimited);
         var main = Guard.Type(unlimited, "Digitalroot.HeightmapUnlimitedJvL.Main");
         // This must be set before the transpiler is registered, because RewriteLimits reads
         // Group.State.

@@ -86,9 +86,7 @@ internal static class PrecisionTerrainPatch
         if (Hearth.Absent(terrain, "TerrainTools") ||
             Hearth.Absent(hearth, "HearthBelow"))
             return;
-        Guard.Build(hearth, [
-            "85E2F266C36EC916E714832C48B771F6FA61F80C7360DF095E813E21B372C5E1"
-        ]);
+        Guard.Build(hearth, ExpectedBuilds.HearthBelow);
 
         var members = PrecisionLimitsPatch.Terrain(terrain);
         var operations = members.Operations;

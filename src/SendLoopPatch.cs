@@ -24,8 +24,8 @@ namespace CrossModCompat
             if (Group.Installed || Group.Absent(network, "Network") || Group.Absent(zen, "Zen.ModLib")) return;
             // Applied only on a recognised server build; otherwise the group is marked inactive.
             if (!Guard.KnownServerBuild()) { Group.Inactive("client build"); return; }
-            Guard.Build(network, "E4400A2F4E3D7DD96B11ADD578D0DC5CCAB0B2CA08DD88A85C2B9778941EBB94");
-            Guard.Build(zen, "ACEB707B5D249498155E319464EA33683B83D7D94C647B720CCEEB208E86601A");
+            Guard.Build(network, ExpectedBuilds.Network);
+            Guard.Build(zen, ExpectedBuilds.ZenModLib);
             var networkType = Guard.Type(network, "Network.Network");
             var toggle = typeof(ConfigEntry<>).MakeGenericType(Guard.Type(network, "Network.Network+Toggle"));
             // The static ConfigEntry is read through the field ref on every call, and

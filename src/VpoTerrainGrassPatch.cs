@@ -36,8 +36,8 @@ internal static class VpoTerrainGrassPatch
         if (Group.Absent(vpo, "ValheimPerformanceOptimizations") || Group.OnServer()) return;
         // The VPO assembly and the game assembly holding Heightmap are both checked against the
         // listed build values before any member is resolved.
-        Guard.Build(vpo, ["5C5ABE8A4434C22F48A536896F856299AFE8285466685F2C0D434118D0055721"]);
-        Guard.Build(typeof(Heightmap).Assembly, ["9D03AE0E9A4C3C891EAB1A2981B8892D43A8C5654F272864276EBBB12D8CC25C"]);
+        Guard.Build(vpo, ExpectedBuilds.Vpo);
+        Guard.Build(typeof(Heightmap).Assembly, ExpectedBuilds.ValheimClient);
         Type patch = Guard.Type(vpo, "ValheimPerformanceOptimizations.Patches.HeightmapGeneration.ThreadedHeightmapCollisionBakePatch");
         MethodInfo ready = Guard.Method(patch, "IsHeightmapReady", typeof(bool), typeof(Vector3));
         MethodInfo collision = Guard.Method(typeof(Heightmap), "RebuildCollisionMesh", typeof(void));
