@@ -66,9 +66,9 @@ static class BetterMapCartographyPatch
     };
     Group.State = members;
 
-    // The prefix goes onto BetterMap's prefix itself, at priority 400. Returning false skips that
+    // The prefix goes onto BetterMap's prefix itself, at normal priority. Returning false skips that
     // prefix alone, not UpdateExplore.
-    Group.Prefix(members.BetterMapExplore, (Func<bool>)Explore, 400);
+    Group.Prefix(members.BetterMapExplore, (Func<bool>)Explore);
   }
 
   internal static void Verify()

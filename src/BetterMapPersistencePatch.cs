@@ -129,28 +129,28 @@ internal static class BetterMapPersistencePatch
         Group.Postfix(Guard.Method(typeof(Minimap), nameof(Minimap.GetSharedMapData), typeof(byte[]), typeof(byte[])), SaveShared);
         var set = Guard.Method(typeof(Minimap), nameof(Minimap.SetMapData), typeof(void), typeof(byte[]));
         var add = Guard.Method(typeof(Minimap), nameof(Minimap.AddSharedMapData), typeof(bool), typeof(byte[]));
-        Group.Prefix(set, BeginLoadPersonal, 800);
+        Group.Prefix(set, BeginLoadPersonal, Priority.First);
         Group.Postfix(set, EndLoad);
-        Group.Finalizer(set, FinishLoad, 400);
-        Group.Prefix(add, BeginLoadShared, 800);
+        Group.Finalizer(set, FinishLoad);
+        Group.Prefix(add, BeginLoadShared, Priority.First);
         Group.Postfix(add, EndLoad);
-        Group.Finalizer(add, FinishLoad, 400);
+        Group.Finalizer(add, FinishLoad);
 
         var addPin = Guard.Method(typeof(Minimap), nameof(Minimap.AddPin), typeof(Minimap.PinData), typeof(Vector3), typeof(Minimap.PinType), typeof(string), typeof(bool), typeof(bool), typeof(long), typeof(Splatform.PlatformUserID));
-        Group.Prefix(addPin, BeforeAdd, 400);
-        Group.Postfix(addPin, AfterAdd, 400);
+        Group.Prefix(addPin, BeforeAdd);
+        Group.Postfix(addPin, AfterAdd);
         var removePin = Guard.Method(typeof(Minimap), nameof(Minimap.RemovePin), typeof(bool), typeof(Vector3), typeof(float));
-        Group.Prefix(removePin, BeginRemoval, 400);
-        Group.Finalizer(removePin, EndRemoval, 400);
-        Group.Prefix(Guard.Method(typeof(Minimap), nameof(Minimap.RemovePin), typeof(void), typeof(Minimap.PinData)), BeforeRemoval, 400);
-        Group.Prefix(api.Method("Pins.PinFilters", "Store", typeof(void), typeof(Minimap)), StoreFilter, 400);
+        Group.Prefix(removePin, BeginRemoval);
+        Group.Finalizer(removePin, EndRemoval);
+        Group.Prefix(Guard.Method(typeof(Minimap), nameof(Minimap.RemovePin), typeof(void), typeof(Minimap.PinData)), BeforeRemoval);
+        Group.Prefix(api.Method("Pins.PinFilters", "Store", typeof(void), typeof(Minimap)), StoreFilter);
         var autoPin = api.Method("Pins.AutoPins", "Place", typeof(void), api.Rule, typeof(ZNetView), typeof(Vector3));
         var autoPortal = api.Method("Pins.AutoPins", "Portal", typeof(void), typeof(ZDO), typeof(Vector3), typeof(float), typeof(float));
         Group.Prefix(autoPin, BeginPlacePlacement);
-        Group.Finalizer(autoPin, EndPlacement, 400);
+        Group.Finalizer(autoPin, EndPlacement);
         Group.Prefix(autoPortal, BeginPortalPlacement);
-        Group.Finalizer(autoPortal, EndPlacement, 400);
-        Group.Prefix(api.Method("Pins.AutoPins", "Restore", typeof(void)), Restore, 400);
+        Group.Finalizer(autoPortal, EndPlacement);
+        Group.Prefix(api.Method("Pins.AutoPins", "Restore", typeof(void)), Restore);
     }
 
     internal static void Verify()

@@ -181,8 +181,7 @@ internal static class VpoMaterialsPatch
             Originals = AccessTools.StaticFieldRefAccess<Dictionary<Material, float>>(Guard.Field(materials, "Original", typeof(Dictionary<Material, float>), true))(),
             Fresh = AccessTools.StaticFieldRefAccess<List<Material>>(Guard.Field(materials, "Fresh", typeof(List<Material>), true))(),
         };
-        // 400 is Harmony's normal priority.
-        Group.Postfix(create, CopyBaseline, 400);
+        Group.Postfix(create, CopyBaseline);
         // HashSet.Add returns false for a name already present, so such names are never recorded
         // for removal.
         foreach (string name in ShaderNames)

@@ -44,7 +44,7 @@ internal static class CraftWaitPatch
 		// ReforgedPotential's own prefix is removed first, so its craft runs only through the
 		// prefix added below.
 		Group.Remove(members.Target, members.ReforgedCraft, "selvito.ReforgedPotential", HarmonyPatchType.Prefix);
-		Group.Prefix(members.Target, Craft, 0);
+		Group.Prefix(members.Target, Craft, Priority.Last);
 	});
 
 	/// <summary>

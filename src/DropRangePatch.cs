@@ -33,7 +33,7 @@ internal static class DropRangePatch
     {
         Guard.Build(mod, build);
         Guard.Build(typeof(CharacterDrop).Assembly, ExpectedBuilds.ValheimAllRoles);
-        group.Postfix(Guard.Method(Guard.Type(mod, creature), "DropRange", typeof(float), typeof(CharacterDrop)), cap, 400);
+        group.Postfix(Guard.Method(Guard.Type(mod, creature), "DropRange", typeof(float), typeof(CharacterDrop)), cap);
     }
 
     internal static void VerifySeaAnimals() => SeaAnimals.Confirm("sea creatures' drops land together.");

@@ -56,19 +56,19 @@ internal static class FarLandsRenderingPatch
         var zone = Guard.Type(farlands, "FarLands.PieceHider+Zone");
         Group.Transpiler(Guard.Method(hider, "SwitchOff", typeof(void), typeof(Renderer), zone), RewriteHide);
         Group.Transpiler(Guard.Method(hider, "RestoreSome", typeof(bool), zone), RewriteRestore);
-        Group.Postfix(Guard.Method(hider, "RestoreAll", typeof(void)), RestoreSuspended, 400);
-        Group.Postfix(Guard.Method(batchType, "ResumeIndirectRendering", typeof(void)), SuspendHidden, 400);
+        Group.Postfix(Guard.Method(hider, "RestoreAll", typeof(void)), RestoreSuspended);
+        Group.Postfix(Guard.Method(batchType, "ResumeIndirectRendering", typeof(void)), SuspendHidden);
         Group.Postfix(Guard.Method(Guard.Type(farlands, "FarLands.GameLods"), "Set",
-            typeof(void), typeof(GameObject), typeof(int)), RefreshLods, 400);
-        Group.Postfix(Guard.Method(materialReplacer, "TryCreate", typeof(bool), typeof(Material), typeof(Material).MakeByRefType()), CopySource, 400);
-        Group.Postfix(Guard.Method(Guard.Type(farlands, "FarLands.GameLooks"), "Materials", typeof(Material[]), typeof(GameObject), typeof(MeshRenderer), typeof(bool)), SourceMaterials, 400);
+            typeof(void), typeof(GameObject), typeof(int)), RefreshLods);
+        Group.Postfix(Guard.Method(materialReplacer, "TryCreate", typeof(bool), typeof(Material), typeof(Material).MakeByRefType()), CopySource);
+        Group.Postfix(Guard.Method(Guard.Type(farlands, "FarLands.GameLooks"), "Materials", typeof(Material[]), typeof(GameObject), typeof(MeshRenderer), typeof(bool)), SourceMaterials);
         Group.Prefix(Guard.Method(Guard.Type(farlands, "FarLands.FarPieceMaterials"), "Of",
-            typeof(ValueTuple<Material, int>), typeof(Material)), SourceMaterial, 400);
+            typeof(ValueTuple<Material, int>), typeof(Material)), SourceMaterial);
         Group.Prefix(Guard.Method(Guard.Type(farlands, "FarLands.RockTypes+<>c"), "<IsBigRock>b__28_1",
-            typeof(bool), typeof(Material)), SourceMaterial, 400);
+            typeof(bool), typeof(Material)), SourceMaterial);
         var treeLambda = Guard.Type(farlands, "FarLands.TreeTypes+<>c");
-        Group.Prefix(Guard.Method(treeLambda, "<IsBigPlant>b__15_2", typeof(bool), typeof(Material)), SourceMaterial, 400);
-        Group.Prefix(Guard.Method(treeLambda, "<IsUnderstorey>b__18_2", typeof(bool), typeof(Material)), SourceMaterial, 400);
+        Group.Prefix(Guard.Method(treeLambda, "<IsBigPlant>b__15_2", typeof(bool), typeof(Material)), SourceMaterial);
+        Group.Prefix(Guard.Method(treeLambda, "<IsUnderstorey>b__18_2", typeof(bool), typeof(Material)), SourceMaterial);
     }
 
     internal static void Verify() => Group.Confirm("FarLands visibility, LOD ranges and source materials follow VPO.");

@@ -97,7 +97,7 @@ internal static class FarLandsTerrainPatch
         Group.State = new Members { Sum = delta, OpenBuildings = buildings, MinDistance = minDistance, MaxOffset = maxOffset, MinGetter = minimum, MaxGetter = maximum, Path = path, Identity = identityField, Codec = codec, Seed = seed, Uid = uid };
         Group.ILManipulator(parse, RewriteParse);
         Group.Transpiler(stack, RewriteBuildings);
-        Group.Postfix(worldIdentity, WorldIdentity, 400);
+        Group.Postfix(worldIdentity, WorldIdentity);
     }
 
     internal static void Verify()

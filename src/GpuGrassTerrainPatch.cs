@@ -39,7 +39,7 @@ internal static class GpuGrassTerrainPatch
         Guard.Build(assembly, build);
         MethodInfo prefix = Guard.Method(Guard.Type(assembly, "ValheimMods.Shared.GpuGrass"), "ForeignBuild", typeof(bool), typeof(ClutterSystem));
         if (!prefix.IsStatic) throw new NotSupportedException("GPU grass provider methods must be static.");
-        Group.Prefix(prefix, ColliderGround, 400);
+        Group.Prefix(prefix, ColliderGround);
     }
 
     internal static void Verify() => Group.Confirm("GPU grass follows HearthBelow ground height.");

@@ -82,11 +82,11 @@ namespace CrossModCompat
 
         private static void Rewrite(MethodInfo target, Delegate rewrite)
         {
-            // The prefix and finalizer bracket every rewritten method at priority 400, which keeps
+            // The prefix and finalizer bracket every rewritten method at normal priority, which keeps
             // depth balanced across nested calls.
-            Group.Prefix(target, (Action)Begin, 400);
+            Group.Prefix(target, (Action)Begin);
             Group.Transpiler(target, rewrite);
-            Group.Finalizer(target, End, 400);
+            Group.Finalizer(target, End);
         }
 
         internal static void Verify()

@@ -86,12 +86,12 @@ internal static class MagicRevampCraftingPatch
         {
             var m = Group.State!;
             Guard.Sole(m.Add, m.MagicRevampAdd, "seltetor.MagicRevamp", HarmonyPatchType.Postfix);
-            Group.Prefix(m.Add, Open, 800);
+            Group.Prefix(m.Add, Open, Priority.First);
             Group.Transpiler(m.Add, Rewrite);
             Group.Finalizer(m.Add, Finish);
             // Returning false while enabled skips MagicRevamp's own AddItem postfix, so only this
             // patch moves scrolls for a craft.
-            Group.Prefix(m.MagicRevampAdd, Suppress, 400);
+            Group.Prefix(m.MagicRevampAdd, Suppress);
         });
     }
 

@@ -49,7 +49,7 @@ internal static class MagicRevampCyclePatch
 			SpellBook = AccessTools.MethodDelegate<Func<Player, Inventory?>>(Guard.Method(type, "SpellBookContainer", typeof(Inventory), typeof(Player)))
 		};
 		Group.Transpiler(cycle, RewriteCycle);
-		Group.Prefix(names, Names, 400);
+		Group.Prefix(names, Names);
 	}
 
 	internal static void Verify() => Group.Confirm("spell cycling skips hotbar scrolls and matches preview order.");
@@ -369,9 +369,9 @@ internal static class MagicRevampInventoryPatch
 			Guard.Sole(m.Contains, m.MagicRevampContains, "seltetor.MagicRevamp", HarmonyPatchType.Postfix);
 			Guard.Sole(m.Ammo, m.MagicRevampAmmo, "seltetor.MagicRevamp", HarmonyPatchType.Postfix);
 			Guard.Sole(m.Remove, m.MagicRevampRemove, "seltetor.MagicRevamp", HarmonyPatchType.Postfix);
-			Group.Prefix(m.MagicRevampContains, ScopeContains, 400);
-			Group.Prefix(m.MagicRevampAmmo, ScopeAmmo, 400);
-			Group.Prefix(m.MagicRevampRemove, RemoveFromBook, 400);
+			Group.Prefix(m.MagicRevampContains, ScopeContains);
+			Group.Prefix(m.MagicRevampAmmo, ScopeAmmo);
+			Group.Prefix(m.MagicRevampRemove, RemoveFromBook);
 			// The Inventory methods already built call MagicRevamp's postfixes directly, so they are
 			// rebuilt to call the scoped ones.
 			foreach (MethodInfo target in new[] { m.Contains, m.Ammo, m.Remove }) Group.Rebuild(target, "MagicRevamp");

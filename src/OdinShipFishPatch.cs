@@ -19,7 +19,7 @@ internal static class OdinShipFishPatch
         if (Group.Installed || Group.Absent(odinShip, "OdinShip") || Group.OnServer()) return;
         OdinShipCorePatch.CheckBuild(odinShip);
         Group.State = Guard.Type(odinShip, "OdinShip.ShipSeat");
-        Group.Postfix(Guard.Method(typeof(FishingFloat), "OwnerCanFish", typeof(bool)), (CanFish)Seated, 400);
+        Group.Postfix(Guard.Method(typeof(FishingFloat), "OwnerCanFish", typeof(bool)), (CanFish)Seated);
     }
 
     internal static void Verify() => Group.Confirm("players fish from OdinShip's seats.");

@@ -18,8 +18,8 @@ internal static class OdinShipInputPatch
         // Does nothing if already patched, if OdinShip is absent, or on a server.
         if (Group.Installed || Group.Absent(assembly, "OdinShip") || Group.OnServer()) return;
         OdinShipCorePatch.CheckBuild(assembly);
-        Group.Prefix(Handler(assembly, "ShipCustomizationPatch"), GateCustomization, 400);
-        Group.Prefix(Handler(assembly, "TurretModePatch"), GateTurret, 400);
+        Group.Prefix(Handler(assembly, "ShipCustomizationPatch"), GateCustomization);
+        Group.Prefix(Handler(assembly, "TurretModePatch"), GateTurret);
     }
 
     internal static void Verify() => Group.Confirm("OdinShip hotkeys ignored while typing or in menus.");

@@ -72,17 +72,17 @@ internal class PatchGroup
         Await();
     }
 
-    internal void Prefix(MethodBase target, Delegate hook, int priority = 400) =>
+    internal void Prefix(MethodBase target, Delegate hook, int priority = Priority.Normal) =>
         Add(target, new HarmonyMethod(hook.Method) { priority = priority }, HarmonyPatchType.Prefix);
 
     internal void Prefix(MethodBase target, HarmonyMethod hook) => Add(target, hook, HarmonyPatchType.Prefix);
 
-    internal void Postfix(MethodBase target, Delegate hook, int priority = 400) =>
+    internal void Postfix(MethodBase target, Delegate hook, int priority = Priority.Normal) =>
         Add(target, new HarmonyMethod(hook.Method) { priority = priority }, HarmonyPatchType.Postfix);
 
     internal void Postfix(MethodBase target, HarmonyMethod hook) => Add(target, hook, HarmonyPatchType.Postfix);
 
-    internal void Finalizer(MethodBase target, Delegate hook, int priority = 400) =>
+    internal void Finalizer(MethodBase target, Delegate hook, int priority = Priority.Normal) =>
         Add(target, new HarmonyMethod(hook.Method) { priority = priority }, HarmonyPatchType.Finalizer);
 
     internal void Transpiler(MethodBase target, Delegate hook) =>

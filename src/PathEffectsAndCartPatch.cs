@@ -32,7 +32,7 @@ internal static class PathEffectsAndCartPatch
         effect = (string)Guard.Field(paths, "Effect", typeof(string), true).GetValue(null)!;
         onPath = AccessTools.MethodDelegate<Func<Character, bool>>(Guard.Method(paths, "OnPath", typeof(bool), typeof(Character)));
         Effects.State = Guard.Method(paths, "Player_Update_Postfix", typeof(void), typeof(Player));
-        Effects.Prefix(Effects.State, (Func<Player, bool>)Once, 400);
+        Effects.Prefix(Effects.State, (Func<Player, bool>)Once);
     }
 
     internal static void PrepareCart(Assembly? usefulPaths, Assembly? impactfulSkills)

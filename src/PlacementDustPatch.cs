@@ -46,7 +46,7 @@ internal static class PlacementDustPatch
 
 		// State is set before the postfix is registered, so StripDust never reads it unset.
 		Group.State = new Members { Pieces = pieceRefs, Piece = piece };
-		Group.Postfix(initPieces, StripDust, 0);
+		Group.Postfix(initPieces, StripDust, Priority.Last);
 	}
 
 	internal static void Verify() => Group.Confirm("placement dust stays removed when PlantEverything reinitializes its pieces.");

@@ -151,9 +151,9 @@ internal static class PrecisionTerrainPatch
 
     private static void Rewrite(MethodInfo target, Delegate rewrite)
     {
-        Hearth.Prefix(target, Begin, 400);
+        Hearth.Prefix(target, Begin);
         Hearth.Transpiler(target, rewrite);
-        Hearth.Finalizer(target, End, 400);
+        Hearth.Finalizer(target, End);
     }
 
     internal static void Verify() => Hearth.Confirm(

@@ -32,7 +32,7 @@ internal static class StructureSupportPatch
         };
         // This prefix patches VPO's own prefix method, not UpdateSupport, so skipping it skips
         // only VPO's throttle.
-        Group.Prefix(Group.State.VpoPrefix, SkipVpo, 400);
+        Group.Prefix(Group.State.VpoPrefix, SkipVpo);
     }
 
     internal static void Verify() => Group.Confirm("VPO's support throttle sits out while SteadyFrame spreads support updates.", () =>
