@@ -38,7 +38,7 @@ namespace CrossModCompat
                 Number = Guard.Method(typeof(int), "ToString", typeof(string))
             };
             Group.Transpiler(target,
-                (Func<IEnumerable<CodeInstruction>, MethodBase, IEnumerable<CodeInstruction>>)Rewrite);
+                Rewrite);
         }
 
         internal static void Verify() => Group.Confirm("ammo counts redraw only when the displayed number changes.", null);

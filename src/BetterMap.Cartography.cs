@@ -68,7 +68,7 @@ static class BetterMapCartographyPatch
 
     // The prefix goes onto BetterMap's prefix itself, at normal priority. Returning false skips that
     // prefix alone, not UpdateExplore.
-    Group.Prefix(members.BetterMapExplore, (Func<bool>)Explore);
+    Group.Prefix(members.BetterMapExplore, Explore);
   }
 
   internal static void Verify()

@@ -606,7 +606,7 @@ internal static class BetterMapPersistencePatch
     {
         // A null state marks a removal that began while the group was disabled, so EndRemoval
         // leaves the counter alone.
-        __state = Group.Enabled ? removing : (int?)null;
+        __state = Group.Enabled ? removing : null;
         if (Group.Enabled)
         {
             removing++;

@@ -54,15 +54,15 @@ internal static class BetterMapPortalPatch
         // The prefix returns false while the group is enabled, so BetterMap's own retag is skipped
         // and Refresh does the renaming instead.
         Group.Prefix(api.Method("Pins.NamedPins", "Retag", typeof(void), typeof(Vector3), typeof(string)),
-            (Func<bool>)RetagRequest);
+            RetagRequest);
         // Refresh returns void, so BetterMap's portal pinning still runs after it.
         Group.Prefix(api.Method("Pins.AutoPins", "Portal", typeof(void), typeof(ZDO), typeof(Vector3), typeof(float), typeof(float)),
-            (Action<ZDO, Vector3, float>)Refresh);
+            Refresh);
         MethodInfo destroyed = api.Method("Pins.PortalPins", "Destroyed", typeof(void), typeof(ZDO));
         Group.Transpiler(destroyed,
-            (Func<IEnumerable<CodeInstruction>, MethodBase, IEnumerable<CodeInstruction>>)DestructionSelection);
+            DestructionSelection);
         // The prefix sees the pin list before the transpiled body removes anything from it.
-        Group.Prefix(destroyed, (Action<ZDO>)BeforeDestruction);
+        Group.Prefix(destroyed, BeforeDestruction);
     }
 
     internal static void Verify()

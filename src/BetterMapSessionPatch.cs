@@ -117,19 +117,19 @@ internal static class BetterMapSessionPatch
         };
         // BetterMap's logout postfix is skipped while enabled. Shutdown and new-session resets do
         // its work instead.
-        Group.Prefix(Group.State.Logout, (Func<bool>)LogoutRequest);
-        Group.Prefix(api.Method("Pins.PinRecord", "Load", typeof(void)), (Action)BeforePinLoad);
-        Group.Prefix(api.Method("Vehicles.VehicleMemory", "Load", typeof(void)), (Action)BeforeVehicleLoad);
+        Group.Prefix(Group.State.Logout, LogoutRequest);
+        Group.Prefix(api.Method("Pins.PinRecord", "Load", typeof(void)), BeforePinLoad);
+        Group.Prefix(api.Method("Vehicles.VehicleMemory", "Load", typeof(void)), BeforeVehicleLoad);
         // A flush is skipped unless the records were loaded for the current local player, so one
         // character's pins never go into another's.
-        Group.Prefix(flush, (Func<bool>)CanFlush);
+        Group.Prefix(flush, CanFlush);
         // Flushing before the profile is written saves the map records with the character.
-        Group.Prefix(Guard.Method(typeof(PlayerProfile), "SavePlayerData", typeof(void), typeof(Player)), (Action<Player>)BeforeSave);
-        Group.Postfix(Guard.Method(typeof(Game), "Shutdown", typeof(void), typeof(bool)), (Action<Game>)AfterShutdown);
+        Group.Prefix(Guard.Method(typeof(PlayerProfile), "SavePlayerData", typeof(void), typeof(Player)), BeforeSave);
+        Group.Postfix(Guard.Method(typeof(Game), "Shutdown", typeof(void), typeof(bool)), AfterShutdown);
         ConstructorInfo creation = AccessTools.Constructor(typeof(ZDOMan), new[] { typeof(int) }) ??
             throw new MissingMethodException(nameof(ZDOMan), ".ctor");
         // A new ZDOMan marks a new session, so stale state is cleared before anything loads.
-        Group.Prefix(creation, (Action)BeforeSession);
+        Group.Prefix(creation, BeforeSession);
     }
 
     private static void Set<T>(BetterMapAccess api, string type, string name, T value)

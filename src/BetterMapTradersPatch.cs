@@ -61,7 +61,7 @@ internal static class BetterMapTradersPatch
             Members m = Group.State!;
             // Removes BetterMap's postfix first, so only one trader reveal runs.
             Group.Remove(m.Target, m.BetterMapPostfix, "xtav1m.BetterMap", HarmonyPatchType.Postfix);
-            Group.Postfix(m.Target, (System.Action<ZoneSystem, Dictionary<Vector3, string>>)RevealTraders);
+            Group.Postfix(m.Target, RevealTraders);
         });
     }
 

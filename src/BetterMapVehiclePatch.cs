@@ -44,9 +44,9 @@ internal static class BetterMapVehiclePatch
             HeadingField = headingField
         };
         Group.Transpiler(api.Method("Vehicles.VehicleTracker", "Reconcile", typeof(void)),
-            (Func<IEnumerable<CodeInstruction>, MethodBase, IEnumerable<CodeInstruction>>)RedrawReconcile);
+            RedrawReconcile);
         Group.Transpiler(api.Method("Vehicles.VehicleTracker", "UpdatePositions", typeof(void)),
-            (Func<IEnumerable<CodeInstruction>, MethodBase, IEnumerable<CodeInstruction>>)RedrawPositions);
+            RedrawPositions);
     }
 
     internal static void Verify()

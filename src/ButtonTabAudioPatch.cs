@@ -108,11 +108,11 @@ internal static class VpoAnimationPatch
         Guard.Build(typeof(ZSyncAnimation).Assembly, ExpectedBuilds.ValheimClient);
         Group.State = new Members
         {
-            Target = Guard.Method(typeof(ZSyncAnimation), nameof(ZSyncAnimation.SetBool), typeof(void), new[] { (Type?)typeof(int), (Type?)typeof(bool) }),
+            Target = Guard.Method(typeof(ZSyncAnimation), nameof(ZSyncAnimation.SetBool), typeof(void), new[] { typeof(int), typeof(bool) }),
             VpoPrefix = Guard.Method(Guard.Type(vpo, "ValheimPerformanceOptimizations.Patches.AnimatorParameterCachePatch"), "SetBoolPrefix",
-                typeof(bool), new[] { (Type?)typeof(ZSyncAnimation), typeof(int), typeof(bool) }),
+                typeof(bool), new[] { typeof(ZSyncAnimation), typeof(int), typeof(bool) }),
             ZenPrefix = Guard.Method(Guard.Type(zen, "Zen.FixVanilla.FixExploitAttackAnim"), "ZSyncAnimation_SetBool", typeof(void),
-                new[] { (Type?)typeof(ZSyncAnimation), typeof(int), typeof(bool).MakeByRefType() }),
+                new[] { typeof(ZSyncAnimation), typeof(int), typeof(bool).MakeByRefType() }),
         };
         // Nothing is patched here. The ordering prefix is added in Verify, after both other
         // prefixes are confirmed under their owners' ids.
@@ -167,7 +167,7 @@ internal static class VpoMaterialsPatch
         var shaders = Guard.Type(visuals, "ValheimVisuals.GameShaders");
         var shaderSet = Guard.Type(visuals, "ValheimVisuals.ShaderSet");
         MethodInfo create = Guard.Method(replacer, "TryCreate", typeof(bool),
-            new[] { (Type?)typeof(Material), typeof(Material).MakeByRefType() });
+            new[] { typeof(Material), typeof(Material).MakeByRefType() });
         // Copies made before the postfix existed would have no baseline entry, so setup refuses to
         // continue rather than leave some copies without one.
         if (AccessTools.StaticFieldRefAccess<Dictionary<Material, Material>>(

@@ -17,7 +17,7 @@ internal static class ClientShutdownPatch
         Guard.Build(typeof(Game).Assembly, ExpectedBuilds.ValheimClient);
         MethodInfo tuning = Guard.Method(Guard.Type(valheimTune, "ValheimTune.Patches.GameTuning"), "Game_Update_Postfix", typeof(void), typeof(Game));
         Group.State = tuning;
-        Group.Prefix(tuning, (Func<Game, bool>)Running);
+        Group.Prefix(tuning, Running);
     }
 
     internal static void Verify() => Group.Confirm("ValheimTune rests while the client shuts down.", () =>

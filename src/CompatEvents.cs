@@ -163,7 +163,7 @@ public static class CompatEvents
         var end = Safe("CompatEvents.OnCraft", () => current.OnCraft(player, description, inventories, unmeasured));
         return end == null
             ? null
-            : (Action<Exception>)(exception => Safe("CompatEvents.EndCraft", () => end(exception)));
+            : (exception => Safe("CompatEvents.EndCraft", () => end(exception)));
     }
 
     /// <summary>Opens a named operation with the observer. Returns null when

@@ -33,9 +33,9 @@ internal static class FarLandsRenderingPatch
         Guard.Build(typeof(ZNet).Assembly, ExpectedBuilds.ValheimClient);
         var batchType = Guard.Type(vpo, "ValheimPerformanceOptimizations.Patches.IndirectRendering.VPOBatchedPrefab");
         var instancesField = AccessTools.DeclaredField(batchType, "instances");
-        if ((object)instancesField == null || instancesField.IsStatic || !instancesField.FieldType.IsArray) throw new MissingFieldException(batchType.FullName, "instances");
+        if (instancesField == null || instancesField.IsStatic || !instancesField.FieldType.IsArray) throw new MissingFieldException(batchType.FullName, "instances");
         var indirect = instancesField.FieldType.GetElementType()?.Assembly;
-        if ((object)indirect == null) throw new NotSupportedException("VPO batched instances are not an array of a resolved type.");
+        if (indirect == null) throw new NotSupportedException("VPO batched instances are not an array of a resolved type.");
         Guard.Build(indirect, ExpectedBuilds.VpoIndirect);
         var indirectType = Guard.Type(indirect, "IndirectRendering.IndirectInstance");
         Guard.Field(batchType, "instances", indirectType.MakeArrayType(), false);

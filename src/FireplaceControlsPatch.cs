@@ -22,7 +22,7 @@ namespace CrossModCompat
             Guard.Build(typeof(Fireplace).Assembly, ExpectedBuilds.ValheimClient);
             var utils = Guard.Type(assembly, "NoSmokeStayLit.TastyUtils");
             // Runs as a prefix, so the claim lands before the toggle's write.
-            Group.Prefix(Guard.Method(utils, "ToggleFireplaceMode", typeof(void), typeof(Fireplace)), (Action<Fireplace>)Claim);
+            Group.Prefix(Guard.Method(utils, "ToggleFireplaceMode", typeof(void), typeof(Fireplace)), Claim);
         }
 
         internal static void Verify() => Group.Confirm(

@@ -84,7 +84,7 @@ namespace CrossModCompat
         {
             // The prefix and finalizer bracket every rewritten method at normal priority, which keeps
             // depth balanced across nested calls.
-            Group.Prefix(target, (Action)Begin);
+            Group.Prefix(target, Begin);
             Group.Transpiler(target, rewrite);
             Group.Finalizer(target, End);
         }

@@ -28,7 +28,7 @@ internal static class IdleSyncPatch
     {
         if (Group.Installed) return;
         Guard.Build(typeof(ZSyncTransform).Assembly, ExpectedBuilds.ValheimAllRoles);
-        Group.Prefix(Guard.Method(typeof(ZSyncTransform), "SyncPosition", typeof(void)), (Func<ZSyncTransform, bool>)Sync);
+        Group.Prefix(Guard.Method(typeof(ZSyncTransform), "SyncPosition", typeof(void)), Sync);
     }
 
     internal static void Verify() => Group.Confirm("transforms at rest are not synced again.");

@@ -40,7 +40,7 @@ namespace CrossModCompat
             if (method.IsStatic) throw new NotSupportedException("MagicRevamp's portal trigger changed.");
             Group.State = Guard.Field(portal, "m_teleported", typeof(bool), false);
             Group.Transpiler(method,
-                (Func<IEnumerable<CodeInstruction>, ILGenerator, MethodBase, IEnumerable<CodeInstruction>>)Rewrite);
+                Rewrite);
         }
 
         internal static void Verify() => Group.Confirm(

@@ -12,14 +12,12 @@ internal static class OdinShipFishPatch
 {
     internal static readonly PatchGroup<Type> Group = new("OdinShip.Fish", "fishing from OdinShip seats stays off");
 
-    private delegate void CanFish(FishingFloat __instance, ref bool __result);
-
     internal static void Prepare(Assembly? odinShip)
     {
         if (Group.Installed || Group.Absent(odinShip, "OdinShip") || Group.OnServer()) return;
         OdinShipCorePatch.CheckBuild(odinShip);
         Group.State = Guard.Type(odinShip, "OdinShip.ShipSeat");
-        Group.Postfix(Guard.Method(typeof(FishingFloat), "OwnerCanFish", typeof(bool)), (CanFish)Seated);
+        Group.Postfix(Guard.Method(typeof(FishingFloat), "OwnerCanFish", typeof(bool)), Seated);
     }
 
     internal static void Verify() => Group.Confirm("players fish from OdinShip's seats.");

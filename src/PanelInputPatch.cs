@@ -15,7 +15,7 @@ internal static class PanelInputPatch
         Guard.Build(teleportEverything, ExpectedBuilds.TeleportEverything);
         Guard.Build(typeof(Player).Assembly, ExpectedBuilds.ValheimClient);
         Type panel = Guard.Type(teleportEverything, "TeleportEverything.Panel");
-        Group.Prefix(Guard.Method(panel, "HandleKeys", typeof(void)), (Func<bool>)Gate);
+        Group.Prefix(Guard.Method(panel, "HandleKeys", typeof(void)), Gate);
     }
 
     internal static void Verify() => Group.Confirm("TeleportEverything's panel key ignored while typing or in menus.");

@@ -32,7 +32,7 @@ internal static class PathEffectsAndCartPatch
         effect = (string)Guard.Field(paths, "Effect", typeof(string), true).GetValue(null)!;
         onPath = AccessTools.MethodDelegate<Func<Character, bool>>(Guard.Method(paths, "OnPath", typeof(bool), typeof(Character)));
         Effects.State = Guard.Method(paths, "Player_Update_Postfix", typeof(void), typeof(Player));
-        Effects.Prefix(Effects.State, (Func<Player, bool>)Once);
+        Effects.Prefix(Effects.State, Once);
     }
 
     internal static void PrepareCart(Assembly? usefulPaths, Assembly? impactfulSkills)
@@ -47,7 +47,7 @@ internal static class PathEffectsAndCartPatch
             SkillFactor = AccessTools.MethodDelegate<Func<Vagon, float>>(Guard.Method(Guard.Type(impactfulSkills, "ImpactfulSkills.Patches.Cart"), "SkillFactor", typeof(float), typeof(Vagon))),
         };
         // The lowest priority runs after both mods' postfixes.
-        Cart.Postfix(Guard.Method(typeof(Vagon), "UpdateMass", typeof(void)), (Action<Vagon>)Combine, Priority.Last);
+        Cart.Postfix(Guard.Method(typeof(Vagon), "UpdateMass", typeof(void)), Combine, Priority.Last);
     }
 
     internal static void VerifyEffects() => Effects.Confirm("the path status effect is given once.", () =>

@@ -330,8 +330,8 @@ internal static class PrecisionTerrainPatch
     /// both are accepted.
     /// </summary>
     private static bool Arg4(CodeInstruction instruction) =>
-        instruction.opcode == OpCodes.Ldarg_S && (instruction.operand is ParameterInfo ?
-            ((ParameterInfo)instruction.operand).Position == 4 :
+        instruction.opcode == OpCodes.Ldarg_S && (instruction.operand is ParameterInfo parameter ?
+            parameter.Position == 4 :
             Equals(instruction.operand, (byte)4));
 
     private static CodeInstruction Load(int slot) =>

@@ -43,7 +43,7 @@ namespace CrossModCompat
             };
             // This prefix patches Zen.ModLib's own prefix method, not SendZDOToPeers2, so
             // returning false skips only Zen's loop.
-            Group.Prefix(Group.State.ZenSend, (Func<bool>)SkipZen);
+            Group.Prefix(Group.State.ZenSend, SkipZen);
         }
 
         internal static void Verify()

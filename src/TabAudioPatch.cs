@@ -13,7 +13,7 @@ internal static class TabAudioPatch
     {
         if (Group.Installed || Group.OnServer()) return;
         Guard.Build(typeof(ButtonSfx).Assembly, ExpectedBuilds.ValheimClient);
-        Group.Prefix(Guard.Method(typeof(ButtonSfx), nameof(ButtonSfx.OnClick), typeof(void)), (Func<ButtonSfx, bool>)Once);
+        Group.Prefix(Guard.Method(typeof(ButtonSfx), nameof(ButtonSfx.OnClick), typeof(void)), Once);
     }
 
     internal static void Verify() => Group.Confirm("a tab's sound plays once per frame.");
