@@ -536,7 +536,7 @@ internal static class BetterMapPersistencePatch
         }
 
         // Portals always use category 10, outside the 0 to 9 slot range.
-        int category = 10;
+        int category = BetterMapAccess.PortalCategory;
         placing = category;
         Minimap map = Minimap.instance;
         if (map == null || !m.Api.AutoPinPortals)
@@ -661,7 +661,7 @@ internal static class BetterMapPersistencePatch
         return Group.Enabled
             && Current.Identities.TryGetValue(pin, out PinIdentity value)
             && value.Automatic
-            && value.Category == 10;
+            && value.Category == BetterMapAccess.PortalCategory;
     }
 
     /// <summary>
@@ -736,7 +736,7 @@ internal static class BetterMapPersistencePatch
         Repair(m, map, pin, value);
         // Keeps Tick running while a discovery is pending or a non-portal category has no resolved
         // icon for this map.
-        Current.Unsettled |= value.PendingDiscovery || (value.Category >= 0 && value.Category != 10 && value.ResolvedMap != map);
+        Current.Unsettled |= value.PendingDiscovery || (value.Category >= 0 && value.Category != BetterMapAccess.PortalCategory && value.ResolvedMap != map);
     }
 
     private static void RestoreDiscovery(Minimap.PinData pin, PinIdentity value)
@@ -767,7 +767,7 @@ internal static class BetterMapPersistencePatch
 
     private static void Repair(Members m, Minimap map, Minimap.PinData pin, PinIdentity value)
     {
-        if (value.Category < 0 || value.Category == 10 || value.ResolvedMap == map)
+        if (value.Category < 0 || value.Category == BetterMapAccess.PortalCategory || value.ResolvedMap == map)
         {
             return;
         }
@@ -780,9 +780,9 @@ internal static class BetterMapPersistencePatch
 
         Minimap.PinType type = desired.Value;
         Sprite icon = m.Api.IconFor(value.Category);
-        // Resolution is marked only when an icon exists or the category is 9, so other categories
-        // without an icon are retried on later ticks.
-        if (icon != null || value.Category == 9)
+        // Resolution is marked only when an icon exists or the category is the boss altar's, so other
+        // categories without an icon are retried on later ticks.
+        if (icon != null || value.Category == BetterMapAccess.BossAltarCategory)
         {
             value.ResolvedMap = map;
         }

@@ -108,7 +108,7 @@ internal static class MagicRevampAmmoDisplayPatch
         // Only spell ammo counted in the player's own inventory is redirected. It also requires
         // the equipped book to hold that exact item instance; every other case falls through to
         // the original count.
-        if (Group.Enabled && item.m_shared.m_ammoType == "$ammo_spells" && inventory == player.GetInventory())
+        if (Group.Enabled && item.m_shared.m_ammoType == MagicRevampInventoryPatch.SpellAmmo && inventory == player.GetInventory())
         {
             var book = MagicRevampInventoryPatch.EquippedBook(player);
             if (book != null && book.GetAllItems().Contains(item))

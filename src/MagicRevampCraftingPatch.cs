@@ -141,7 +141,7 @@ internal static class MagicRevampCraftingPatch
     }
 
     private static bool Scroll(Scope scope, ItemDrop.ItemData result) =>
-        result.m_shared.m_name.StartsWith("$bmr_scroll_") && scope.Destination?.HaveEmptySlot() == true;
+        result.m_shared.m_name.StartsWith(MagicRevampInventoryPatch.ScrollPrefix) && scope.Destination?.HaveEmptySlot() == true;
 
     private static Exception? Finish(Exception? __exception, ItemDrop.ItemData? __result, Scope? __state)
     {

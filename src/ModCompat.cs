@@ -78,7 +78,7 @@ internal static class MagicRevampCyclePatch
 		Members original = Group.State;
 		if (!Group.Enabled) return original.CountSpellStacks();
 		Player? player = Player.m_localPlayer;
-		if (player.GetCurrentWeapon().m_shared.m_ammoType != "$ammo_spells") return original.CountSpellStacks();
+		if (player.GetCurrentWeapon().m_shared.m_ammoType != MagicRevampInventoryPatch.SpellAmmo) return original.CountSpellStacks();
 		Selection selection = Select(player, original);
 		ItemDrop.ItemData? current = selection.Current(player.GetAmmoItem());
 		// With one listed spell that is not the equipped ammo, this reports 2 instead of 1, so the
@@ -92,7 +92,7 @@ internal static class MagicRevampCyclePatch
 		Members original = Group.State;
 		if (!Group.Enabled) return original.EquipNextSpell();
 		Player? player = Player.m_localPlayer;
-		if (player.GetCurrentWeapon().m_shared.m_ammoType != "$ammo_spells") return original.EquipNextSpell();
+		if (player.GetCurrentWeapon().m_shared.m_ammoType != MagicRevampInventoryPatch.SpellAmmo) return original.EquipNextSpell();
 		Selection selection = Select(player, original);
 		// Equips the scroll, as MagicRevamp's EquipNextSpell does, and returns it to CycleSpell.
 		ItemDrop.ItemData? next = selection.Next(selection.Current(player.GetAmmoItem()));
@@ -104,7 +104,7 @@ internal static class MagicRevampCyclePatch
 	{
 		// Returning false skips MagicRevamp's own preview, so the names follow the same order
 		// Select gives the cycle.
-		if (!Group.Active(out Members m) || __0.GetCurrentWeapon().m_shared.m_ammoType != "$ammo_spells") return true;
+		if (!Group.Active(out Members m) || __0.GetCurrentWeapon().m_shared.m_ammoType != MagicRevampInventoryPatch.SpellAmmo) return true;
 		Selection selection = Select(__0, m);
 		ItemDrop.ItemData? current = selection.Current(__0.GetAmmoItem());
 		// Next and Previous fall back to Items[0] and Items[^1], which throw on an empty list, so
@@ -141,7 +141,7 @@ internal static class MagicRevampCyclePatch
 	/// </summary>
 	private static int Position(Inventory source, ItemDrop.ItemData item) => item.m_gridPos.y * source.GetWidth() + item.m_gridPos.x;
 
-	private static bool IsSpell(ItemDrop.ItemData item) => item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && item.m_shared.m_ammoType == "$ammo_spells" && item.m_shared.m_name.StartsWith("$bmr_scroll_");
+	private static bool IsSpell(ItemDrop.ItemData item) => item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && item.m_shared.m_ammoType == MagicRevampInventoryPatch.SpellAmmo && item.m_shared.m_name.StartsWith(MagicRevampInventoryPatch.ScrollPrefix);
 
 	private sealed class Selection(Inventory source, Inventory playerInventory, List<ItemDrop.ItemData> items)
 	{

@@ -24,7 +24,7 @@ internal static class VpoTerrainGrassPatch
         internal required Dictionary<Heightmap, bool> Finished { get; init; }
     }
 
-    internal static readonly PatchGroup<Members> Group = new("VPO.TerrainGrass");
+    internal static readonly PatchGroup<Members> Group = new(Name);
 
     private const string Name = "VPO.TerrainGrass";
 
