@@ -251,13 +251,12 @@ internal static class BetterMapPersistencePatch
             return;
         }
 
-        LoadState value = new LoadState
+        LoadState current = new LoadState
         {
             Depth = loading,
             Shared = shared,
             Existing = new HashSet<Minimap.PinData>()
         };
-        LoadState current = value;
         foreach (Minimap.PinData pin in BetterMapAccess.Pins(instance))
         {
             current.Existing.Add(pin);

@@ -20,7 +20,7 @@ public static class CompatibilityInstaller
     internal static Action<string> Error = _ => { };
 
     /// <summary>Each group's verification paired with its failure handler.</summary>
-    private static readonly List<(Action Property, Action<Exception> Fail)> verifications = new();
+    private static readonly List<(Action Verify, Action<Exception> Fail)> verifications = new();
 
     /// <summary>
     /// Checks run in the order groups were added. A failing check goes to that group's own handler
@@ -30,7 +30,7 @@ public static class CompatibilityInstaller
     {
         foreach (var check in verifications)
         {
-            try { check.Property(); }
+            try { check.Verify(); }
             catch (Exception exception) { check.Fail(exception); }
         }
     }

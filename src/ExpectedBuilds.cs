@@ -104,12 +104,12 @@ namespace CrossModCompat
             lock (gate)
                 if (hashes.TryGetValue(path, out (long Length, DateTime Time, string Hash) seen) && seen.Length == length && seen.Time == time)
                     return seen.Hash;
-            using (SHA256 shaKey = SHA256.Create())
+            using (SHA256 sha256 = SHA256.Create())
             using (FileStream stream = File.OpenRead(path))
             {
                 // BitConverter gives "AB-CD-..."; removing the dashes leaves the uppercase form
                 // the constants use.
-                string result = BitConverter.ToString(shaKey.ComputeHash(stream)).Replace("-", "");
+                string result = BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "");
                 lock (gate)
                     hashes[path] = (length, time, result);
                 return result;

@@ -309,8 +309,8 @@ namespace CrossModCompat
             // A failed sync still caches an action, with no grid. The warning therefore fires once
             // and every later vertex of this action is skipped.
             if (!m.Sync(comp, key)) { CompatibilityInstaller.Warning(Unreadable); return new(m, comp, null); }
-            object? heights = m.GetZone(heightmap(comp));
-            return new(m, comp, heights is null ? null : new HearthReplayPatch.VoxelGrid(m, heights));
+            object? zone = m.GetZone(heightmap(comp));
+            return new(m, comp, zone is null ? null : new HearthReplayPatch.VoxelGrid(m, zone));
         }
 
         private static Vector3 VertexPosition(Heightmap map, int x, int z)
@@ -352,13 +352,13 @@ namespace CrossModCompat
             ZDO zone = netView(done.Comp).GetZDO();
             // A read result of 2 aborts the whole save, so no records are written over zone data
             // that could not be read.
-            if (m.Read(zone.GetByteArray(m.DataKey, null), out IList cells) == 2) { CompatibilityInstaller.Warning(Unreadable); return; }
+            if (m.Read(zone.GetByteArray(m.DataKey, null), out IList saved) == 2) { CompatibilityInstaller.Warning(Unreadable); return; }
             HashSet<Vector3> points = [];
             // Duplicate points are dropped and the first record for a point wins.
             List<object> records = done.Records.Where(operation => points.Add(m.PointOf(operation))).ToList();
             // The whole action is dropped rather than partly saved when it would pass the cap. The
             // warning is given once per zone key for as long as the static set holds it.
-            if (cells.Count + records.Count > m.Cap().Value)
+            if (saved.Count + records.Count > m.Cap().Value)
             {
                 if (full.Add(m.ZoneKey(done.Comp.transform.position))) CompatibilityInstaller.Warning(
                     "Terrain.HearthBelow: HearthBelow's carve limit for this zone is reached; surface edits no longer fill pickaxe cuts here.");
@@ -366,8 +366,8 @@ namespace CrossModCompat
             }
             // Every record from one action shares a single id.
             int id = m.NewId();
-            foreach (object item in records) { m.SetId(item, id); cells.Add(item); }
-            zone.Set(m.DataKey, m.Serialize(cells));
+            foreach (object item in records) { m.SetId(item, id); saved.Add(item); }
+            zone.Set(m.DataKey, m.Serialize(saved));
             if (done.Grid is { } grid)
             {
                 HearthReplayPatch.ApplyOwn(m, grid, heightmap(done.Comp), records);

@@ -172,7 +172,7 @@ internal static class MagicRevampCraftingPatch
         // is also foreign when the result gained less than its full stack, which means it existed
         // before the call. Example: 3 requested, an old stack goes 5 to 7, and a new result stack
         // of 1 appears; credits are 2 and 1, summing to 3, so the transfer proceeds.
-        bool credit(ItemDrop.ItemData item, int count) => item.m_shared.m_name != result.m_shared.m_name || item.m_quality != result.m_quality || item.m_worldLevel != result.m_worldLevel || item == result && count != result.m_stack;
+        bool foreign(ItemDrop.ItemData item, int count) => item.m_shared.m_name != result.m_shared.m_name || item.m_quality != result.m_quality || item.m_worldLevel != result.m_worldLevel || item == result && count != result.m_stack;
         // A stack that vanished or shrank during the add means more than this craft happened, so
         // nothing is moved.
         if (before.Any(changed))
@@ -186,7 +186,7 @@ internal static class MagicRevampCraftingPatch
             .ToList();
         // Fail before a partial mutation if an unrelated item gained stacks
         // or the credits exceed the requested amount.
-        if (ordered.Exists(pair => credit(pair.Item, pair.Count)) || ordered.Sum(pair => pair.Count) > scope.Requested)
+        if (ordered.Exists(pair => foreign(pair.Item, pair.Count)) || ordered.Sum(pair => pair.Count) > scope.Requested)
         {
             CompatibilityInstaller.Error.Invoke($"{Group.Name}: output credits for {scope.Name} are ambiguous; spellbook transfer skipped.");
             return;

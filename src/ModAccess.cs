@@ -151,10 +151,10 @@ internal static class ModAccess
     // A by-ref argument must meet a by-ref parameter and a value a value.
     private static Pass Argument(MethodBase member, Type source, Type target, bool isOut)
     {
-        var output = source.IsByRef;
+        var byRefSource = source.IsByRef;
         var byRefTarget = target.IsByRef;
-        var pass = output == byRefTarget
-            ? (output ? ByRefArgument(source.GetElementType()!, target.GetElementType()!, isOut) : ValueArgument(source, target))
+        var pass = byRefSource == byRefTarget
+            ? (byRefSource ? ByRefArgument(source.GetElementType()!, target.GetElementType()!, isOut) : ValueArgument(source, target))
             : null;
         return pass ?? throw Mismatch(member, $"takes {target.Name} where the delegate passes {source.Name}");
     }

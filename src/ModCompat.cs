@@ -65,11 +65,11 @@ internal static class MagicRevampCyclePatch
 		Members m = Group.State;
 		// A negative index from either lookup refuses the whole edit, so neither call is swapped
 		// alone.
-		int messages = ILMatch.Unique(code, index => code[index].Calls(m.CountSpellStacksMethod));
-		int toggle = ILMatch.Unique(code, index => code[index].Calls(m.EquipNextSpellMethod));
-		if (messages < 0 || toggle < 0) return false;
-		code[messages].operand = cycleCountMethod;
-		code[toggle].operand = cycleNextMethod;
+		int count = ILMatch.Unique(code, index => code[index].Calls(m.CountSpellStacksMethod));
+		int next = ILMatch.Unique(code, index => code[index].Calls(m.EquipNextSpellMethod));
+		if (count < 0 || next < 0) return false;
+		code[count].operand = cycleCountMethod;
+		code[next].operand = cycleNextMethod;
 		return true;
 	}
 

@@ -76,7 +76,7 @@ namespace CrossModCompat
             Transform hidden = Child(root, "ToHide");
             CheckHull(Child(hidden, "hull"));
             CheckVolume(hidden);
-            List<MeshFilter> pole = CheckSupports(hidden);
+            List<MeshFilter> poles = CheckSupports(hidden);
             // Only the hull MeshCollider and the inactive volume's BoxCollider may exist, and the
             // poles were checked to have none. Inactive children are counted too.
             if (prefab.GetComponentsInChildren<Collider>(true).Length != 2)
@@ -87,7 +87,7 @@ namespace CrossModCompat
             // changed. The second argument is needed because this is a prefab asset, not a scene
             // instance. Removing "level" removes all four terrain modifiers with it.
             UnityEngine.Object.DestroyImmediate(level.gameObject, true);
-            foreach (MeshFilter support in pole)
+            foreach (MeshFilter support in poles)
             {
                 // The mesh bounds are in the pole's local space, so the box fits each pole's own
                 // scale and rotation.

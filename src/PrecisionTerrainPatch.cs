@@ -93,7 +93,7 @@ internal static class PrecisionTerrainPatch
         var index = Guard.Type(terrain, "TerrainTools.Core.TerrainOperations+HeightIndex");
         var indexEnumerator = typeof(IEnumerator<>).MakeGenericType(index);
         var indexField = Guard.Field(index, "Index", typeof(int));
-        var footprint = Guard.Method(operations, "PreciseSmoothTerrain",
+        var preciseSmooth = Guard.Method(operations, "PreciseSmoothTerrain",
             typeof(void), typeof(TerrainComp), typeof(Vector3));
 
         var world = Guard.Type(hearth, "HearthBelow.VoxelMagic.VoxelWorld");
@@ -143,7 +143,7 @@ internal static class PrecisionTerrainPatch
         // The two TerrainTools methods get Begin and End around the rewrite. The HearthBelow
         // methods get only a transpiler.
         Rewrite(members.Raise, RewriteRaise);
-        Rewrite(footprint, RewriteSmooth);
+        Rewrite(preciseSmooth, RewriteSmooth);
         Hearth.Transpiler(raise, RewriteVoxelRaise);
         Hearth.Transpiler(smooth, RewriteVoxelSmooth);
         Hearth.Transpiler(placed, RewritePlacement);
@@ -164,7 +164,7 @@ internal static class PrecisionTerrainPatch
         Transpile(instructions, __originalMethod, code =>
         {
             var members = Hearth.State;
-            var minimum = ILMatch.Site(code, i => code[i].Calls(clamp));
+            var site = ILMatch.Site(code, i => code[i].Calls(clamp));
             var flatten = ILMatch.Site(code, i =>
                 ILMatch.Sequence(code, i - 4,
                     ILMatch.IsLoad(1), ILMatch.Is(OpCodes.Ldarg_2),
@@ -173,7 +173,7 @@ internal static class PrecisionTerrainPatch
 
             // Local 6 is the height index, and the clamp writes m_levelDelta. Any other shape
             // means the slots used by Load below no longer hold these values.
-            if (!ILMatch.Sequence(code, minimum - 11,
+            if (!ILMatch.Sequence(code, site - 11,
                     ILMatch.Is(OpCodes.Ldarg_0), ILMatch.Loads(levelDelta),
                     ILMatch.IsLoad(6), ILMatch.Loads(members.Index),
                     ILMatch.Is(OpCodes.Ldarg_0), ILMatch.Loads(levelDelta),
@@ -183,16 +183,16 @@ internal static class PrecisionTerrainPatch
                     ILMatch.Is(OpCodes.Ldarg_0), ILMatch.Loads(modifiedHeight),
                     ILMatch.IsLoad(6), ILMatch.Loads(members.Index),
                     ILMatch.Is(OpCodes.Ldc_I4_1), ILMatch.Is(OpCodes.Stelem_I1)) ||
-                flatten < 0 || flatten >= minimum || !PrecisionLocals(__originalMethod, members))
+                flatten < 0 || flatten >= site || !PrecisionLocals(__originalMethod, members))
                 return false;
 
             // The clamp is edited first, then the flatten site. Because flatten comes earlier in
-            // the list, inserting at minimum does not shift its index.
-            code[minimum].operand = raised;
+            // the list, inserting at site does not shift its index.
+            code[site].operand = raised;
             // These become the extra arguments of Raised, after the value, minimum and maximum
             // that the clamp already takes: comp, target, step, vertex index and local 3, the
             // requested height.
-            code.InsertRange(minimum, [
+            code.InsertRange(site, [
                 new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldarg_1),
                 new CodeInstruction(OpCodes.Ldarg_2), Load(6),
                 new CodeInstruction(OpCodes.Ldfld, members.Index), Load(3)
@@ -213,10 +213,10 @@ internal static class PrecisionTerrainPatch
         Transpile(instructions, __originalMethod, code =>
         {
             var members = Hearth.State;
-            var minimum = ILMatch.Site(code, i => code[i].Calls(clamp));
+            var site = ILMatch.Site(code, i => code[i].Calls(clamp));
             // The smoothed value is local 4 + local 3, clamped to [-1, 1]. Local 4 is passed on as
             // the previous delta.
-            if (!ILMatch.Sequence(code, minimum - 9,
+            if (!ILMatch.Sequence(code, site - 9,
                     ILMatch.Is(OpCodes.Ldarg_0), ILMatch.Loads(smoothDelta),
                     ILMatch.IsLoad(6), ILMatch.Loads(members.Index),
                     ILMatch.IsLoad(4), ILMatch.IsLoad(3), ILMatch.Is(OpCodes.Add),
@@ -228,8 +228,8 @@ internal static class PrecisionTerrainPatch
                 !PrecisionLocals(__originalMethod, members))
                 return false;
 
-            code[minimum].operand = smoothed;
-            code.InsertRange(minimum, [
+            code[site].operand = smoothed;
+            code.InsertRange(site, [
                 new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldarg_1),
                 Load(6), new CodeInstruction(OpCodes.Ldfld, members.Index),
                 Load(2), Load(4)
