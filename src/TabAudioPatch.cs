@@ -27,3 +27,32 @@ internal static class TabAudioPatch
         return !repeat;
     }
 }
+
+internal sealed class TabAudioTicket
+{
+    private readonly ButtonSfx button;
+    private readonly GameObject prefab;
+    private readonly int frame;
+    private bool consumed;
+
+    internal TabAudioTicket(ButtonSfx button, GameObject prefab, int frame)
+    {
+        this.button = button;
+        this.prefab = prefab;
+        this.frame = frame;
+    }
+
+    internal bool Matches(ButtonSfx source, GameObject effect, int currentFrame) =>
+        !consumed && frame == currentFrame && ReferenceEquals(button, source) && ReferenceEquals(prefab, effect);
+
+    /// <summary>
+    /// This returns true at most once per ticket, and only for the same button and prefab
+    /// references in the frame it was issued.
+    /// </summary>
+    internal bool Consume(ButtonSfx source, GameObject effect, int currentFrame)
+    {
+        if (!Matches(source, effect, currentFrame)) return false;
+        consumed = true;
+        return true;
+    }
+}
