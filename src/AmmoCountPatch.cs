@@ -41,7 +41,7 @@ namespace CrossModCompat
                 Rewrite);
         }
 
-        internal static void Verify() => Group.Confirm("ammo counts redraw only when the displayed number changes.", null);
+        internal static void Verify() => Group.Confirm("ammo counts redraw only when the displayed number changes.");
 
         internal static IEnumerable<CodeInstruction> Rewrite(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod)
             => Group.Transpile(__originalMethod, instructions, "the ammo label write no longer matches", code => Edit(__originalMethod, code));

@@ -26,7 +26,7 @@ namespace CrossModCompat
         }
 
         internal static void Verify() => Group.Confirm(
-            "fireplace mode controls claim ownership before NoSmokeStayLit writes.", null);
+            "fireplace mode controls claim ownership before NoSmokeStayLit writes.");
 
         /// <summary>Takes ownership just before the mod's own write.</summary>
         private static void Claim(Fireplace __0)

@@ -44,7 +44,7 @@ namespace CrossModCompat
         }
 
         internal static void Verify() => Group.Confirm(
-            "a rejected local teleport no longer marks its portal for removal.", null);
+            "a rejected local teleport no longer marks its portal for removal.");
 
         /// <summary>Keeps the portal alive when this client's own teleport is refused.</summary>
         private static bool MarkPortal(bool accepted, Player player)
