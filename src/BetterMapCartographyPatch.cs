@@ -21,7 +21,7 @@ static class BetterMapCartographyPatch
   static float seenStep;
   static float seenRadius;
 
-  internal static readonly PatchGroup<Members> Group = new("Map.Cartography", "original behavior retained");
+  internal static readonly PatchGroup<Members> Group = new("Map.Cartography");
 
   internal sealed class Members
   {

@@ -15,8 +15,7 @@ namespace CrossModCompat;
 internal static class BetterMapPersistencePatch
 {
     internal static readonly PatchGroup<Members> Group = new PatchGroup<Members>(
-        "Map.Persistence",
-        "original behavior retained");
+        "Map.Persistence");
 
     internal sealed class Members
     {

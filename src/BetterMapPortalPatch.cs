@@ -23,7 +23,7 @@ internal static class BetterMapPortalPatch
         internal required MethodInfo MapPins { get; init; }
     }
 
-    internal static readonly PatchGroup<Members> Group = new("Map.Portals", "original behavior retained",
+    internal static readonly PatchGroup<Members> Group = new("Map.Portals",
         requires: BetterMapPersistencePatch.Group);
     private static readonly MethodInfo automaticPins = AccessTools.DeclaredMethod(typeof(BetterMapPortalPatch), nameof(AutomaticPins));
 

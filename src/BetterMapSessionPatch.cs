@@ -22,8 +22,7 @@ internal static class BetterMapSessionPatch
         internal required Action ForgetVehicles { get; init; }
     }
 
-    internal static readonly PatchGroup<Members> Group = new("Map.Session",
-        "original behavior retained");
+    internal static readonly PatchGroup<Members> Group = new("Map.Session");
     /// <summary>
     /// Filled once in Prepare and run in order by Reset. Each entry resolves its field or method
     /// when it is added, so a missing member fails Prepare rather than logout.

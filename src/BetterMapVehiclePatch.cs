@@ -19,8 +19,7 @@ internal static class BetterMapVehiclePatch
         internal required FieldInfo HeadingField { get; init; }
     }
 
-    internal static readonly PatchGroup<Members> Group = new("Map.VehicleUpdates",
-        "original behavior retained");
+    internal static readonly PatchGroup<Members> Group = new("Map.VehicleUpdates");
     private static readonly FieldInfo position = Guard.Field(typeof(Minimap.PinData), "m_pos", typeof(UnityEngine.Vector3), false);
     private static readonly MethodInfo positionHook = AccessTools.DeclaredMethod(typeof(BetterMapVehiclePatch), nameof(Position));
     private static readonly MethodInfo headingHook = AccessTools.DeclaredMethod(typeof(BetterMapVehiclePatch), nameof(Heading));

@@ -13,7 +13,7 @@ internal static class CraftWaitPatch
 		internal required Func<InventoryGui, Player, bool> Craft { get; init; }
 	}
 
-	internal static readonly PatchGroup<Members> Group = new("Crafting.ReforgedPotential", "original behavior retained");
+	internal static readonly PatchGroup<Members> Group = new("Crafting.ReforgedPotential");
 
 	internal static void Prepare(Assembly reforged)
 	{

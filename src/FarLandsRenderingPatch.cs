@@ -13,7 +13,7 @@ internal static class FarLandsRenderingPatch
     /// <summary>
     /// Clear re-enables suspended instances and drops the material map when the group is torn down.
     /// </summary>
-    internal static readonly PatchGroup<Members> Group = new("FarLands.Rendering", "original behavior retained", Clear);
+    internal static readonly PatchGroup<Members> Group = new("FarLands.Rendering", clearState: Clear);
 
     private static readonly MethodInfo visibility =
         AccessTools.DeclaredMethod(typeof(FarLandsRenderingPatch), nameof(SetHidden));

@@ -18,7 +18,7 @@ namespace CrossModCompat;
 /// </summary>
 internal static class FarLandsTerrainPatch
 {
-    internal static readonly PatchGroup<Members> Group = new("Terrain.FarLands", "original behavior retained");
+    internal static readonly PatchGroup<Members> Group = new("Terrain.FarLands");
 
     private static readonly MethodInfo clamp = Guard.Method(typeof(Mathf), "Clamp", typeof(float), typeof(float), typeof(float), typeof(float));
     private static readonly MethodInfo apply = Guard.Method(typeof(TerrainComp), "ApplyToHeightmap", typeof(void), typeof(Texture2D), typeof(List<float>), typeof(float[]), typeof(float[]), typeof(Heightmap));

@@ -40,6 +40,6 @@ namespace CrossModCompat
         }
 
         internal static readonly PatchGroup Group = new PatchGroup(
-            "NoSmokeStayLit.Controls", "original behavior retained");
+            "NoSmokeStayLit.Controls");
     }
 }

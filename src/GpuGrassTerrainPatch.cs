@@ -9,7 +9,7 @@ namespace CrossModCompat;
 /// </summary>
 internal static class GpuGrassTerrainPatch
 {
-    internal static readonly PatchGroup Group = new("Grass.ColliderGround", "original behavior retained");
+    internal static readonly PatchGroup Group = new("Grass.ColliderGround");
 
     internal static void Prepare(Assembly? hearth, Assembly? steadyFrame, Assembly? farLands)
     {

@@ -11,7 +11,7 @@ namespace CrossModCompat;
 /// </summary>
 internal static class GridCostPatch
 {
-	internal static readonly PatchGroup Group = new("PlantEasily.GridCost", "original behavior retained");
+	internal static readonly PatchGroup Group = new("PlantEasily.GridCost");
 	private static Piece.Requirement[] resources;
 	private static int[] amounts = Array.Empty<int>();
 	private static bool updating;

@@ -21,7 +21,7 @@ namespace CrossModCompat
             internal required FieldInfo LevelDeltas { get; init; }
             internal required FieldInfo ModifiedHeights { get; init; }
         }
-        internal static readonly PatchGroup<ToolMembers> Group = new("Terrain.HearthBelow", "original behavior retained", ClearTools, HearthReplayPatch.Group);
+        internal static readonly PatchGroup<ToolMembers> Group = new("Terrain.HearthBelow", clearState: ClearTools, requires: HearthReplayPatch.Group);
         private static readonly AccessTools.FieldRef<TerrainComp, Heightmap> heightmap = AccessTools.FieldRefAccess<TerrainComp, Heightmap>("m_hmap");
         private static readonly AccessTools.FieldRef<TerrainComp, ZNetView> netView = AccessTools.FieldRefAccess<TerrainComp, ZNetView>("m_nview");
         private static readonly AccessTools.FieldRef<TerrainComp, float[]> smoothDelta = AccessTools.FieldRefAccess<TerrainComp, float[]>("m_smoothDelta");

@@ -41,7 +41,7 @@ internal static class MagicRevampCraftingPatch
     }
 
     internal static readonly PatchGroup<Members> Group =
-        new("MagicRevamp.Crafting", "original behavior retained", Clear);
+        new("MagicRevamp.Crafting", clearState: Clear);
 
     private static readonly MethodInfo capture = AccessTools.DeclaredMethod(typeof(MagicRevampCraftingPatch),
         nameof(Capture));

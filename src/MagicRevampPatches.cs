@@ -15,8 +15,7 @@ namespace CrossModCompat;
 [SuppressMessage("ReSharper", "RedundantJumpStatement")]
 internal static class MagicRevampCyclePatch
 {
-	internal static readonly PatchGroup<Members> Group = new("MagicRevamp.Cycle",
-		"original behavior retained");
+	internal static readonly PatchGroup<Members> Group = new("MagicRevamp.Cycle");
 	[SuppressMessage("ReSharper", "ClassNeverInstantiated.Global")]
 	internal sealed class Members
 	{
@@ -176,7 +175,7 @@ internal static class MagicRevampCyclePatch
 [SuppressMessage("ReSharper", "RedundantJumpStatement")]
 internal static class MagicRevampEitrPatch
 {
-	internal static readonly PatchGroup<Members> Group = new("MagicRevamp.Eitr", "original behavior retained",
+	internal static readonly PatchGroup<Members> Group = new("MagicRevamp.Eitr",
 		requires: MagicRevampInventoryPatch.Group);
 	private static readonly FieldInfo shared = Guard.Field(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.m_shared), typeof(ItemDrop.ItemData.SharedData));
 	private static readonly FieldInfo attack = Guard.Field(typeof(ItemDrop.ItemData.SharedData), nameof(ItemDrop.ItemData.SharedData.m_attack), typeof(Attack));
@@ -319,7 +318,7 @@ internal static class MagicRevampInventoryPatch
 	/// </summary>
 	internal static Inventory? EquippedBook(Player player) => Group.Active(out Members m) && player && player == Player.m_localPlayer ? m.SpellBook(player) : null;
 
-	internal static readonly PatchGroup<Members> Group = new("MagicRevamp.Inventory", "original behavior retained");
+	internal static readonly PatchGroup<Members> Group = new("MagicRevamp.Inventory");
 	[SuppressMessage("ReSharper", "ClassNeverInstantiated.Global")]
 	internal sealed class Members
 	{

@@ -90,6 +90,6 @@ namespace CrossModCompat
             });
 
         internal static readonly PatchGroup<FieldInfo> Group = new PatchGroup<FieldInfo>(
-            "MagicRevamp.Portal", "original behavior retained");
+            "MagicRevamp.Portal");
     }
 }

@@ -15,7 +15,7 @@ internal static class PlacementDustPatch
 		internal required Func<object, Piece> Piece { get; init; }
 	}
 
-	internal static readonly PatchGroup<Members> Group = new("PlantEverything.Dust", "original behavior retained");
+	internal static readonly PatchGroup<Members> Group = new("PlantEverything.Dust");
 
 	internal static void Prepare(Assembly assembly, Assembly cultivatorDust, Assembly buildDust)
 	{

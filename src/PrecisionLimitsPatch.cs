@@ -9,7 +9,7 @@ namespace CrossModCompat;
 
 internal static class PrecisionLimitsPatch
 {
-    internal static readonly PatchGroup<Members> Group = new("Terrain.PrecisionLimits", "original behavior retained");
+    internal static readonly PatchGroup<Members> Group = new("Terrain.PrecisionLimits");
     private static void CheckGame() => Guard.Build(typeof(TerrainComp).Assembly, ExpectedBuilds.ValheimAllRoles);
 
     internal static CoreMembers Terrain(Assembly assembly)

@@ -35,7 +35,7 @@ internal static class PrecisionTerrainPatch
     }
 
     internal static readonly PatchGroup<Members> Hearth =
-        new("Terrain.HearthBelow.Precision", "original behavior retained", null, HearthTerrainPatch.Group);
+        new("Terrain.HearthBelow.Precision", requires: HearthTerrainPatch.Group);
 
     private static readonly MethodInfo clamp = Guard.Method(typeof(Mathf), nameof(Mathf.Clamp),
         typeof(float), typeof(float), typeof(float), typeof(float));

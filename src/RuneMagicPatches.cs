@@ -13,7 +13,7 @@ namespace CrossModCompat;
 /// </summary>
 internal static class RuneIcePatch
 {
-	internal static readonly PatchGroup<AccessTools.FieldRef<MonoBehaviour, Vector3>> Group = new("RuneMagic.Ice", "original behavior retained");
+	internal static readonly PatchGroup<AccessTools.FieldRef<MonoBehaviour, Vector3>> Group = new("RuneMagic.Ice");
 	private const float InitialScale = 0.001f;
 
 	internal static void Prepare(Assembly rune)
@@ -56,7 +56,7 @@ internal static class RuneRequirementPatch
 		internal required Type ConfigType { get; init; }
 	}
 
-	internal static readonly PatchGroup<Members> Group = new("RuneMagic.RequirementLookup", "original behavior retained");
+	internal static readonly PatchGroup<Members> Group = new("RuneMagic.RequirementLookup");
 	/// <summary>
 	/// Instruction indices in isUnlockable: 3 is the null-check branch and 6 is the list load it
 	/// jumps to.
@@ -162,7 +162,7 @@ internal static class RuneRequirementPatch
 /// </summary>
 internal static class RuneSpritePatch
 {
-	internal static readonly PatchGroup<FieldInfo> Group = new("RuneMagic.SpriteMaterials", "original behavior retained");
+	internal static readonly PatchGroup<FieldInfo> Group = new("RuneMagic.SpriteMaterials");
 	private static readonly MethodInfo getMaterial = Guard.Getter(typeof(Renderer), nameof(Renderer.material), typeof(Material));
 	private static readonly MethodInfo hook = AccessTools.DeclaredMethod(typeof(RuneSpritePatch), nameof(Instance));
 

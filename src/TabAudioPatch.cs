@@ -6,7 +6,7 @@ namespace CrossModCompat;
 /// <summary>A tab button's sound plays once per frame, however many times the tab fires it.</summary>
 internal static class TabAudioPatch
 {
-    internal static readonly PatchGroup Group = new("UI.TabAudio", "original behavior retained", () => ticket = null);
+    internal static readonly PatchGroup Group = new("UI.TabAudio", clearState: () => ticket = null);
     private static TabAudioTicket? ticket;
 
     internal static void Prepare()

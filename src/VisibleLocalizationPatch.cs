@@ -10,7 +10,7 @@ namespace CrossModCompat;
 
 internal static class VisibleLocalizationPatch
 {
-    internal static readonly PatchGroup Group = new("UI.VisibleLocalization", "original behavior retained");
+    internal static readonly PatchGroup Group = new("UI.VisibleLocalization");
 
     private static readonly MethodInfo gameObjectGetter = Guard.Getter(
         typeof(Component), "gameObject", typeof(GameObject));

@@ -64,7 +64,7 @@ internal static class VpoMaterialsPatch
         internal required List<Material> Fresh { get; init; }
     }
 
-    internal static readonly PatchGroup<Members> Group = new("VPO.Materials", "original behavior retained", Clear);
+    internal static readonly PatchGroup<Members> Group = new("VPO.Materials", clearState: Clear);
 
     private static readonly string[] ShaderNames = { "VPO/Piece", "VPO/StaticRock", "VPO/Vegetation", "VPO/Creature", "VPO/Standard" };
     /// <summary>
